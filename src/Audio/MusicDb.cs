@@ -12,7 +12,7 @@ public sealed class MusicTrack
     public string File;
     /// <summary>Per-track level offset; negative for the few recordings that are mastered hot.</summary>
     public float VolumeDb;
-    /// <summary>Game situations this track can score — see <see cref="MusicDirector"/> for the names.</summary>
+    /// <summary>Game situations this track can score — see <see cref="MusicManager"/> for the names.</summary>
     public List<string> Contexts;
     /// <summary>Battle loops only: offsets (seconds) into the file where the body starts. The
     /// file is the full drum intro + riff + loop tail; a fight joins at one of these so it

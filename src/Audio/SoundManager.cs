@@ -96,6 +96,7 @@ public partial class SoundManager : Node
 
     private AudioStreamWav _stepProc;
     private const int MixRate = 22050;
+    private const float DefaultPitchVar = 0.05f;
     private AudioStreamPlayer[] _players;
     private AudioStreamPlayer[] _uiPlayers;
     private int _next, _uiNext;
@@ -201,7 +202,9 @@ public partial class SoundManager : Node
         return sfx == Sfx.Step ? _stepProc : PickFromBank(sfx);
     }
 
-    public void Play(Sfx sfx, float volumeDb = 0f)
+    /// <param name="pitchVar">Random pitch spread (±) of game effects; negative = the default
+    /// spread, 0 = always the recorded pitch.</param>
+    public void Play(Sfx sfx, float volumeDb = 0f, float pitchVar = -1f)
     {
         // Interface sounds are served from the synthesized bank on their own three-player pool, so
         // a burst of game effects cannot cut off a click, and vice versa.
@@ -240,6 +243,8 @@ public partial class SoundManager : Node
         _next = (_next + 1) % _players.Length;
         player.Stream = stream;
         player.VolumeDb = volumeDb + Core.Settings.ToDb(Core.Settings.SfxVolume);
+        float spread = pitchVar < 0f ? DefaultPitchVar : pitchVar;
+        player.PitchScale = 1f + ((float)_rng.NextDouble() * 2f - 1f) * spread;
         player.Play();
     }
 

@@ -5,21 +5,15 @@ using System.Linq;
 
 using Godot;
 
-using QubeQraft.Customization;
-
-using QubeQraft.Encyclopedia;
-
 using QubeQraft.Items;
 
 using QubeQraft.Persistence;
 
-using QubeQraft.Persistence.WorldMeta;
+using static QubeQraft.Persistence.WorldMeta;
 
 using QubeQraft.Quests;
 
 using QubeQraft.UI;
-
-using QubeQraft.Voxel;
 
 using QubeQraft.World;
 
@@ -227,7 +221,7 @@ public partial class Main
 
         // Only singleplayer stops the tree; in multiplayer the world keeps running behind the
         // menu, and HidePauseMenu unpauses either way.
-        if (GameConfig.Kind == GameConfig.Kinds.SinglePlayer) GetTree().Paused = true; // singleplayer pauses
+        if (GameConfig.Kind == SessionKind.SinglePlayer) GetTree().Paused = true; // singleplayer pauses
 
     }
 

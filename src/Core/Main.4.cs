@@ -344,7 +344,7 @@ public partial class Main
                 _world.SwitchDimension(0, GameConfig.Seed, WorldTheme.Sandbox, Vector3.Zero);
                 WorldMetaStore.Current.Theme = nameof(WorldTheme.Sandbox);
             }
-            else if (WorldMetaStore.Current.ThemeOrDefault != WorldTheme.Normal)
+            else if (WorldMetaStore.Current.ThemeOrDefault != WorldTheme.Overworld)
                 _world.SwitchDimension(0, _world.BaseSeed, WorldMetaStore.Current.ThemeOrDefault, Vector3.Zero);
         }
         else

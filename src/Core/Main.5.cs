@@ -209,7 +209,7 @@ public partial class Main : Godot.Node3D
             case 0:
                 // The world save is asynchronous. The close-request handler flushes pending saves,
                 // so this write is not lost on exit.
-                if (_serverSide && _world != null) Persistence.SaveManager.Save(_world, GameConfig.WorldName, asyncMode: true);
+                if (_serverSide && _world != null) Persistence.SaveManager.Save(_world, GameConfig.WorldName, async: true);
                 break;
             case 1:
                 if (_serverSide) _claims?.Save(GameConfig.WorldName);
@@ -435,7 +435,7 @@ public partial class Main : Godot.Node3D
                 Settings.CaptureWindow();
                 Settings.Save();
             }
-            SaveProgress(verbose: false);
+            SaveProgress(false);
             // Flushing after SaveProgress makes any asynchronous world save finish before the
             // window closes.
             Persistence.SaveManager.FlushPending();

@@ -11,48 +11,6 @@ namespace QubeQraft.Core;
 /// <summary>Bootstrap: builds the HUD, sets the atmosphere and sets up the player's inventory.</summary>
 public partial class Main : Node3D
 {
-    private Godot.Environment? _env;
-    private ProgressBar _healthBar = null!;
-    private ProgressBar _staminaBar = null!;
-    private ProgressBar _manaBar = null!;
-    private ProgressBar _breathBar = null!;
-    private ColorRect _underwaterOverlay = null!;
-    private ColorRect _fireOverlay = null!;
-    private ProgressBar _xpBar = null!;
-    private Label _levelLabel = null!;
-    private Label _currencyLabel = null!;
-    private DamageIndicator _damageIndicator = null!;
-    private BossBarView _bossBar = null!;
-    private StatusBar _statusBar = null!;
-    private QuestTracker _questTracker = null!;
-    private TargetMarker _targetMarker = null!;
-    private DeathScreen _deathScreen = null!;
-    private CheatConsole? _cheatConsole;
-    private AdminConsole? _adminConsole;
-    private Tools.DataEditorScreen? _assetEditor;
-    private World.World _world = null!;
-    private Inventory.Inventory _inventory = null!;
-    private Character.CharacterStats _character = null!;
-    private HotbarView _hotbar = null!;
-    private InventoryScreen _inventoryUI = null!;
-    private CharacterPanel _characterPanel = null!;
-    private ProgressBar _breakBar = null!;
-    private ProgressBar _castBar = null!;
-    private Label _castLabel = null!;
-    private Label _modeLabel = null!;
-    private Label _partyLabel = null!;
-    private Label _toastLabel = null!;
-    private Label _helpLabel = null!;
-    private Label _helpHint = null!;
-    private Minimap _minimap = null!;
-
-    private CanvasLayer _hudLayer = null!;
-
-    // Atmosphere: each dimension has its own mood and weather.
-    private DirectionalLight3D _sun = null!;
-    private WeatherManager _weather = null!;
-    private ShaderMaterial? _skyMat;
-
     /// <summary>Mood for the current dimension: its own sky, fog colour, light, music and weather.
     /// The overworld uses the graphics look from VisualStyle.</summary>
     public void ApplyDimensionMood(int dim)
@@ -120,7 +78,7 @@ public partial class Main : Node3D
             if (kind == WeatherManager.Kind.None)   // no declared weather: pick it from the fog tint
             {
                 var tint = Rgb(d.Fog, new Color(0.30f, 0.2f, 0.2f));
-                kind = tint.R > tint.B + 0.12f ? WeatherManager.Kind.Cinders
+                kind = tint.R > tint.B + 0.12f ? WeatherManager.Kind.Embers
                      : tint.B > tint.R + 0.12f ? WeatherManager.Kind.Bubbles : WeatherManager.Kind.Motes;
             }
             _weather?.SetWeather(kind, Settings.WeatherParticles);   // respects the particles preference
@@ -384,7 +342,7 @@ void fragment() {
         // Client-side cheat console.
         _cheatConsole = new CheatConsole { Name = "CheatConsole" }; _hudLayer.AddChild(_cheatConsole);
         // Admin panel — only outside a plain client.
-        if (GameConfig.Kind != GameConfig.AppKind.Client)
+        if (GameConfig.Kind != SessionKind.Client)
         {
             _adminConsole = new AdminConsole { Name = "AdminConsole" }; _hudLayer.AddChild(_adminConsole);
         }

@@ -1,6 +1,4 @@
 using Godot;
-using QubeQraft.Blocks;
-using QubeQraft.Entities;
 using QubeQraft.Character;
 using QubeQraft.Inventory;
 using QubeQraft.Items;
@@ -59,9 +57,9 @@ public partial class Main : Node3D
     private QuestLog _questLog = null!;
     private ProfessionState _professions = null!;
     private DeathScreen _deathScreen = null!;
-    private CheatConsole _cheatConsole = null!;
-    private AdminConsole _adminConsole = null!;
-    private Tools.DataEditorScreen _assetEditor = null!;
+    private CheatConsole? _cheatConsole;
+    private AdminConsole? _adminConsole;
+    private Tools.DataEditorScreen? _assetEditor;
     private Tools.BuilderController _builderController = null!;
     private CharacterPanel _characterPanel = null!;
     private CharacterStats _character = null!;
@@ -89,7 +87,7 @@ public partial class Main : Node3D
     private int _extraSuns;
     private double _advTimer;
     private int _advFrames;
-    private string _shotPath = "";
+    private string? _shotPath;
     private string _shotScreen = "";
     private string _shotPreviewPng = "";
     private bool _shotHitMob;

@@ -138,7 +138,7 @@ public static class DungeonGenerator
 		int zC = oz + System.Math.Max(1, entrance.Length / 2);
 		// The door goes in the low block and the block above it is cleared to make a two-high
 		// opening.
-		net.ForceEditInDim(dim, ox, oy + 1, zC, (ushort)BlockId.WoodDoor);
+		net.ForceEditInDim(dim, ox, oy + 1, zC, (ushort)BlockId.Door);
 		net.ForceEditInDim(dim, ox, oy + 2, zC, (ushort)BlockId.Air);
 		return 2;
 	}
@@ -278,7 +278,7 @@ public static class DungeonGenerator
 		// The doorway sits at the middle of the shorter room so that it lands on wall that both
 		// rooms share.
 		int z = z0 + System.Math.Min(prev.Length, seg.Length) / 2;
-		net.ForceEditInDim(dim, sharedX, y0 + 1, z, placeDoor ? (ushort)BlockId.WoodDoor : (ushort)BlockId.Air);
+		net.ForceEditInDim(dim, sharedX, y0 + 1, z, placeDoor ? (ushort)BlockId.Door : (ushort)BlockId.Air);
 		net.ForceEditInDim(dim, sharedX, y0 + 2, z, (ushort)BlockId.Air);
 		return 2;
 	}

@@ -13,7 +13,7 @@ namespace QubeQraft.Mobs
     {
         public string Key;
         public string Name;
-        /// <summary>aoe_self | aoe_at | cone | single_target | wind_up | summon.</summary>
+        /// <summary>targeted_aoe | ranged_volley | cone; any other kind (aoe_self) hits around the boss.</summary>
         public string Kind = "aoe_self";
         /// <summary>
         /// Seconds of warning before the ability lands.
@@ -27,7 +27,7 @@ namespace QubeQraft.Mobs
         public float Radius = 4f;
         /// <summary>Reach for cone / single_target / aoe_at (ignored for aoe_self).</summary>
         public float Range = 18f;
-        /// <summary>Half-angle (degrees) of the frontal arc for a cone.</summary>
+        /// <summary>Full angle (degrees) of the frontal arc for a cone (half on each side of the aim).</summary>
         public float Cone = 50f;
 
         /// <summary>

@@ -83,7 +83,7 @@ public partial class MobAvatar : StaticBody3D
         _halfW = size.X * 0.5f;
         _baseColor = ColorOf(def);
         string fam = FamilyOf(def);
-        _hurtSfx = fam == "pig" ? Sfx.PigHurt : Sfx.MobHurt;
+        _hurtSfx = fam == "pig" ? Sfx.MobPigHurt : Sfx.MobHurt;
         _ambientSfx = fam switch
         {
             "pig" => Sfx.MobPigIdle,

@@ -673,13 +673,13 @@ public partial class MobManager : Node
         if (surfY <= 1) return;
         if (SafeZoneDb.Contains(_world.Dimension, tx, surfY, tz)) return;
 
-        string biome = _world.Theme == BiomeTheme.World
+        string biome = _world.Theme == WorldTheme.Overworld
             ? _world.BiomeAt(tx, tz)
             : _world.Theme.ToString().ToLowerInvariant();
 
         // Wybór rodzaju mobka: losowanie ważone dla biomu, z filtrem odległości od spawnu.
         float distFromSpawn = Mathf.Sqrt((float)tx * tx + (float)tz * tz);
-        float distArg = _world.Theme == BiomeTheme.World ? distFromSpawn : -1f;
+        float distArg = _world.Theme == WorldTheme.Overworld ? distFromSpawn : -1f;
         // Selection falls back in steps: biome with the distance filter, then biome only, then any
         // monster, then the built-in hostile fallback.
         var def = MonsterDb.WeightedRandom(_rng, biome, distArg) ?? MonsterDb.WeightedRandom(_rng, biome, -1f) ?? MonsterDb.WeightedRandom(_rng) ?? FallbackHostile;

@@ -6,7 +6,6 @@ using System.Text;
 using QubeQraft.World;
 using QubeQraft.Items;
 using QubeQraft.Audio;
-using QubeQraft.Ui;
 
 namespace QubeQraft.Net;
 

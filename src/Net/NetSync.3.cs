@@ -204,6 +204,7 @@ public partial class NetSync : Node
     {
         if (!Multiplayer.IsServer()) return;
         int sender = Multiplayer.GetRemoteSenderId();
+        if (sender == 0) sender = _localId;   // host-local call, not an RPC
         ApplyOutfit(sender, key);
         Rpc("ClientSetOutfit", sender, key);
     }
@@ -262,6 +263,7 @@ public partial class NetSync : Node
     {
         if (!Multiplayer.IsServer()) return;
         int sender = Multiplayer.GetRemoteSenderId();
+        if (sender == 0) sender = _localId;   // host-local call, not an RPC
         if (sender != _localId) PlayAvatarAction(sender, kind, left, packed);
         Rpc("ClientPlayAction", sender, kind, left, packed);
     }
@@ -342,7 +344,7 @@ public partial class NetSync : Node
     {
         if (!Core.CombatFx.TryAcquire()) return;
         var dtype = (Combat.DamageType)type;
-        Color tint = dtype == Combat.DamageType.Normal
+        Color tint = dtype == Combat.DamageType.Physical
             ? new Color(1f, 0.9f, 0.3f, 1f) : Combat.Combat.ElementColor(dtype);
         if (crit) tint = new Color(1f, 0.35f, 0.15f, 1f);
         var label = new Label3D

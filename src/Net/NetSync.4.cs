@@ -453,8 +453,8 @@ public partial class NetSync : Node
     private void DoToggleDoor(int peer, int x, int y, int z)
     {
         if (_world == null) return;
-        int dim = _world.Dimension;
-        ushort b = _world.GetBlock(x, y, z);
+        int dim = DimOf(peer);
+        ushort b = dim == _world.Dimension ? _world.GetBlock(x, y, z) : _world.EditAtInDim(dim, x, y, z);
         // Fence gates toggle freely; doors go through the claim's door permission below.
         ushort toggled = b switch
         {
@@ -515,8 +515,8 @@ public partial class NetSync : Node
     private void DoSetDoorPrivate(int peer, int x, int y, int z)
     {
         if (_world == null || _claims == null) return;
-        int dim = _world.Dimension;
-        ushort b = _world.GetBlock(x, y, z);
+        int dim = DimOf(peer);
+        ushort b = dim == _world.Dimension ? _world.GetBlock(x, y, z) : _world.EditAtInDim(dim, x, y, z);
         if (!Blocks.IsClosedDoor(b) && !Blocks.IsOpenDoor(b)) return;
         var result = _claims.ToggleDoorPrivate(peer, dim, new Vector3I(x, y, z));
         SendToast(peer, result == null ? "Tylko właściciel zmienia tryb drzwi."

@@ -1,12 +1,9 @@
 using Godot;
 using QubeQraft.Audio;
 using QubeQraft.Core;
-using QubeQraft.Entities;
 using QubeQraft.Inventory;
 using QubeQraft.Items;
-using QubeQraft.Multiplayer;
 using QubeQraft.Spells;
-using QubeQraft.Systems;
 using QubeQraft.World;
 
 namespace QubeQraft.Player;

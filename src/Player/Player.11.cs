@@ -127,6 +127,11 @@ public partial class Player : CharacterBody3D
         return circle;
     }
 
+    private static Node3D MakeOrbit(int n, float baseR, float bob, ref ShardFxScope scope) => AddSparkCircle(ref scope, n, baseR, bob);
+
+    private static Node3D MakeOrbit(float radius, Vector3 planeTilt, int n, float phase, Mesh mesh, StandardMaterial3D material, ref ShardFxScope scope)
+        => AddShardRing(ref scope, radius, planeTilt, n, phase, mesh, material);
+
     private static void AddMeshPart(ref OrnamentFxScope scope, Mesh m, Vector3 scale = default, Vector3 pos = default, Vector3 rotDeg = default, StandardMaterial3D useMat = null)
     {
         var part = new MeshInstance3D { Mesh = m };

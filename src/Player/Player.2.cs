@@ -189,8 +189,8 @@ public partial class Player
         {
             SwingHand(slot==_leftSlot);
             Audio.SoundManager.Instance?.Play(IsSoftDigBlock(id)
-                ? Audio.SoundManager.Sfx.DigGround
-                : Audio.SoundManager.Sfx.DigStone);
+                ? Audio.SoundManager.Sfx.DigDirt
+                : Audio.SoundManager.Sfx.Dig);
             // HalfWidth sets the swing interval, so the swing rhythm follows that value and not
             // the block's break time.
             _miningSwingTimer=HalfWidth; // machnięcia powtarzają się, aż przestaniesz kopać
@@ -303,7 +303,7 @@ public partial class Player
         if (IsShield(slot))return true;
         var st=Inventory?.Get(slot) ?? ItemStack.Empty;
         if (st.Id==ItemId.ClaimDeed || st.Id==ItemId.PortalIgniter)return true;
-        if (st.Id==ItemId.BucketEmpty || st.Id==ItemId.WaterBucket || st.Id==ItemId.MilkBucket)return true;
+        if (st.Id==ItemId.EmptyBucket || st.Id==ItemId.WaterBucket || st.Id==ItemId.LavaBucket || st.Id==ItemId.MilkBucket)return true;
         var t=st.Type;
         if (t!=null && IsChargeWeapon(t))return true; // broń z ładowaniem (miecz, sztylet)
         return t is {IsPlaceable:true};
@@ -329,7 +329,8 @@ public partial class Player
         { CreateClaimAtAim(); return; }
         if (st.Id==ItemId.PortalIgniter)
         { SwingHand(leftHand); IgnitePortalAtAim(); return; }
-        if (st.Id==ItemId.BucketEmpty || st.Id==ItemId.WaterBucket || st.Id==ItemId.MilkBucket)
+        // Milk is not a fluid to pour: it goes on to the consumable path below.
+        if (st.Id==ItemId.EmptyBucket || st.Id==ItemId.WaterBucket || st.Id==ItemId.LavaBucket)
         { UseBucket(slot,leftHand); return; }
         var t=st.Type;
         // Bread first tries to feed an animal and is eaten only if that fails.
@@ -404,8 +405,8 @@ public partial class Player
         bool isPotion=t.RestoreMana>0 || lname.Contains("mikstur") || lname.Contains("eliksir")
                       || lname.Contains("antidot") || lname.Contains("napój");
         Audio.SoundManager.Instance?.Play(isPotion
-            ? Audio.SoundManager.Sfx.ConsumePotion
-            : Audio.SoundManager.Sfx.ConsumeFood);
+            ? Audio.SoundManager.Sfx.Drink
+            : Audio.SoundManager.Sfx.Eat);
         ShowToast(t.Name);
     }
 
@@ -537,7 +538,7 @@ public partial class Player
             }
         // All cells are sent to the server only after the whole ring checks out, so a failed check
         // places nothing.
-        foreach (var c in center)Net.SubmitEdit(c.X,c.Y,c.Z,(ushort)BlockId.NetherPortal);
+        foreach (var c in center)Net.SubmitEdit(c.X,c.Y,c.Z,(ushort)BlockId.Portal);
         return true;
     }
 
@@ -566,7 +567,7 @@ public partial class Player
         int fx=Mathf.FloorToInt(GlobalPosition.X);
         int fy=Mathf.FloorToInt(GlobalPosition.Y+0.9f); // wysokość tułowia
         int fz=Mathf.FloorToInt(GlobalPosition.Z);
-        bool inPortal=World.GetBlock(fx,fy,fz)==(ushort)BlockId.NetherPortal;
+        bool inPortal=World.GetBlock(fx,fy,fz)==(ushort)BlockId.Portal;
         // Travel fires only on the frame the torso cell enters a portal, not while standing in it.
         if (inPortal && !_inPortalBlock && _portalCooldown<=0f)TravelThroughPortal(new Vector3I(fx,fy,fz));
         _inPortalBlock=inPortal;
@@ -574,7 +575,7 @@ public partial class Player
 
     private void TravelThroughPortal(Vector3I portalCell)
     {
-        if (_overworldSeed==long.MinValue)_overworldSeed=World.Seed;
+        if (_overworldSeed==long.MinValue)_overworldSeed=World.BaseSeed;
         if (World.Dimension==0) // 0 = Overworld
         {
             // Wymiar z ramy, w którą weszliśmy; bez pary — pierwszy zdefiniowany; w trybie twórczym bez opłaty.

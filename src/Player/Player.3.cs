@@ -310,8 +310,8 @@ public partial class Player : CharacterBody3D
         return d?.ElementMul(element.ToString().ToLowerInvariant()) ?? 1f;
     }
 
-    /// <summary>Which dimension a portal frame leads to: flood-fill over frame blocks until a neighbour
-    /// matches a DimensionDb frame key (at most 80 steps).</summary>
+    /// <summary>Which dimension a portal frame leads to: flood-fill over the portal cells until a
+    /// neighbour matches a DimensionDb frame key (at most 80 steps).</summary>
     DimensionDefinition DetectPortalFrame(Vector3I start)
     {
         var seen = new HashSet<Vector3I>();
@@ -326,12 +326,12 @@ public partial class Player : CharacterBody3D
             var c = stack.Pop();
             // Cells can be pushed more than once; the seen set skips repeats.
             if (!seen.Add(c)) continue;
-            if (World.GetBlock(c.X, c.Y, c.Z) != (ushort)BlockId.PortalFrame) continue;
+            if (World.GetBlock(c.X, c.Y, c.Z) != (ushort)BlockId.Portal) continue;
             foreach (var o in offs)
             {
                 var n = c + o;
                 var b = World.GetBlock(n.X, n.Y, n.Z);
-                if (b == (ushort)BlockId.PortalFrame) { stack.Push(n); continue; }
+                if (b == (ushort)BlockId.Portal) { stack.Push(n); continue; }
                 // The first non-frame neighbour whose block name matches a frame key decides the
                 // dimension.
                 var def = DimensionDb.ByFrame(((BlockId)b).ToString());
@@ -352,13 +352,13 @@ public partial class Player : CharacterBody3D
     void RaiseReturnPortal(ushort frameId)
     {
         int dim = World.Dimension;
-        // The portal is placed at the ground surface of column (8, 8), raised to a height safe for
-        // the world theme.
-        int feetY = ReturnPortalBuilder.SafeFeetY(World.GroundSurfaceY(8, 8), World.Theme);
+        // The same height and probe as the server's EnsureReturnPortalInDim (from the overworld
+        // seed and the dimension), so both find the one portal at column (8, 8).
+        int feetY = ReturnPortalBuilder.FeetY(World.BaseSeed, DimensionDb.ByIndex(dim));
         var probe = ReturnPortalBuilder.ProbeCell(feetY);
-        // A frame block at the probe cell means the portal already exists, which avoids rebuilding
+        // A portal block at the probe cell means the portal already exists, which avoids rebuilding
         // it on each visit.
-        if (World.EditAtInDim(dim, probe.X, probe.Y, probe.Z) == (ushort)BlockId.PortalFrame) return;   // already there
+        if (World.EditAtInDim(dim, probe.X, probe.Y, probe.Z) == WorldBlocks.ReturnPortal) return;   // already there
         // Bulk edit is always ended in finally, even if building throws.
         World.BeginBulkEdit();
         try

@@ -9,7 +9,6 @@ using QubeQraft.Items;
 using QubeQraft.Mobs;
 using QubeQraft.Quests;
 using QubeQraft.Spells;
-using QubeQraft.Social;
 using QubeQraft.UI;
 using QubeQraft.World;
 
@@ -97,7 +96,7 @@ public partial class Player : CharacterBody3D
         if (wasBusy) ShowToast("Atak przerwany!");
     }
 
-    void CancelCast(string reason)
+    void CancelCast(string reason = null)
     {
         if (_castSpell == null) return;
         ClearCast();

@@ -83,9 +83,9 @@ public partial class Player
 		return l;
 	}
 
-	private void SpawnSpellFlash(Vector3 pos, Color color, float energy, float range)
+	private void SpawnSpellFlash(Vector3 pos, Color color, float flashR, float flashRange)
 	{
-		var flash = MakeSpellLight(color, energy, range);
+		var flash = MakeSpellLight(color, flashR, flashRange);
 		// TopLevel plus a parent of the player's parent keeps the flash at the impact point after
 		// the player moves on.
 		flash.TopLevel = true;
@@ -104,7 +104,7 @@ public partial class Player
 	/// live bursts is reached.
 	/// </summary>
 	private void SpawnParticles(Vector3 pos, Color color, int count, float speed,
-		float size, bool glow)
+		float size, bool glow = false)
 	{
 		if (!Settings.VoxelDetail) return;     // performance mode — no burst
 		if (!CombatFx.TryAcquire()) return;    // global cap — performance
@@ -304,7 +304,7 @@ public partial class Player
 
 	// SPELL IMPACT / TRAIL PARTICLES
 
-	private void SpawnSpellImpactParticles(Vector3 pos, DamageType element, Color color, bool bigHit)
+	private void SpawnSpellImpactParticles(Vector3 pos, DamageType element, Color color, bool bigHit = false)
 	{
 		if (!Settings.VoxelDetail) return;     // performance mode
 
@@ -609,7 +609,7 @@ public partial class Player
 		if (Character == null) return;
 
 		Character.AddCurrency(currency, amount);
-		UpdateCurrencyHud();
+		UpdateXpHud();
 		CurrencyDefinition def = CurrencyDb.Get(currency);
 		ShowToast($"+{amount} {def?.DisplayName ?? currency}");
 	}

@@ -6,7 +6,6 @@ using QubeQraft.Combat;
 using QubeQraft.Core;
 using QubeQraft.Dungeons;
 using QubeQraft.Items;
-using QubeQraft.Misc;
 using QubeQraft.Mobs;
 using QubeQraft.Net;
 using QubeQraft.UI;

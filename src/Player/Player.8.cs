@@ -227,6 +227,7 @@ public partial class Player : CharacterBody3D
         if (Character is null) return;
         Character.AddExp(Core.Difficulty.ScaleExp(amount));
         UpdateBars();
+        UpdateXpHud();
         if (CharacterPanel is { Visible: true })
             CharacterPanel.Refresh(Character);
     }
@@ -333,11 +334,12 @@ public partial class Player : CharacterBody3D
 
     void OnLevelUp()
     {
+        UpdateXpHud();
         CharacterPanel?.Refresh(Character);
         RefreshSpells();
         var lu = Audio.SoundManager.Instance;
         lu?.Play(lu.HasBank(Audio.SoundManager.Sfx.LevelUp)
-            ? Audio.SoundManager.Sfx.LevelUp : Audio.SoundManager.Sfx.ItemPickup, 2f);
+            ? Audio.SoundManager.Sfx.LevelUp : Audio.SoundManager.Sfx.Pickup, 2f);
         ShowToast($"Awans na poziom {Character!.Level}!");
         if (LevelLabel != null)
         {

@@ -5,10 +5,7 @@ using Godot;
 using QubeQraft.Core;
 using QubeQraft.Items;
 using QubeQraft.Mobs;
-using QubeQraft.Models;
-using QubeQraft.Network;
 using QubeQraft.Spells;
-using QubeQraft.Voxel;
 
 public partial class Player : CharacterBody3D
 {
@@ -31,6 +28,12 @@ public partial class Player : CharacterBody3D
 		// Models and recoloured parts glow with the material's emission colour when emission is
 		// on, otherwise with its albedo, so unlit materials still tint the effect.
 		var glowC = mat.EmissionEnabled ? mat.Emission : mat.AlbedoColor;
+		// Short names for the shared ornament helpers of Player.11, all bound to this root.
+		var fx = new OrnamentFxScope { Root = root, Mat = mat, GlowColor = glowC };
+		void AddPart(Mesh m, Vector3 scale, Vector3 pos, Vector3 rotDeg, StandardMaterial3D useMat) => AddMeshPart(ref fx, m, scale, pos, rotDeg, useMat);
+		void OmniLight3D(float radius, float alpha, float pulse) => AddGlowSphere(ref fx, radius, alpha, pulse);
+		void Tinsel(int n, float orbit, float sparkR, float spinY) => AddOrbitSparks(ref fx, n, orbit, sparkR, spinY);
+		void OrbArms(float radius, Vector3 tiltDeg, Vector3 spin, float thick) => AddGlowRing(ref fx, radius, tiltDeg, spin, thick);
 		// The effect-model path returns early, so none of the hand-built parts below are added
 		// when a model loads; any load failure falls through to the procedural shapes.
 		if (SpellFxModels && TryLoadSpellFxModel(shape, out var fxModel))

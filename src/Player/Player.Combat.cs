@@ -14,18 +14,9 @@ namespace QubeQraft.Player;
 
 public partial class Player
 {
-    /// Společné díly kouzelné ruky pro stavbu oběžných drah.
-    private struct SpellHandParts
-    {
-        public Node3D Holder;
-        public StandardMaterial3D ShardMat;
-        public BoxMesh ShardMesh;
-        public BoxMesh SparkMesh;
-    }
-
     private static void BuildSpellHand(MeshInstance3D hand, StandardMaterial3D mat, string spell)
     {
-        var parts = new SpellHandParts();
+        var parts = new ShardFxScope();
         var def   = SpellDb.Get(spell);
         var glow  = def?.IconColor ?? new Color(0.6f, 0.4f, 0.9f);
         // The hand's own box is hidden by dropping its mesh and emission, so only the built spell

@@ -409,6 +409,7 @@ public partial class Player : CharacterBody3D
             QubeQraft.Core.Store.StoreBilling.Status -= OnStoreStatus;
             QubeQraft.Core.Store.StoreBilling.Status += OnStoreStatus;
             UpdateBars();
+            UpdateXpHud();
             RefreshSpells();
         _camera.Fov = QubeQraft.Core.Settings.Fov;
             BuildBlockHighlight();

@@ -5,12 +5,8 @@ using QubeQraft.Combat;
 using QubeQraft.Core;
 using QubeQraft.Mobs;
 using QubeQraft.Spells;
-using QubeQraft.World.Graveyard;
 using QubeQraft.UI;
 using QubeQraft.World;
-using QubeQraft.World.Dungeon;
-using QubeQraft.World.Ruins;
-using QubeQraft.World.Temple;
 
 namespace QubeQraft.Player;
 
@@ -285,7 +281,7 @@ public partial class Player
                     SpawnSpellFlash(impactAt, color, mobTarget ? 7f : 4.5f, mobTarget ? 11f : 7f);
                 SpawnSpellImpactParticles(impactAt, sp.Element, color, (mobTarget || shape == "meteor") && !mundane);
                 if (mundane) QubeQraft.Audio.SoundManager.Instance?.Play(
-                    QubeQraft.Audio.SoundManager.Sfx.ArrowHit, pitchJitter: 0f);
+                    QubeQraft.Audio.SoundManager.Sfx.ArrowHit, pitchVar: 0f);
                 if (shape == "meteor") AddShake(0.3f);
                 if (trail != null && GodotObject.IsInstanceValid(trail))
                 {
@@ -310,7 +306,7 @@ public partial class Player
     /// <paramref name="to"/> — several segmented strands walking a jittered path (plus short
     /// forks), BLAZING white-hot before they strobe out. Shared by the player's casts and the
     /// enemy wizards' arcs.</summary>
-    private void SpawnLightningArc(Vector3 from, Vector3 to, Color color, float thick)
+    private void SpawnLightningArc(Vector3 from, Vector3 to, Color color, float thick = 0.05f)
     {
         Node parent = GetParent();
         if (parent == null) return;

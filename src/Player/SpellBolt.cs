@@ -20,14 +20,15 @@ public partial class SpellBolt : Node3D
     /// </summary>
     private const float MaxOrbitAngle = 2f * Mathf.Pi + Mathf.Pi * 0.3f;
 
-    /// <param name="gravity">0 = prosta (kula ognia); &gt;0 = ukośna parabola w trakcie startu,
+    /// <param name="threshold">czas życia w sekundach; po nim pocisk ląduje w celu.</param>
+    /// <param name="arc">0 = prosta (kula ognia); &gt;0 = ukośna parabola w trakcie startu,
     /// potem przejście w naprowadzanie prosto na cel/miejsce.</param>
-    public void Launch(Vector3 dir, float speed, float turn, Node3D? target, Vector3 aim, float maxLife, System.Action<Vector3, bool> onImpact, float gravity = 0f)
+    public void Launch(Vector3 dir, float speed, float turn, Node3D? target, Vector3 aim, float threshold, System.Action<Vector3, bool> onImpact, float arc = 0f)
     {
         // A zero or near-zero direction would give no heading, so fall back to Forward; the speed
         // is applied either way.
         _vel = dir.LengthSquared() > 1e-6f ? dir.Normalized() * speed : Vector3.Forward * speed;
-        _speed = speed; _turn = turn; _target = target; _aim = aim; _life = maxLife; _onImpact = onImpact; _gravity = gravity;
+        _speed = speed; _turn = turn; _target = target; _aim = aim; _life = threshold; _onImpact = onImpact; _gravity = arc;
     }
 
     public override void _Process(double delta)

@@ -140,7 +140,7 @@ namespace QubeQraft.Tools
                 return;
             }
             var t = _toolbar.ActiveTool == BuilderToolbar.Tool.Select ? BuilderToolbar.Tool.Brush : BuilderToolbar.Tool.Select;
-            _toolbar.SetActiveTool(t);
+            _toolbar.SetActiveTool(t, openPanel: false);
             _player?.ShowToast(t == BuilderToolbar.Tool.Select
                 ? "Zaznaczenie: LMB = róg A · RMB = róg B  (M = pędzel)"
                 : "Pędzel: stawianie/kopanie  (M = zaznaczenie)",
@@ -274,13 +274,13 @@ namespace QubeQraft.Tools
                 _player.InputBlocked = true;
             }
             Input.MouseMode = Input.MouseModeEnum.Visible;
-            _toolbar.SetUiMode(ui: true);
+            _toolbar.SetUiMode(on: true);
         }
         void CloseScreen()
         {
             // Relies on Setup having created the toolbar; this handler is subscribed to its Closed
             // event.
-            _toolbar.SetUiMode(ui: false);
+            _toolbar.SetUiMode(on: false);
             if (_player != null)
             {
                 _player.InputBlocked = false;

@@ -344,10 +344,10 @@ namespace QubeQraft.Tools
             if (_selectedKey == to) ShowEdit(to);
         }
 
-        private void OnDeleteNodesRequest(Godot.Collections.Array nodes)
+        private void OnDeleteNodesRequest(Godot.Collections.Array<StringName> nodes)
         {
             // All selected skills are deleted first, then the graph is rebuilt once.
-            foreach (var n in nodes) DeleteSkill(n.AsString());
+            foreach (var n in nodes) DeleteSkill(n.ToString());
             BuildGraph();
             MarkDirty();
         }

@@ -57,12 +57,12 @@ public partial class AdminConsole : Control
         Theme = UiTheme.Get();
         Visible = false;
         MouseFilter = MouseFilterEnum.Stop;
-        SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, mode: LayoutPresetMode.Minsize);
+        SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, resizeMode: LayoutPresetMode.Minsize);
 
         // Stop makes the dim layer take the mouse, so clicks do not reach the game behind the
         // panel.
         var dim = new ColorRect { Color = new Color(0.04f, 0.04f, 0.06f, 0.6f), MouseFilter = MouseFilterEnum.Stop };
-        dim.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, mode: LayoutPresetMode.Minsize);
+        dim.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, resizeMode: LayoutPresetMode.Minsize);
         AddChild(dim);
 
         var panel = new PanelContainer();
@@ -195,7 +195,7 @@ public partial class AdminConsole : Control
         _tpz = new LineEdit { PlaceholderText = "z", CustomMinimumSize = new Vector2(55, 0) };
         tpRow.AddChild(_tpx); tpRow.AddChild(_tpy); tpRow.AddChild(_tpz);
         CmdBtn(tpRow, "Teleportuj", () => $"tp {T()} {Num(_tpx, 0)} {Num(_tpy, 0)} {Num(_tpz, 0)}");
-        CmdBtn(tpRow, "Do mnie", () => "tphere " + T());
+        CmdBtn(tpRow, "Do mnie", () => T() == "me" ? null : "tphere " + T());
 
         // --- Moby/lochy ---
         var mobRow = Row(root);

@@ -136,8 +136,8 @@ public partial class CharacterPanel : PanelContainer
         // The sound follows the new visibility, and values are refreshed only when opening.
         Visible = !Visible;
         Audio.SoundManager.Instance?.Play(Visible
-            ? Audio.SoundManager.Sfx.PanelOpen
-            : Audio.SoundManager.Sfx.PanelClose);
+            ? Audio.SoundManager.Sfx.UiOpen
+            : Audio.SoundManager.Sfx.UiClose);
         if (Visible) Refresh(c);
     }
 
@@ -236,6 +236,6 @@ public partial class CharacterPanel : PanelContainer
         "poison" => "Trucizna",
         "arcane" => "Arkana",
         "shadow" => "Cień",
-        _ => char.ToUpper(key[0]) + key[1..]
+        _ => key.Length == 0 ? key : char.ToUpper(key[0]) + key[1..]
     };
 }

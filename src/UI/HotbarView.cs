@@ -382,5 +382,6 @@ public partial class HotbarView : Control
         // Unsubscribes so the inventory does not keep calling Refresh on a node that has left the
         // tree.
         if (_inventory != null) _inventory.Changed -= Refresh;
+        GetViewport().SizeChanged -= Relayout;
     }
 }

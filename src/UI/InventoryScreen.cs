@@ -404,7 +404,8 @@ public partial class InventoryScreen : Control
         // back into the inventory first.
         if (!_held.IsEmpty)
         {
-            _inventory.Add(_held);
+            _held.Count = _inventory.Add(_held);
+            if (_held.Count > 0) { UpdateHeldGhost(); return; } // no room: the item stays on the cursor
             _held = ItemStack.Empty;
         }
         _heldSpell = spellKey;
@@ -555,8 +556,8 @@ public partial class InventoryScreen : Control
         {
             if (!_craftGrid[i].IsEmpty)
             {
-                _inventory.Add(_craftGrid[i]);
-                _craftGrid[i] = ItemStack.Empty;
+                _craftGrid[i].Count = _inventory.Add(_craftGrid[i]);
+                if (_craftGrid[i].Count <= 0) _craftGrid[i] = ItemStack.Empty;
             }
         }
     }
@@ -579,6 +580,7 @@ public partial class InventoryScreen : Control
         if (r == null || _inventory == null) return;
         // Zwróć najpierw poprzednie zapełnienie, by nie gubić przedmiotów.
         ReturnCraftGridToInventory();
+        if (Array.Exists(_craftGrid, s => !s.IsEmpty)) { SoundManager.Instance?.Play(SoundManager.Sfx.UiError); RefreshCrafting(); return; }
         // Wymaganie musi przejść PRZED zdjęciem z plecaka, żeby nie tracić nic,
         // gdy go zabraknie.
         foreach (var req in RecipeBook.RequiredCounts(r))
@@ -634,8 +636,8 @@ public partial class InventoryScreen : Control
         // stays on the cursor after closing.
         if (!_held.IsEmpty)
         {
-            _inventory.Add(_held);
-            _held = ItemStack.Empty;
+            _held.Count = _inventory.Add(_held);
+            if (_held.Count <= 0) _held = ItemStack.Empty;
         }
         _heldSpell = null;
         RefreshCrafting();
@@ -733,8 +735,8 @@ public partial class InventoryScreen : Control
         if (slot.Kind == SlotControl.Region.Crafting)
         {
             if (_craftGrid[slot.Index].IsEmpty) return false;
-            _inventory.Add(_craftGrid[slot.Index]);
-            _craftGrid[slot.Index] = ItemStack.Empty;
+            _craftGrid[slot.Index].Count = _inventory.Add(_craftGrid[slot.Index]);
+            if (_craftGrid[slot.Index].Count <= 0) _craftGrid[slot.Index] = ItemStack.Empty;
             RefreshCrafting();
             return true;
         }

@@ -69,7 +69,7 @@ public partial class PauseMenu : Control
         Add(_vbox, "Sterowanie", () => OpenControls?.Invoke());
         Add(_vbox, "Ustawienia", () => OpenSettings?.Invoke());
         // Opening the game to other players is offered only in single-player launches.
-        if (GameConfig.Kind == LaunchKind.SinglePlayer)
+        if (GameConfig.Kind == SessionKind.SinglePlayer)
             Add(_vbox, "Otwórz dla innych graczy", () => OpenToMultiplayer?.Invoke());
         Add(_vbox, "Zapisz i wróć do menu", () => QuitToMenu?.Invoke());
         Add(_vbox, "Wyjście", () => QuitToDesktop?.Invoke());

@@ -46,7 +46,7 @@ public partial class QuestScreen : Control
         };
         UiTheme.ClampToViewport(panel, 10);
         panel.AddThemeStyleboxOverride("panel",
-            UiTheme.Panel(UiTheme.WoodPanel, UiTheme.Gold, borderW: 3, radius: 8));
+            UiTheme.Panel(UiTheme.WoodPanel, UiTheme.Gold, borderWidth: 3, radius: 8));
         AddChild(panel);
         // Clamping runs after AddChild, once the panel is in the tree and the viewport size can be
         // read.

@@ -78,7 +78,7 @@ public partial class ShopScreen : Control
             UiTheme.Panel(UiTheme.WoodPanel, UiTheme.Gold, 3, 8));
         AddChild(panel);
 
-        UiTheme.ClampModal(panel, designW: 1100);
+        UiTheme.ClampModal(panel, 1100, 560);
 
         var vbox = new VBoxContainer();
         vbox.AddThemeConstantOverride("separation", 8);

@@ -40,8 +40,8 @@ public static class StorePurchaseDialog
         dlg.CustomAction += (StringName action) =>
         {
             if (action == "restore") StoreBilling.Restore();
-            // A custom button does not close the dialog by itself, so it is hidden here.
-            dlg.Hide();
+            // A custom button does not close the dialog by itself, so it is freed here.
+            dlg.QueueFree();
         };
         dlg.Canceled += dlg.QueueFree;
         // QueueFree is deferred, so BeginPurchase still runs on the same confirm.

@@ -51,9 +51,9 @@ public sealed partial class TibiaImportScreen : Control
         };
         UiTheme.ClampToViewport(panel);
         panel.AddThemeStyleboxOverride("panel",
-            UiTheme.Panel(UiTheme.WoodPanel, UiTheme.Gold, borderWidth: 3, corner: 8));
+            UiTheme.Panel(UiTheme.WoodPanel, UiTheme.Gold, borderWidth: 3, radius: 8));
         AddChild(panel);
-        UiTheme.ClampModal(panel, maxW: 940f, maxH: 680f, margin: 28f);
+        UiTheme.ClampModal(panel, desiredW: 940f, desiredH: 680f, margin: 28f);
 
         var margin = new MarginContainer();
         margin.AddThemeConstantOverride("margin_left", 18);

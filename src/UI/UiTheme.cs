@@ -112,6 +112,7 @@ namespace QubeQraft.UI
             {
                 Clamp();
                 panel.GetViewport().SizeChanged += Clamp;
+                panel.TreeExiting += () => panel.GetViewport().SizeChanged -= Clamp;
             };
         }
 
@@ -158,6 +159,7 @@ namespace QubeQraft.UI
             }
             Pin();
             panel.GetViewport().SizeChanged += Pin;
+            panel.TreeExiting += () => panel.GetViewport().SizeChanged -= Pin;
         }
 
         private static Theme Build()

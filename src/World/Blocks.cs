@@ -19,6 +19,12 @@ public static class Blocks
     /// value means raising this too.
     /// </summary>
     public const ushort MaxId = 521;
+    public const ushort Air = (ushort)BlockId.Air;
+    /// <summary>Wnętrze portalu powrotnego i hubu (komórka próbna ReturnPortalBuilder).</summary>
+    public const ushort ReturnPortal = (ushort)BlockId.Portal;
+    public const ushort LootChest = (ushort)BlockId.Chest;
+    /// <summary>Skrzynia bossa: rozbita wysypuje łup jak LootChest.</summary>
+    public const ushort BossCore = (ushort)BlockId.VaultChest;
 
     static Blocks()
     {

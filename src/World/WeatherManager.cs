@@ -8,7 +8,7 @@ namespace QubeQraft.World;
 /// </summary>
 public partial class WeatherManager : Node3D
 {
-    public enum Kind { None, Motes, Snow, Embers, Ash, Spores, Toxic, Dust, Sparkle }
+    public enum Kind { None, Motes, Snow, Embers, Ash, Spores, Toxic, Dust, Sparkle, Bubbles }
 
     const float BoxXZ = 18f, Above = 9f;
 

@@ -86,6 +86,7 @@ public partial class World : Node3D, IFluidGrid
         _meshing.Clear();
         _fluid?.Clear();
         _lastSplash.Clear();
+        ClearPlacedText();
         // Bumping the generation makes every mesh task still running for the old dimension land
         // with a stale Gen, and DrainFinishedMeshes drops it instead of drawing old terrain into
         // the new world.
@@ -310,6 +311,7 @@ public partial class World : Node3D, IFluidGrid
             // Removed before the staleness checks, so a chunk whose result is thrown away can
             // still be dispatched again.
             _meshing.Remove(job.Coord);
+            if (job.Failed) continue;
             // Results from the previous dimension are discarded without counting against
             // MeshApplyBudget.
             if (job.Gen != _genId) continue; // task dimensione precedente
@@ -415,8 +417,13 @@ public partial class World : Node3D, IFluidGrid
         // scene-tree changes stay in ApplyMesh on the main thread.
         Task.Run(() =>
         {
-            var geo = GreedyMesher.BuildGeometry(snap);
-            _meshDone.Enqueue(new MeshJob { Coord = coord, Geo = geo, Gen = gen });
+            // A failed job still comes back, so the coord leaves _meshing on drain.
+            try
+            {
+                var geo = GreedyMesher.BuildGeometry(snap);
+                _meshDone.Enqueue(new MeshJob { Coord = coord, Geo = geo, Gen = gen });
+            }
+            catch (System.Exception) { _meshDone.Enqueue(new MeshJob { Coord = coord, Gen = gen, Failed = true }); }
         });
     }
 
@@ -489,10 +496,15 @@ public partial class World : Node3D, IFluidGrid
             _dc = dc; _dw = dw; _de = de; _dn = dn; _ds = ds;
         }
 
+        // Diagonal neighbours are not copied: x and z both outside 0..15 read as air.
+        private static bool Corner(int x, int z) =>
+            (x < 0 || x >= Chunk.SizeBlocks) && (z < 0 || z >= Chunk.SizeBlocks);
+
         public ushort Get(int x, int y, int z)
         {
             // Above or below the column reads as air, so top and bottom faces are always emitted.
             if (y < 0 || y >= Chunk.HeightBlocks) return Blocks.Air;
+            if (Corner(x, z)) return Blocks.Air;
             // Outside the central chunk, the facing border column of the neighbour is read: x -1
             // maps to column 15 of the west chunk. A neighbour that is not loaded reads as air.
             if (x < 0) return _w != null ? _w[Chunk.Index(15, y, z)] : Blocks.Air;
@@ -504,7 +516,7 @@ public partial class World : Node3D, IFluidGrid
 
         public byte FluidDrop(int x, int y, int z)
         {
-            if (y < 0 || y >= Chunk.HeightBlocks) return 0;
+            if (y < 0 || y >= Chunk.HeightBlocks || Corner(x, z)) return 0;
             // Ai bordi si legge il metadato del chunk vicino, 0 se non caricato.
             if (x < 0) return _dw != null ? _dw[Chunk.Index(15, y, z)] : (byte)0;
             if (x >= Chunk.SizeBlocks) return _de != null ? _de[Chunk.Index(0, y, z)] : (byte)0;
@@ -519,6 +531,7 @@ public partial class World : Node3D, IFluidGrid
         public ChunkCoord Coord;
         public GreedyMesher.Geometry Geo;
         public int Gen;
+        public bool Failed;
     }
 
     private void UnloadChunk(ChunkCoord coord)

@@ -187,6 +187,159 @@ public sealed class WorldGenerator
         return BiomeAt(wx, wz).ToString().ToLowerInvariant();
     }
 
+    /// <summary>Bottom layer up to WorldParams.BedrockY (edits there are refused).</summary>
+    private const ushort Bedrock = 11;
+
+    /// <summary>
+    /// Fills every cell of the chunk, air included, so a loaded chunk can be regenerated in
+    /// place: the theme's terrain column (Overworld biome layers with ores, or the realm fill
+    /// with its ores and pockets), caves, the sea, then trees and plants or the realm's flora.
+    /// Only reads the generator's state, so chunks may be generated on any thread.
+    /// </summary>
+    public void Generate(Chunk chunk)
+    {
+        chunk.ClearAll();
+        var surfaces = new int[16 * 16];
+        var treeOdds = new int[16 * 16];
+        bool realm = IsFlatRealm(_theme);
+        bool sandbox = _theme == WorldTheme.Sandbox;
+        var pocket = RealmPocket();
+        Span<Pocket> near = stackalloc Pocket[9];
+        int bedrock = WorldParams.BedrockY;
+        int fluidTop = FluidTop(_theme, SeaLevel);
+        ushort fluid = _theme == WorldTheme.Ember ? (ushort)265 : _theme == WorldTheme.Frost ? (ushort)258 : (ushort)10;
+        for (int dz = 0; dz < 16; dz++)
+        {
+            for (int dx = 0; dx < 16; dx++)
+            {
+                int wx = chunk.OriginX + dx;
+                int wz = chunk.OriginZ + dz;
+                int h = SurfaceHeight(wx, wz);
+                surfaces[dx + dz * 16] = h;
+                ushort top, sub, deep = 1;
+                Biome biome = Biome.Forest;
+                if (realm)
+                {
+                    (top, sub, deep) = RealmColumn(wx, wz);
+                }
+                else
+                {
+                    biome = BiomeAt(wx, wz);
+                    bool beach = h <= SeaLevel + 1; // sea floor and shore are sand
+                    top = SurfaceBlock(biome, h, beach);
+                    sub = SubBlock(biome, beach);
+                }
+                int pockets = realm ? PocketsNear(wx, wz, near, pocket.PresencePct) : 0;
+                // Under a sea the top layers stay closed, so no cave opens beneath it.
+                int caveTop = h <= fluidTop ? h - 4 : h;
+                for (int y = 0; y < Chunk.HeightBlocks; y++)
+                {
+                    ushort b;
+                    if (y <= bedrock) b = Bedrock;
+                    else if (y < h - 3) b = realm ? RealmOreAt(wx, y, wz, deep) : OreAt(wx, y, wz);
+                    else if (y < h) b = sub;
+                    else if (y == h) b = top;
+                    else if (y <= fluidTop) b = fluid;
+                    else b = 0;
+                    if (b != 0 && y > bedrock)
+                    {
+                        // Pockets stay under a crust of at least one block.
+                        if (pockets > 0 && y < h - 1 && PocketCell(near, pockets, wx, y, wz, pocket, out ushort pb)) b = pb;
+                        else if (!sandbox && y <= caveTop && CaveAt(wx, y, wz)) b = 0;
+                    }
+                    if (b != 0) chunk.SetBlock(dx, y, dz, b);
+                }
+                if (!realm)
+                {
+                    // Trees only on grass or snow that no cave opened.
+                    ushort ground = chunk.GetBlock(dx, h, dz);
+                    bool soil = ground == 3 || ground == 13;
+                    treeOdds[dx + dz * 16] = !soil ? 0 : biome switch
+                    {
+                        Biome.Forest => 30,
+                        Biome.Snow => 60,
+                        Biome.Mountains => 110,
+                        _ => 0,
+                    };
+                }
+            }
+        }
+
+        if (!realm)
+        {
+            PlantTrees(chunk, surfaces, treeOdds);
+            ScatterPlants(chunk, surfaces);
+            return;
+        }
+        if (sandbox) return;
+        ScatterRealmFlora(chunk, surfaces);
+        for (int dz = 0; dz < 16; dz++)
+        {
+            for (int dx = 0; dx < 16; dx++)
+            {
+                int h = surfaces[dx + dz * 16];
+                if (h + 1 >= 64 || !Blocks.IsSolid(chunk.GetBlock(dx, h, dz)) || chunk.GetBlock(dx, h + 1, dz) != 0) continue;
+                ushort plant = RealmPlant(chunk.OriginX + dx, chunk.OriginZ + dz);
+                if (plant != 0) chunk.SetBlock(dx, h + 1, dz, plant);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Top of the theme's sea, or -1 without one: water at the sea level in the Overworld,
+    /// a lava sea (Ember) or frozen lakes (Frost) seven blocks lower, none in other realms.
+    /// </summary>
+    internal static int FluidTop(WorldTheme theme, int seaLevel)
+    {
+        if (theme == WorldTheme.Ember || theme == WorldTheme.Frost) return seaLevel - 7;
+        return IsFlatRealm(theme) ? -1 : seaLevel;
+    }
+
+    /// <summary>
+    /// Realm column layers (surface, three layers below, deep fill) after the menu panorama:
+    /// Shadow obsidian with stone specks over cracked stone, Ember charstone, Frost snow over
+    /// frost stone, Fungal mycelium with dirt patches, Sandbox grass over dirt.
+    /// </summary>
+    private (ushort Top, ushort Sub, ushort Deep) RealmColumn(int wx, int wz)
+    {
+        uint s = Hash(wx + 2287, wz - 6011) % 100u;
+        switch (_theme)
+        {
+            case WorldTheme.Shadow: return (s < 12u ? (ushort)1 : (ushort)11, 260, 1);
+            case WorldTheme.Ember: return (14, 1, 1);
+            case WorldTheme.Frost: return (13, 15, 1);
+            case WorldTheme.Lunar: return (23, 1, 1);
+            case WorldTheme.Fungal: return (s < 15u ? (ushort)2 : (ushort)24, 2, 1);
+            case WorldTheme.Crystal: return (25, 1, 1);
+            case WorldTheme.Toxic: return (26, 1, 1);
+            case WorldTheme.Desert: return (4, 4, 1);
+            default: return (3, 2, 1);
+        }
+    }
+
+    /// <summary>
+    /// A cell inside one of the column's pockets: the outer layer is the shell, the next one
+    /// the core (hollow when the realm has none), the inside air with the rare block (lava)
+    /// pooled on its floor.
+    /// </summary>
+    private static bool PocketCell(Span<Pocket> near, int count, int wx, int wy, int wz,
+        (ushort Shell, ushort Core, ushort Rare, uint PresencePct) kind, out ushort block)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            Pocket p = near[i];
+            int dx = wx - p.Cx, dy = wy - p.Cy, dz = wz - p.Cz;
+            int d2 = dx * dx + dy * dy + dz * dz;
+            if (d2 > p.R * p.R) continue;
+            if (d2 > (p.R - 1) * (p.R - 1)) block = kind.Shell;
+            else if (d2 > (p.R - 2) * (p.R - 2)) block = kind.Core;
+            else block = kind.Rare != 0 && wy <= p.Cy - p.R + 3 ? kind.Rare : (ushort)0;
+            return true;
+        }
+        block = 0;
+        return false;
+    }
+
     public int SurfaceHeight(int wx, int wz)
     {
         // Sandbox builds on a flat 8-block plane.

@@ -16,7 +16,7 @@ public static class CharacterSecurity
 
     private static ICharacterCrypto Build()
     {
-        var env = Environment.GetEnvironmentVariable("QQ_CHAR_SECRET");
+        var env = System.Environment.GetEnvironmentVariable("QQ_CHAR_SECRET");
         // The env secret overrides every platform choice, including mobile.
         if (!string.IsNullOrEmpty(env)) return HmacCharacterSigner.FromSecret(env);
 

@@ -34,7 +34,7 @@ public sealed class HmacCharacterSigner : ICharacterCrypto
         // next run reads the same secret.
         var fresh = new Crypto().GenerateRandomBytes(32);
         using (var f = FileAccess.Open(SecretFile, FileAccess.ModeFlags.Write))
-            f.StoreString(Convert.ToBase64String(fresh));
+            f?.StoreString(Convert.ToBase64String(fresh));
         return new HmacCharacterSigner(fresh);
     }
 

@@ -123,7 +123,7 @@ public static class StoreBilling
     /// </summary>
     private static void Grant(string message)
     {
-        Entitlements.SetPurchased(on: true);
+        Entitlements.SetPurchased(owned: true);
         Status?.Invoke(message, false);
     }
 }

@@ -106,6 +106,9 @@ public sealed class TibiaItemMap
     public (ushort block, TibiaRole role) ResolveTile(IReadOnlyList<ushort> itemIds)
         => ResolveTile(itemIds, out _);
 
+    /// <summary>Whether the id maps to a block by itself (explicit id or a name rule), not by a fallback.</summary>
+    public bool IsMapped(ushort id) => Classify(id, stacked: false, out _, out _);
+
     /// <summary>True only for items whose name is genuinely void/black/reserved.</summary>
     private bool IsVoid(ushort itemId)
         => _names.TryGetValue(itemId, out var n) && n.Length > 0 && IsVoidName(n);

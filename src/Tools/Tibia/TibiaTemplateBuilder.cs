@@ -567,7 +567,7 @@ namespace QubeQraft.Tools.Tibia
                     int sc = (ExitOk(ddx, ddz) ? 0 : 2) + (Walkable(vx + ddx, vz + ddz, yt) ? 0 : 1);
                     if (sc < score) { score = sc; dx = ddx; dz = ddz; }
                 }
-                ushort step = Blocks.IsStairs(auxLoc) ? auxLoc : (ushort)BlockId.StairWood;
+                ushort step = Blocks.IsStairs(auxLoc) ? auxLoc : (ushort)BlockId.Stairs;
                 // Each step rises one cell and moves one cell outward, so the run ends at the
                 // upper slab height baseY[t + 1].
                 for (int s = 1; s <= heights[t]; s++)

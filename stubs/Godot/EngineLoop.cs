@@ -1,0 +1,151 @@
+// Stand-in only (not part of the Godot API): the driver the host and the tests use in place of
+// the engine's main loop. Start creates a scene tree and hands it the command line; Iteration
+// runs one frame (physics process, process, timers, tweens, deferred calls, redraws, queued
+// frees) and returns false once the game called SceneTree.Quit; that last frame also shuts the
+// tree down (every node gets _ExitTree and is freed), as the engine does when it quits.
+// As in the engine, an exception thrown by a game callback is printed and the frame goes on
+// (tests can count or rethrow them). Several trees may run in one process (client and server
+// in a test): each keeps its own command line, and static calls go to the current tree.
+using System;
+using System.Linq;
+
+namespace Godot;
+
+public static class EngineLoop
+{
+    private static SceneTree? _tree;
+    private static int _exceptionCount;
+
+    // The tree last started (or made current).
+    public static SceneTree? Tree => _tree;
+
+    // Exit code given to SceneTree.Quit on the tree last started.
+    public static int ExitCode => _tree?.ExitCode ?? 0;
+
+    public static SceneTree Start(string[] cmdlineArgs, string[] userArgs)
+    {
+        Input.ResetState();
+        Time.GetTicksMsec();
+        _tree = new SceneTree
+        {
+            CmdlineArgs = cmdlineArgs?.ToArray() ?? System.Array.Empty<string>(),
+            CmdlineUserArgs = userArgs?.ToArray() ?? System.Array.Empty<string>(),
+        };
+        return _tree;
+    }
+
+    // With several trees in one process: the tree that static calls outside a frame refer to
+    // (Input.ParseInputEvent, Callable.CallDeferred from other threads, DisplayServer...) and
+    // that Iteration(delta)/ExitCode use. Start makes the new tree current.
+    public static void SetCurrent(SceneTree tree)
+    {
+        _tree = tree;
+        SceneTree.SetDefault(tree);
+    }
+
+    public static bool Iteration(double delta) =>
+        Iteration(_tree ?? throw new InvalidOperationException("EngineLoop.Start was not called."), delta);
+
+    public static bool Iteration(SceneTree tree, double delta)
+    {
+        MultiplayerApi.HookFrames(tree);
+        return tree.Iterate(delta);
+    }
+
+    public static int GetExitCode(SceneTree tree) => tree.ExitCode;
+
+    public static bool IsQuitRequested(SceneTree tree) => tree.QuitRequested;
+
+    // Runs the pending deferred calls and frees without advancing time.
+    public static void Flush(SceneTree tree) => tree.Flush();
+
+    // ---- what the operating system would tell the game ----
+
+    public static void SetFeatures(params string[] tags)
+    {
+        lock (OS.Features)
+        {
+            OS.Features.Clear();
+            foreach (var t in OS.DefaultFeatures().Concat(tags)) OS.Features.Add(t);
+        }
+    }
+
+    public static void AddFeature(string tag)
+    {
+        lock (OS.Features) OS.Features.Add(tag);
+    }
+
+    public static void RemoveFeature(string tag)
+    {
+        lock (OS.Features) OS.Features.Remove(tag);
+    }
+
+    // res:// and user:// folders (default: see ProjectSettings).
+    public static string ProjectRoot
+    {
+        get => ProjectSettings.ResRoot;
+        set => ProjectSettings.ResRoot = value;
+    }
+
+    public static string UserDir
+    {
+        get => ProjectSettings.UserDir;
+        set
+        {
+            System.IO.Directory.CreateDirectory(value);
+            ProjectSettings.UserDir = value;
+        }
+    }
+
+    public static void SetJoypadConnected(int device, string name, bool connected) =>
+        Input.SetJoypadConnected(device, name, connected);
+
+    // The window's close button: every node gets NotificationWMCloseRequest, then the tree quits
+    // when SceneTree.AutoAcceptQuit is on.
+    public static void RequestClose(SceneTree tree)
+    {
+        SendNotification(tree, (int)Node.NotificationWMCloseRequest);
+        tree.Root.EmitCloseRequested();
+        if (tree.AutoAcceptQuit) tree.Quit();
+    }
+
+    // The system back button (mobile).
+    public static void RequestGoBack(SceneTree tree)
+    {
+        SendNotification(tree, (int)Node.NotificationWMGoBackRequest);
+        tree.Root.EmitGoBackRequested();
+        if (tree.QuitOnGoBack) tree.Quit();
+    }
+
+    public static void SendNotification(SceneTree tree, int what)
+    {
+        foreach (var n in tree.AllNodes())
+        {
+            if (n.IsFreed) continue;
+            try
+            {
+                n._Notification(what);
+            }
+            catch (Exception e)
+            {
+                ReportException(e);
+            }
+        }
+    }
+
+    // ---- exceptions from game callbacks ----
+
+    public static event Action<Exception>? CallbackException;
+
+    public static int CallbackExceptionCount => _exceptionCount;
+
+    public static bool RethrowCallbackExceptions { get; set; }
+
+    internal static void ReportException(Exception e)
+    {
+        System.Threading.Interlocked.Increment(ref _exceptionCount);
+        Console.Error.WriteLine("ERROR: " + e);
+        CallbackException?.Invoke(e);
+        if (RethrowCallbackExceptions) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
+    }
+}

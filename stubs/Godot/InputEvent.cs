@@ -1,0 +1,203 @@
+// Stand-in for the Godot engine (GodotSharp 4.4.1 API), written from the game's calls.
+// Input events are plain holders; IsAction*/IsMatch compare them with the events of InputMap
+// (keys by keycode or else physical keycode, buttons by index, axes by direction).
+using System;
+
+namespace Godot;
+
+public partial class InputEvent : Resource
+{
+    public const long DeviceIdEmulation = -1;
+
+    public int Device { get; set; }
+
+    public int GetDevice() => Device;
+
+    public bool IsPressed() => PressedCore();
+    public bool IsReleased() => !PressedCore() && IsActionTypeCore();
+    public bool IsEcho() => EchoCore();
+    public bool IsCanceled() => false;
+    public bool IsActionType() => IsActionTypeCore();
+
+    internal virtual bool PressedCore() => false;
+    internal virtual bool EchoCore() => false;
+    internal virtual bool IsActionTypeCore() => false;
+    internal virtual float StrengthCore() => PressedCore() ? 1f : 0f;
+
+    // Whether this event is the same input as the bound event (ignoring pressed state).
+    internal virtual bool SameInput(InputEvent bound, bool exactMatch) => false;
+
+    public bool IsMatch(InputEvent @event, bool exactMatch = true) => @event != null && SameInput(@event, exactMatch);
+
+    public bool IsAction(StringName action, bool exactMatch = false) => InputMap.EventIsAction(this, action, exactMatch);
+
+    public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
+        IsAction(action, exactMatch) && InputMap.EventPressedFor(this, action) && (allowEcho || !IsEcho());
+
+    public bool IsActionReleased(StringName action, bool exactMatch = false) =>
+        IsAction(action, exactMatch) && !InputMap.EventPressedFor(this, action);
+
+    public float GetActionStrength(StringName action, bool exactMatch = false) =>
+        IsAction(action, exactMatch) && InputMap.EventPressedFor(this, action) ? StrengthCore() : 0f;
+
+    public string AsText() => GetType().Name;
+}
+
+public partial class InputEventFromWindow : InputEvent
+{
+    public long WindowId { get; set; }
+}
+
+public partial class InputEventWithModifiers : InputEventFromWindow
+{
+    public bool CommandOrControlAutoremap { get; set; }
+    public bool AltPressed { get; set; }
+    public bool ShiftPressed { get; set; }
+    public bool CtrlPressed { get; set; }
+    public bool MetaPressed { get; set; }
+
+    internal bool SameModifiers(InputEventWithModifiers o) =>
+        AltPressed == o.AltPressed && ShiftPressed == o.ShiftPressed && CtrlPressed == o.CtrlPressed && MetaPressed == o.MetaPressed;
+}
+
+public partial class InputEventKey : InputEventWithModifiers
+{
+    public InputEventKey() { }
+
+    public bool Pressed { get; set; }
+    public Key Keycode { get; set; }
+    public Key PhysicalKeycode { get; set; }
+    public Key KeyLabel { get; set; }
+    public long Unicode { get; set; }
+    public KeyLocation Location { get; set; }
+    public bool Echo { get; set; }
+
+    internal override bool PressedCore() => Pressed;
+    internal override bool EchoCore() => Echo;
+    internal override bool IsActionTypeCore() => true;
+
+    internal override bool SameInput(InputEvent bound, bool exactMatch)
+    {
+        if (bound is not InputEventKey k) return false;
+        bool same;
+        if (k.Keycode != Key.None) same = k.Keycode == Keycode;
+        else if (k.PhysicalKeycode != Key.None) same = k.PhysicalKeycode == PhysicalKeycode;
+        else same = k.KeyLabel != Key.None && k.KeyLabel == KeyLabel;
+        return same && (!exactMatch || SameModifiers(k));
+    }
+
+    public string AsTextKeycode() => OS.GetKeycodeString(Keycode);
+    public string AsTextPhysicalKeycode() => OS.GetKeycodeString(PhysicalKeycode);
+}
+
+public partial class InputEventMouse : InputEventWithModifiers
+{
+    public MouseButtonMask ButtonMask { get; set; }
+    public Vector2 Position { get; set; }
+    public Vector2 GlobalPosition { get; set; }
+}
+
+public partial class InputEventMouseButton : InputEventMouse
+{
+    public InputEventMouseButton() { }
+
+    public float Factor { get; set; } = 1f;
+    public MouseButton ButtonIndex { get; set; }
+    public bool Canceled { get; set; }
+    public bool Pressed { get; set; }
+    public bool DoubleClick { get; set; }
+
+    internal override bool PressedCore() => Pressed;
+    internal override bool IsActionTypeCore() => true;
+
+    internal override bool SameInput(InputEvent bound, bool exactMatch) =>
+        bound is InputEventMouseButton b && b.ButtonIndex == ButtonIndex && (!exactMatch || SameModifiers(b));
+}
+
+public partial class InputEventMouseMotion : InputEventMouse
+{
+    public InputEventMouseMotion() { }
+
+    public Vector2 Tilt { get; set; }
+    public float Pressure { get; set; }
+    public bool PenInverted { get; set; }
+    public Vector2 Relative { get; set; }
+    public Vector2 ScreenRelative { get; set; }
+    public Vector2 Velocity { get; set; }
+    public Vector2 ScreenVelocity { get; set; }
+}
+
+public partial class InputEventJoypadButton : InputEvent
+{
+    public InputEventJoypadButton() { }
+
+    public JoyButton ButtonIndex { get; set; }
+    public float Pressure { get; set; }
+    public bool Pressed { get; set; }
+
+    internal override bool PressedCore() => Pressed;
+    internal override bool IsActionTypeCore() => true;
+
+    internal override bool SameInput(InputEvent bound, bool exactMatch) =>
+        bound is InputEventJoypadButton b && b.ButtonIndex == ButtonIndex;
+}
+
+public partial class InputEventJoypadMotion : InputEvent
+{
+    public InputEventJoypadMotion() { }
+
+    public JoyAxis Axis { get; set; }
+    public float AxisValue { get; set; }
+
+    internal override bool PressedCore() => Math.Abs(AxisValue) >= 0.5f;
+    internal override bool IsActionTypeCore() => true;
+    internal override float StrengthCore() => Math.Abs(AxisValue);
+
+    internal override bool SameInput(InputEvent bound, bool exactMatch) =>
+        bound is InputEventJoypadMotion m && m.Axis == Axis && (m.AxisValue == 0 || AxisValue == 0 || Math.Sign(m.AxisValue) == Math.Sign(AxisValue));
+}
+
+public partial class InputEventScreenTouch : InputEventFromWindow
+{
+    public InputEventScreenTouch() { }
+
+    public int Index { get; set; }
+    public Vector2 Position { get; set; }
+    public bool Canceled { get; set; }
+    public bool Pressed { get; set; }
+    public bool DoubleTap { get; set; }
+
+    internal override bool PressedCore() => Pressed;
+}
+
+public partial class InputEventScreenDrag : InputEventFromWindow
+{
+    public InputEventScreenDrag() { }
+
+    public int Index { get; set; }
+    public Vector2 Tilt { get; set; }
+    public float Pressure { get; set; }
+    public bool PenInverted { get; set; }
+    public Vector2 Position { get; set; }
+    public Vector2 Relative { get; set; }
+    public Vector2 ScreenRelative { get; set; }
+    public Vector2 Velocity { get; set; }
+    public Vector2 ScreenVelocity { get; set; }
+}
+
+public partial class InputEventAction : InputEvent
+{
+    public InputEventAction() { }
+
+    public StringName Action { get; set; } = new();
+    public bool Pressed { get; set; }
+    public float Strength { get; set; } = 1f;
+    public int EventIndex { get; set; } = -1;
+
+    internal override bool PressedCore() => Pressed;
+    internal override bool IsActionTypeCore() => true;
+    internal override float StrengthCore() => Strength;
+
+    internal override bool SameInput(InputEvent bound, bool exactMatch) =>
+        bound is InputEventAction a && a.Action == Action;
+}

@@ -1,0 +1,149 @@
+// Stand-in for the Godot engine (GodotSharp 4.4.1 API), written from the game's calls.
+// The command line and the feature tags come from the host (EngineLoop); the system is "Linux".
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.InteropServices;
+
+namespace Godot;
+
+public static partial class OS
+{
+    internal static readonly HashSet<string> Features = new(DefaultFeatures());
+
+    internal static IEnumerable<string> DefaultFeatures()
+    {
+        yield return "linux";
+        yield return "pc";
+        yield return "64";
+        yield return RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x86_64";
+    }
+
+    // The command line the host gave the running tree (EngineLoop.Start).
+    public static string[] GetCmdlineArgs() => SceneTree.Current?.CmdlineArgs.ToArray() ?? System.Array.Empty<string>();
+
+    public static string[] GetCmdlineUserArgs() => SceneTree.Current?.CmdlineUserArgs.ToArray() ?? System.Array.Empty<string>();
+
+    public static string GetName() => "Linux";
+
+    public static bool HasFeature(string tagName)
+    {
+        lock (Features) return Features.Contains(tagName);
+    }
+
+    public static string GetExecutablePath() => System.Environment.ProcessPath ?? "";
+
+    public static int GetProcessId() => System.Environment.ProcessId;
+
+    public static int GetProcessorCount() => System.Environment.ProcessorCount;
+
+    public static string GetLocale() => "en";
+
+    // The process's memory stands in for the engine's own allocations.
+    public static ulong GetStaticMemoryUsage() => (ulong)System.Environment.WorkingSet;
+
+    public static ulong GetStaticMemoryPeakUsage()
+    {
+        using var p = Process.GetCurrentProcess();
+        return (ulong)p.PeakWorkingSet64;
+    }
+
+    public static bool IsDebugBuild() => HasFeature("debug");
+
+    public static string GetUserDataDir() => ProjectSettings.GlobalizePath("user://");
+
+    public static bool HasEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) != null;
+
+    public static string GetEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) ?? "";
+
+    public static void SetEnvironment(string variable, string value) => System.Environment.SetEnvironmentVariable(variable, value);
+
+    public static void DelayMsec(int msec) => System.Threading.Thread.Sleep(msec);
+
+    public static int CreateProcess(string path, string[] arguments, bool openConsole = false)
+    {
+        try
+        {
+            var psi = new ProcessStartInfo(path) { UseShellExecute = false };
+            foreach (var a in arguments) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi);
+            return p?.Id ?? -1;
+        }
+        catch (Exception e)
+        {
+            GD.PushError($"Could not create child process: {path} ({e.Message})");
+            return -1;
+        }
+    }
+
+    public static int Execute(string path, string[] arguments, Collections.Array? output = null, bool readStderr = false, bool openConsole = false)
+    {
+        try
+        {
+            var psi = new ProcessStartInfo(path) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = readStderr };
+            foreach (var a in arguments) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi)!;
+            string text = p.StandardOutput.ReadToEnd();
+            if (readStderr) text += p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            output?.Add(text);
+            return p.ExitCode;
+        }
+        catch (Exception)
+        {
+            return -1;
+        }
+    }
+
+    public static Error Kill(int pid)
+    {
+        try
+        {
+            Process.GetProcessById(pid).Kill();
+            return Error.Ok;
+        }
+        catch (Exception)
+        {
+            return Error.Failed;
+        }
+    }
+
+    public static bool IsProcessRunning(int pid)
+    {
+        try
+        {
+            return !Process.GetProcessById(pid).HasExited;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
+    // Nothing is opened here (no desktop); the request is logged.
+    public static Error ShellOpen(string uri)
+    {
+        GD.Print("OS.ShellOpen: " + uri);
+        return Error.Ok;
+    }
+
+    public static string GetKeycodeString(Key code)
+    {
+        var key = code & (Key)(long)KeyModifierMask.CodeMask;
+        var mods = (KeyModifierMask)((long)code & (long)KeyModifierMask.ModifierMask);
+        string name = key switch
+        {
+            Key.None => "",
+            >= Key.A and <= Key.Z => ((char)key).ToString(),
+            >= Key.Key0 and <= Key.Key9 => ((char)key).ToString(),
+            _ => Enum.IsDefined(key) ? key.ToString() : "",
+        };
+        string prefix = "";
+        if (mods.HasFlag(KeyModifierMask.MaskCtrl)) prefix += "Ctrl+";
+        if (mods.HasFlag(KeyModifierMask.MaskShift)) prefix += "Shift+";
+        if (mods.HasFlag(KeyModifierMask.MaskAlt)) prefix += "Alt+";
+        if (mods.HasFlag(KeyModifierMask.MaskMeta)) prefix += "Meta+";
+        return prefix + name;
+    }
+}

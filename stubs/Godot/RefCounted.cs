@@ -1,0 +1,6 @@
+// Stand-in for the Godot engine (GodotSharp 4.4.1 API), written from the game's calls.
+namespace Godot;
+
+public partial class RefCounted : GodotObject
+{
+}
