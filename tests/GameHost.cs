@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Godot;
+using QubeQraft.Core;
+using Xunit;
+
+// The game keeps its session in static classes, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QubeQraft.Tests;
+
+/// <summary>Starts the game on the engine stand-in as host/Program.cs does, in this process.</summary>
+public static class GameHost
+{
+    public static readonly string Root = Path.GetDirectoryName(Path.GetDirectoryName(SourcePath()))!;
+
+    private static string SourcePath([CallerFilePath] string path = "") => path;
+
+    /// <summary>A fresh, empty user:// folder; res:// is the project folder.</summary>
+    public static string FreshUserDir()
+    {
+        EngineLoop.ProjectRoot = Root;
+        string dir = Path.Combine(Path.GetTempPath(), "qq-tests", Guid.NewGuid().ToString("N"));
+        EngineLoop.UserDir = dir;
+        return dir;
+    }
+
+    /// <summary>Loads data/ into the registries, as Main does at start.</summary>
+    public static void LoadContent()
+    {
+        if (string.IsNullOrEmpty(EngineLoop.UserDir) || !EngineLoop.UserDir.Contains("qq-tests")) FreshUserDir();
+        Data.JsonContentLoader.LoadAll();
+    }
+
+    /// <summary>A new scene tree with Main as the current scene, given the host's arguments.</summary>
+    public static SceneTree Start(params string[] args)
+    {
+        FreshUserDir();
+        int split = Array.IndexOf(args, "--");
+        var tree = EngineLoop.Start(split < 0 ? args : args[..split], split < 0 ? Array.Empty<string>() : args[(split + 1)..]);
+        var main = new Main { Name = "Main" };
+        tree.Root.AddChild(main);
+        tree.CurrentScene = main;
+        return tree;
+    }
+
+    /// <summary>Runs frames until done() or the game quits; false when maxFrames ran out first.</summary>
+    public static bool RunUntil(SceneTree tree, Func<bool> done, int maxFrames = 1200)
+    {
+        for (int i = 0; i < maxFrames; i++)
+        {
+            if (done()) return true;
+            if (!EngineLoop.Iteration(tree, 1.0 / 60.0)) return done();
+        }
+        return done();
+    }
+
+    /// <summary>Runs action with the game's printed output captured.</summary>
+    public static string Capture(Action action)
+    {
+        var old = Console.Out;
+        var sw = new StringWriter();
+        Console.SetOut(sw);
+        try { action(); }
+        finally { Console.SetOut(old); }
+        return sw.ToString();
+    }
+}
