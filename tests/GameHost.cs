@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Godot;
 using QubeQraft.Core;
@@ -23,6 +26,8 @@ public static class GameHost
         EngineLoop.ProjectRoot = Root;
         string dir = Path.Combine(Path.GetTempPath(), "qq-tests", Guid.NewGuid().ToString("N"));
         EngineLoop.UserDir = dir;
+        // A new session starts from the game's own defaults.
+        typeof(GameConfig).TypeInitializer!.Invoke(null, null);
         return dir;
     }
 
@@ -37,8 +42,8 @@ public static class GameHost
     public static SceneTree Start(params string[] args)
     {
         FreshUserDir();
-        int split = Array.IndexOf(args, "--");
-        var tree = EngineLoop.Start(split < 0 ? args : args[..split], split < 0 ? Array.Empty<string>() : args[(split + 1)..]);
+        int split = Array.FindIndex(args, a => a is "--" or "++");
+        var tree = EngineLoop.Start(split < 0 ? args : args[..split].Concat(args[(split + 1)..]).ToArray(), split < 0 ? Array.Empty<string>() : args[(split + 1)..]);
         var main = new Main { Name = "Main" };
         tree.Root.AddChild(main);
         tree.CurrentScene = main;
@@ -65,5 +70,25 @@ public static class GameHost
         try { action(); }
         finally { Console.SetOut(old); }
         return sw.ToString();
+    }
+
+    /// <summary>A free game port (TCP and UDP) with the discovery port above it free too.</summary>
+    public static int FreePort()
+    {
+        while (true)
+        {
+            var tcp = new TcpListener(IPAddress.Any, 0);
+            tcp.Start();
+            int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            try
+            {
+                // The server also holds the UDP game port and discovery one above it.
+                using var game = new UdpClient(port);
+                using var discovery = new UdpClient(port + 1);
+                return port;
+            }
+            catch (SocketException) { }
+        }
     }
 }

@@ -29,5 +29,6 @@ public class StoreTests
         Assert.Contains("niedostępny", statuses[0].Text);
         Assert.True(Entitlements.LiteCapped);
         Assert.False(Entitlements.FullVersion);
+        Entitlements.SetLiteBuild(false);
     }
 }

@@ -89,7 +89,7 @@ public sealed class CharacterStats
         ["healthregen"] = 1f, ["manaregen"] = 1.5f, ["staminaregen"] = 12f,
     };
 
-    public static long ExpForLevel(int level)
+    static long ExpForLevel(int level)
         => level >= MaxLevel ? 0 : (long)Math.Round(100.0 * Math.Pow(Math.Max(1, level), 1.5));
 
     public static CharacterStats CreateForClass(string classKey, string name)

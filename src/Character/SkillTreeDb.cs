@@ -19,8 +19,6 @@ public sealed class SkillNode
     public string Prereq;
     /// <summary>Czar, którego węzeł uczy.</summary>
     public string UnlockSpell;
-    public float UiX;
-    public float UiY;
 
     /// <summary>Faktyczny koszt w punktach (0 = darmo).</summary>
     public int PointCost => Cost < 0 ? 0 : Cost == 0 ? System.Math.Max(1, Tier) : Cost;

@@ -394,8 +394,8 @@ public partial class Main
             {
                 var disc = new ServerDiscovery { Name = "Discovery" };
                 AddChild(disc);
-                // The reported player count is the connected peers plus one for the host itself.
-                disc.Start(GameConfig.WorldName, () => Multiplayer.GetPeers().Length + 1);
+                // The reported player count is the connected peers plus, on a listen host, its own player.
+                disc.Start(GameConfig.WorldName, () => Multiplayer.GetPeers().Length + (dedicated ? 0 : 1));
             }
         }
 

@@ -5,8 +5,8 @@ using Godot;
 namespace QubeQraft.Core;
 
 /// <summary>
-/// Player preferences, persisted in user://settings.cfg. Every member starts at its default, so a
-/// missing file (FileExisted false) leaves the defaults in place. Video changes take effect through
+/// Player preferences, persisted in user://settings.cfg. Load starts every member from its default,
+/// so a missing file (FileExisted false) gives the defaults. Video changes take effect through
 /// ApplyVideo, the master volume through ApplyAudio; the other readers pick values up live.
 /// </summary>
 public static class Settings
@@ -17,83 +17,147 @@ public static class Settings
     public static bool FileExisted { get; private set; }
 
     // ---- game ----
-    public static string Language { get; set; } = "pl";
+    public static string Language { get; set; }
     /// <summary>"" = frame chosen by class, "panel" = plain panel, "frame_&lt;class&gt;" = that class's frame.</summary>
-    public static string UiFrame { get; set; } = "";
-    public static string TibiaOtbmPath { get; set; } = "";
-    public static string TibiaItemsPath { get; set; } = "";
+    public static string UiFrame { get; set; }
+    public static string TibiaOtbmPath { get; set; }
+    public static string TibiaItemsPath { get; set; }
     public static bool TutorialDone { get; set; }
-    public static float AutosaveInterval { get; set; } = 60f;
-    public static float DayLength { get; set; } = 600f;
+    public static float AutosaveInterval { get; set; }
+    public static float DayLength { get; set; }
     public static HashSet<string> MusicFavorites { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     // ---- window ----
     /// <summary>0 window, 1 fullscreen, 2 borderless.</summary>
     public static int WindowMode { get; set; }
-    public static int WindowWidth { get; set; } = 1280;
-    public static int WindowHeight { get; set; } = 720;
+    public static int WindowWidth { get; set; }
+    public static int WindowHeight { get; set; }
     public static bool WindowMaximized { get; set; }
     /// <summary>0 off, 1 on, 2 adaptive.</summary>
-    public static int VsyncMode { get; set; } = 1;
+    public static int VsyncMode { get; set; }
     /// <summary>0 = unlimited.</summary>
     public static int FpsLimit { get; set; }
 
     // ---- picture ----
-    public static int ViewDistance { get; set; } = 8;
-    public static float Fov { get; set; } = 75f;
+    public static int ViewDistance { get; set; }
+    public static float Fov { get; set; }
     public static int VisualStyle { get; set; }
-    public static float DisplayBrightness { get; set; } = 1f;
-    public static float NightBrightness { get; set; } = 1f;
-    public static bool FilmGrain { get; set; } = true;
-    public static float FilmGrainStrength { get; set; } = 0.1f;
-    public static bool CombatVfx { get; set; } = true;
+    public static float DisplayBrightness { get; set; }
+    public static float NightBrightness { get; set; }
+    public static bool FilmGrain { get; set; }
+    public static float FilmGrainStrength { get; set; }
+    public static bool CombatVfx { get; set; }
 
     // ---- quality (the defaults are the High preset of GraphicsQuality) ----
     /// <summary>0..6 = GraphicsQuality preset, 7 = custom.</summary>
-    public static int QualityPreset { get; set; } = GraphicsQuality.High;
+    public static int QualityPreset { get; set; }
     /// <summary>0 = blob shadows only, 1 = sun shadows, 2 = full shadows.</summary>
-    public static int Shadows { get; set; } = 1;
+    public static int Shadows { get; set; }
     /// <summary>0 off, 1 FXAA, 2 MSAA 2x, 3 MSAA 4x.</summary>
-    public static int AntiAliasing { get; set; } = 1;
-    public static float RenderScale3D { get; set; } = 1f;
-    public static bool Ssao { get; set; } = true;
-    public static bool Bloom { get; set; } = true;
-    public static bool DistanceFog { get; set; } = true;
+    public static int AntiAliasing { get; set; }
+    public static float RenderScale3D { get; set; }
+    public static bool Ssao { get; set; }
+    public static bool Bloom { get; set; }
+    public static bool DistanceFog { get; set; }
     public static bool VolumetricFog { get; set; }
     public static bool GlobalIllumination { get; set; }
     public static bool Taa { get; set; }
     public static bool Ssil { get; set; }
-    public static bool FancyWater { get; set; } = true;
+    public static bool FancyWater { get; set; }
     /// <summary>Read by the chunk mesh jobs on worker threads.</summary>
-    public static bool VoxelDetail { get; set; } = true;
-    public static bool DetailedModels { get; set; } = true;
-    public static int SpriteDetail { get; set; } = 64;
-    public static int DynamicLights { get; set; } = 16;
-    public static int WeatherParticles { get; set; } = 450;
+    public static bool VoxelDetail { get; set; }
+    public static bool DetailedModels { get; set; }
+    public static int SpriteDetail { get; set; }
+    public static int DynamicLights { get; set; }
+    public static int WeatherParticles { get; set; }
 
     // ---- audio (linear 0..1) ----
-    public static float MasterVolume { get; set; } = 1f;
-    public static float SfxVolume { get; set; } = 0.8f;
-    public static float MusicVolume { get; set; } = 0.6f;
+    public static float MasterVolume { get; set; }
+    public static float SfxVolume { get; set; }
+    public static float MusicVolume { get; set; }
 
     // ---- input ----
     /// <summary>0 = all devices, 1 = keyboard and mouse only, 2 = only the pad GamepadDevice.</summary>
     public static int InputMode { get; set; }
     public static int GamepadDevice { get; set; }
     /// <summary>Radians per mouse pixel (the settings slider shows 1..10 × 0.0005).</summary>
-    public static float MouseSensitivity { get; set; } = 0.0025f;
-    public static float TouchLookSensitivity { get; set; } = 0.005f;
+    public static float MouseSensitivity { get; set; }
+    public static float TouchLookSensitivity { get; set; }
     public static bool InvertMouseY { get; set; }
     public static bool SwapHands { get; set; }
     public static bool AutoJump { get; set; }
-    public static float PadDeadzone { get; set; } = 0.2f;
+    public static float PadDeadzone { get; set; }
     /// <summary>Radians per second at full stick.</summary>
-    public static float PadLookSpeed { get; set; } = 3f;
+    public static float PadLookSpeed { get; set; }
 
     /// <summary>Keyboard binding of every bindable action (stored as physical keys).</summary>
-    public static Dictionary<string, Key> Binds { get; } = DefaultBinds();
+    public static Dictionary<string, Key> Binds { get; } = new();
     /// <summary>Pad button of every pad action; the sticks and triggers are fixed.</summary>
-    public static Dictionary<string, JoyButton> PadBinds { get; } = DefaultPadBinds();
+    public static Dictionary<string, JoyButton> PadBinds { get; } = new();
+
+    static Settings() => Defaults();
+
+    /// <summary>Every value at its default; Load starts from here, so a missing file gives these.</summary>
+    private static void Defaults()
+    {
+        Language = "pl";
+        UiFrame = "";
+        TibiaOtbmPath = "";
+        TibiaItemsPath = "";
+        TutorialDone = false;
+        AutosaveInterval = 60f;
+        DayLength = 600f;
+        WindowMode = 0;
+        WindowWidth = 1280;
+        WindowHeight = 720;
+        WindowMaximized = false;
+        VsyncMode = 1;
+        FpsLimit = 0;
+        ViewDistance = 8;
+        Fov = 75f;
+        VisualStyle = 0;
+        DisplayBrightness = 1f;
+        NightBrightness = 1f;
+        FilmGrain = true;
+        FilmGrainStrength = 0.1f;
+        CombatVfx = true;
+        QualityPreset = GraphicsQuality.High;
+        Shadows = 1;
+        AntiAliasing = 1;
+        RenderScale3D = 1f;
+        Ssao = true;
+        Bloom = true;
+        DistanceFog = true;
+        VolumetricFog = false;
+        GlobalIllumination = false;
+        Taa = false;
+        Ssil = false;
+        FancyWater = true;
+        VoxelDetail = true;
+        DetailedModels = true;
+        SpriteDetail = 64;
+        DynamicLights = 16;
+        WeatherParticles = 450;
+        MasterVolume = 1f;
+        SfxVolume = 0.8f;
+        MusicVolume = 0.6f;
+        InputMode = 0;
+        GamepadDevice = 0;
+        MouseSensitivity = 0.0025f;
+        TouchLookSensitivity = 0.005f;
+        InvertMouseY = false;
+        SwapHands = false;
+        AutoJump = false;
+        PadDeadzone = 0.2f;
+        PadLookSpeed = 3f;
+        Difficulty.SelectedIndex = Difficulty.Normal;
+        ModelStyle.Selected = 0;
+        MusicFavorites.Clear();
+        Binds.Clear();
+        foreach (var kv in DefaultBinds()) Binds[kv.Key] = kv.Value;
+        PadBinds.Clear();
+        foreach (var kv in DefaultPadBinds()) PadBinds[kv.Key] = kv.Value;
+    }
 
     private static Dictionary<string, Key> DefaultBinds() => new()
     {
@@ -124,6 +188,7 @@ public static class Settings
 
     public static void Load()
     {
+        Defaults();
         var cfg = new ConfigFile();
         FileExisted = cfg.Load(Path) == Error.Ok;
         if (!FileExisted) return;
@@ -136,7 +201,6 @@ public static class Settings
         AutosaveInterval = Float(cfg, "game", "autosave_interval", AutosaveInterval);
         DayLength = Float(cfg, "game", "day_length", DayLength);
         Difficulty.SelectedIndex = Int(cfg, "game", "difficulty", Difficulty.SelectedIndex);
-        MusicFavorites.Clear();
         foreach (var key in cfg.GetValue("game", "music_favorites", Array.Empty<string>()).AsStringArray())
             MusicFavorites.Add(key);
 

@@ -17,7 +17,7 @@ public sealed class DungeonPlacer
 {
     private const float TickInterval = 2.5f;
     /// <summary>Rozmiar kraty (XZ, bloki).</summary>
-    public const int CellSize = 192;
+    private const int CellSize = 192;
     /// <summary>Odstęp narożnika lochu od brzegu kraty; z drugiej strony zostaje jeszcze miejsce na ciąg pokoi.</summary>
     private const int Margin = 24;
     private const int ChainRoom = 64;

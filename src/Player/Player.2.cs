@@ -102,9 +102,9 @@ public partial class Player
         {
             ushort id=World.GetBlock(ray.Cell.X,ray.Cell.Y,ray.Cell.Z);
             if (id==0)continue;
-            // Cells that are neither solid nor plants let the ray through, so such blocks are
-            // never aimed at.
-            if (!Blocks.IsSolid(id) && !Blocks.IsPlant(id))continue;
+            // Cells that are neither solid, plants nor props (sign, torch, ladder) let the ray
+            // through, so such blocks are never aimed at.
+            if (!Blocks.IsSolid(id) && !Blocks.IsPlant(id) && !Blocks.IsProp(id))continue;
             // Prop z wąskim polem celowania: promień obok niego leci dalej.
             if (Blocks.IsProp(id) && PropAimBox(id,out var pmin,out var pmax,out bool seeThrough) && seeThrough)
             {

@@ -692,6 +692,7 @@ public partial class Player
     {
         Character?.AddExp(amount);
         UpdateBars();
+        UpdateXpHud();
         CharacterPanel?.Refresh(Character);
     }
 

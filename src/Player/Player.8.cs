@@ -54,6 +54,8 @@ public partial class Player : CharacterBody3D
     void DoRespawn()
     {
         Character?.Recompute(full: true);   // HP/MP/stamina back to max
+        _burning = 0f;                      // no fire or lost breath carried over
+        _breath = MaxBreathSeconds;
         Velocity = Vector3.Zero;
 
         // Respawn point: safe zone > dom > world default.

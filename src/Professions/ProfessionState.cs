@@ -10,7 +10,7 @@ namespace QubeQraft.Professions;
 /// </summary>
 public sealed class ProfessionState
 {
-    public const int MaxLevel = 50;
+    private const int MaxLevel = 50;
 
     private readonly Dictionary<string, (int Level, long Xp)> _entries = new(StringComparer.OrdinalIgnoreCase);
 
@@ -22,7 +22,7 @@ public sealed class ProfessionState
     public long Exp(string key) => key != null && _entries.TryGetValue(key, out var e) ? e.Xp : 0;
 
     /// <summary>PD potrzebne do następnego poziomu.</summary>
-    public static long ExpToNext(int level) => 40L * level;
+    private static long ExpToNext(int level) => 40L * level;
 
     /// <summary>Mnożnik czasu kopania bloku: −1% na poziom profesji, najwyżej −40%.</summary>
     public float BreakTimeMul(string blockEnumName)

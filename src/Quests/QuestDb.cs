@@ -26,8 +26,6 @@ public static class QuestDb
     public static QuestDefinition Get(string key)
         => key != null && _byKey.TryGetValue(key, out var q) ? q : null;
 
-    public static IEnumerable<QuestDefinition> All => _ordered;
-
     /// <summary>Zadania danego NPC w kolejności wczytania.</summary>
     public static IEnumerable<QuestDefinition> ForGiver(string giverKey)
     {

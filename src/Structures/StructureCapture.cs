@@ -7,7 +7,7 @@ namespace QubeQraft.Structures;
 public static class StructureCapture
 {
     /// <summary>Limit komórek zrzutu (jak przy imporcie Tibii).</summary>
-    public const long MaxCells = 24_000_000L;
+    private const long MaxCells = 24_000_000L;
 
     /// <exception cref="ArgumentException">Brak klucza, odwrócone rogi, za duży albo pusty obszar.</exception>
     public static StructureTemplate Capture(Func<int, int, int, ushort> getBlock, Vector3I min, Vector3I max,

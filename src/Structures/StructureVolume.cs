@@ -75,7 +75,7 @@ public static class StructureVolume
     public static string NameOf(ushort id) => ((BlockId)id).ToString();
 
     /// <summary>Nazwa z palety → id: liczba albo nazwa <see cref="BlockId"/> (bez wielkości liter); inaczej 0.</summary>
-    public static ushort IdOf(string name)
+    private static ushort IdOf(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) return 0;
         if (ushort.TryParse(name, out ushort n)) return n;

@@ -47,8 +47,6 @@ public static class TileSetDb
         if (!string.IsNullOrEmpty(s?.Key)) _sets[s.Key] = s;
     }
 
-    public static WfcTileSet Get(string key) => key != null && _sets.TryGetValue(key, out var s) ? s : null;
-
     public static void Clear() => _sets.Clear();
 }
 

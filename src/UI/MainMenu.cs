@@ -107,13 +107,13 @@ public partial class MainMenu : Control
     {
         switch ((section ?? "").Trim().ToLowerInvariant())
         {
-            case "play": case "worlds": case "swiaty": OpenSection("worlds"); break;
-            case "newworld": case "nowyswiat": OpenSection("newworld"); break;
-            case "multiplayer": case "mp": case "siec": OpenSection("multiplayer"); break;
-            case "character": case "postac": OpenSection("character"); break;
-            case "settings": case "ustawienia": OpenSettings(); break;
-            case "tibia": case "tibiaimport": OpenTibiaImport(); break;
-            case "store": case "full": StorePurchaseDialog.Open(this); break;
+            case "play": case "worlds": OpenSection("worlds"); break;
+            case "newworld": OpenSection("newworld"); break;
+            case "multiplayer": OpenSection("multiplayer"); break;
+            case "character": OpenSection("character"); break;
+            case "settings": OpenSettings(); break;
+            case "tibia": OpenTibiaImport(); break;
+            case "store": StorePurchaseDialog.Open(this); break;
             default: GD.PrintErr($"[menu] nieznana sekcja: {section}"); break;
         }
     }
@@ -311,12 +311,6 @@ public partial class MainMenu : Control
                 ExpandIcon = true,
             };
             b.Toggled += on => { if (on) _selectedWorld = name; };
-            // A double click plays the world straight away.
-            b.GuiInput += e =>
-            {
-                if (e is InputEventMouseButton { DoubleClick: true, ButtonIndex: MouseButton.Left })
-                { _selectedWorld = name; PlayWorld(SessionKind.SinglePlayer); }
-            };
             _section.AddChild(b);
         }
     }

@@ -133,7 +133,8 @@ public partial class Minimap : Godot.Control
                     col = new Color(0.06f, 0.07f, 0.09f);
                 else
                 {
-                    col = Blocks.Get(_world.GetBlock(wx, top, wz)).TopColor;
+                    // GetSurfaceY is the air cell above the surface block.
+                    col = Blocks.Get(_world.GetBlock(wx, top - 1, wz)).TopColor;
                     // Height shading is neutral at y = 24 and saturates 15 blocks either side. For
                     // example, y = 39 gives +0.25, a 25 % blend toward white, and y = 9 gives
                     // -0.25, a 25 % blend toward black.

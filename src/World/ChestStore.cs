@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Text;
 using Godot;
 using QubeQraft.Items;
 
@@ -94,15 +93,5 @@ public sealed class ChestStore
         }
     }
 
-    private static string PathFor(string world) => $"{Dir}/{Sanitize(world)}.chests";
-
-    /// <summary>Ta sama nazwa pliku co SaveManager (.dat) tego świata.</summary>
-    private static string Sanitize(string name)
-    {
-        if (string.IsNullOrWhiteSpace(name)) return "world";
-        var sb = new StringBuilder();
-        foreach (char c in name)
-            sb.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_');
-        return sb.ToString();
-    }
+    private static string PathFor(string world) => $"{Dir}/{Persistence.WorldMetaStore.Sanitize(world)}.chests";
 }

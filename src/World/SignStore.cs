@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Text;
 using Godot;
 
 namespace QubeQraft.World;
@@ -48,15 +47,5 @@ public sealed class SignStore
         cfg.Save(PathFor(world));
     }
 
-    private static string PathFor(string world) => $"{Dir}/{Sanitize(world)}.signs.cfg";
-
-    /// <summary>Ta sama nazwa pliku co SaveManager (.dat) tego świata.</summary>
-    private static string Sanitize(string name)
-    {
-        if (string.IsNullOrWhiteSpace(name)) return "world";
-        var sb = new StringBuilder();
-        foreach (char c in name)
-            sb.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_');
-        return sb.ToString();
-    }
+    private static string PathFor(string world) => $"{Dir}/{Persistence.WorldMetaStore.Sanitize(world)}.signs.cfg";
 }

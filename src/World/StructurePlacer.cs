@@ -17,7 +17,7 @@ namespace QubeQraft.World;
 public sealed class StructurePlacer
 {
     private const float TickInterval = 2.5f;
-    public const int CellSize = 256;
+    private const int CellSize = 256;
     private const int Margin = 32;
     private const uint Occupancy = 4u;
     private const uint Salt = 70913u;

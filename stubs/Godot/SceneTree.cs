@@ -301,6 +301,8 @@ public partial class SceneTree : MainLoop
         FlushDeleteQueue();
         _root.PropagateExitTree();
         _root.Free();
+        // The engine going away closes its connections (the peers see a disconnect).
+        _multiplayer.MultiplayerPeer = null!;
         _timers.Clear();
         _tweens.Clear();
         _redraw.Clear();

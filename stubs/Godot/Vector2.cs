@@ -27,6 +27,13 @@ public struct Vector2 : IEquatable<Vector2>
     public readonly float DistanceSquaredTo(Vector2 to) => (to - this).LengthSquared();
     public readonly Vector2 Lerp(Vector2 to, float weight) => new(Mathf.Lerp(X, to.X, weight), Mathf.Lerp(Y, to.Y, weight));
 
+    public readonly Vector2 MoveToward(Vector2 to, float delta)
+    {
+        Vector2 v = to - this;
+        float len = v.Length();
+        return len <= delta || len < Mathf.Epsilon ? to : this + v / len * delta;
+    }
+
     public readonly Vector2 Normalized()
     {
         float l = LengthSquared();

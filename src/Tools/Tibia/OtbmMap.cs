@@ -48,7 +48,6 @@ public sealed class OtbmMap
     public string Description;
     /// <summary>Nazwa pliku spawnów zapisana w mapie (względem katalogu mapy).</summary>
     public string SpawnFile;
-    public string HouseFile;
     public List<Tile> Tiles = new List<Tile>();
 
     // Node types.
@@ -62,7 +61,6 @@ public sealed class OtbmMap
     private const int AttrTileFlags = 3;
     private const int AttrItem = 9;
     private const int AttrSpawnFile = 11;
-    private const int AttrHouseFile = 13;
 
     // A node's children follow its properties; every loop over children reads the next marker with
     // ScanToMarker, so stray bytes between children are passed over.
@@ -146,7 +144,6 @@ public sealed class OtbmMap
                         _map.Description = string.IsNullOrEmpty(_map.Description) ? s : _map.Description + "\n" + s;
                         break;
                     case AttrSpawnFile: _map.SpawnFile = s; break;
-                    case AttrHouseFile: _map.HouseFile = s; break;
                 }
             }
             while (marker == Start)
