@@ -74,7 +74,6 @@ public sealed class RpcAttribute : Attribute
     public MultiplayerApi.RpcMode Mode { get; }
     public bool CallLocal { get; set; }
     public MultiplayerPeer.TransferModeEnum TransferMode { get; set; } = MultiplayerPeer.TransferModeEnum.Reliable;
-    public int TransferChannel { get; set; }
 }
 
 [AttributeUsage(AttributeTargets.Class)]

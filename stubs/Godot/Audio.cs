@@ -55,17 +55,6 @@ public partial class AudioStreamPlayer : Node
     public AudioStream? Stream { get; set; }
     public float VolumeDb { get; set; }
     public float PitchScale { get; set; } = 1f;
-    public StringName Bus { get; set; } = "Master";
-
-    public bool Playing
-    {
-        get => _playing;
-        set
-        {
-            if (value) Play();
-            else Stop();
-        }
-    }
 
     public void Play(float fromPosition = 0f)
     {

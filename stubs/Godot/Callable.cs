@@ -12,13 +12,6 @@ public readonly struct Callable
     private readonly StringName? _method;
     private readonly Delegate? _delegate;
 
-    public Callable(GodotObject target, StringName method)
-    {
-        _target = target;
-        _method = method;
-        _delegate = null;
-    }
-
     private Callable(Delegate d)
     {
         _target = d.Target as GodotObject;
@@ -27,17 +20,10 @@ public readonly struct Callable
     }
 
     public GodotObject Target => _target!;
-    public StringName Method => _method!;
-    public Delegate Delegate => _delegate!;
 
     public static Callable From(Action action) => new(action);
     public static Callable From<T0>(Action<T0> action) => new(action);
-    public static Callable From<T0, T1>(Action<T0, T1> action) => new(action);
-    public static Callable From<T0, T1, T2>(Action<T0, T1, T2> action) => new(action);
-    public static Callable From<T0, T1, T2, T3>(Action<T0, T1, T2, T3> action) => new(action);
     public static Callable From<TResult>(Func<TResult> func) => new(func);
-    public static Callable From<T0, TResult>(Func<T0, TResult> func) => new(func);
-    public static Callable From<T0, T1, TResult>(Func<T0, T1, TResult> func) => new(func);
 
     public Variant Call(params Variant[] args)
     {

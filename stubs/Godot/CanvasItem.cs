@@ -22,15 +22,6 @@ public partial class CanvasItem : Node
         Max = 7,
     }
 
-    public enum TextureRepeatEnum : long
-    {
-        ParentNode = 0,
-        Disabled = 1,
-        Enabled = 2,
-        Mirror = 3,
-        Max = 4,
-    }
-
     public event Action? Draw;
     public event Action? VisibilityChanged;
     public event Action? Hidden;
@@ -65,20 +56,11 @@ public partial class CanvasItem : Node
     public Color SelfModulate { get; set; } = new Color(1, 1, 1, 1);
     public bool ShowBehindParent { get; set; }
     public bool TopLevel { get; set; }
-    public int ZIndex { get; set; }
-    public bool ZAsRelative { get; set; } = true;
-    public int LightMask { get; set; } = 1;
-    public uint VisibilityLayer { get; set; } = 1;
     public TextureFilterEnum TextureFilter { get; set; }
-    public TextureRepeatEnum TextureRepeat { get; set; }
     public Material Material { get; set; } = null!;
-    public bool UseParentMaterial { get; set; }
 
     internal bool TopLevelInternal => TopLevel;
 
-    public void SetVisible(bool visible) => Visible = visible;
-    public bool IsVisible() => _visible;
-    public void Show() => Visible = true;
     public void Hide() => Visible = false;
 
     public bool IsVisibleInTree()
@@ -133,27 +115,15 @@ public partial class CanvasItem : Node
     // ---- drawing (nothing is painted) ----
 
     public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1, bool antialiased = false) { }
-    public void DrawDashedLine(Vector2 from, Vector2 to, Color color, float width = -1, float dash = 2, bool aligned = true, bool antialiased = false) { }
     public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
-    public void DrawPolylineColors(Vector2[] points, Color[] colors, float width = -1, bool antialiased = false) { }
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1, bool antialiased = false) { }
-    public void DrawMultiline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
-    public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null) { }
     public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
-    public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
-    public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
-    public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[]? uvs = null, Texture2D? texture = null) { }
     public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[]? uvs = null, Texture2D? texture = null) { }
 
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, Color? modulate = null,
         TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
         TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
 
-    public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, int size = 1, Color? modulate = null,
-        TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
-
-    public void DrawSetTransform(Vector2 position, float rotation = 0, Vector2? scale = null) { }
 }

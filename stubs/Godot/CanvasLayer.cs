@@ -12,10 +12,8 @@ public partial class CanvasLayer : Node
     public CanvasLayer() { }
 
     public int Layer { get; set; } = 1;
-    public Vector2 Offset { get; set; }
     public float Rotation { get; set; }
     public Vector2 Scale { get; set; } = Vector2.One;
-    public bool FollowViewportEnabled { get; set; }
 
     public bool Visible
     {
@@ -28,10 +26,4 @@ public partial class CanvasLayer : Node
         }
     }
 
-    public void SetLayer(int layer) => Layer = layer;
-    public int GetLayer() => Layer;
-    public void SetVisible(bool visible) => Visible = visible;
-    public bool IsVisible() => _visible;
-    public void Show() => Visible = true;
-    public void Hide() => Visible = false;
 }

@@ -17,8 +17,7 @@ public partial class CharacterBody3D : PhysicsBody3D
     private const int MaxPushes = 8;
 
     private readonly List<PhysicsSpace3D.Contact> _contacts = new();
-    private bool _onFloor, _onWall, _onCeiling;
-    private Vector3 _floorNormal;
+    private bool _onFloor;
 
     public CharacterBody3D() { }
 
@@ -29,19 +28,13 @@ public partial class CharacterBody3D : PhysicsBody3D
 
     public bool IsOnFloor() => _onFloor;
 
-    public bool IsOnWall() => _onWall;
-
-    public bool IsOnCeiling() => _onCeiling;
-
-    public Vector3 GetFloorNormal() => _onFloor ? _floorNormal : Vector3.Zero;
-
     // True when the body touched something while moving.
     public bool MoveAndSlide()
     {
         double delta = TreeInternal?.LastPhysicsDelta ?? 0.0;
         float dt = delta > 0.0 ? (float)delta : 1f / 60f;
         bool wasOnFloor = _onFloor;
-        _onFloor = _onWall = _onCeiling = false;
+        _onFloor = false;
 
         Vector3 start = GlobalPosition;
         Vector3 vel = Velocity;
@@ -105,20 +98,14 @@ public partial class CharacterBody3D : PhysicsBody3D
             left -= step;
             if (!Deepest(space, probe, offA, offB, radius, out _)) continue;
             bool floor = false;
-            Vector3 floorNormal = Vector3.Zero;
             for (int i = 0; i < MaxPushes && Deepest(space, probe, offA, offB, radius, out var contact); i++)
             {
                 probe += contact.Normal * contact.Depth;
-                if (IsFloor(contact.Normal, up))
-                {
-                    floor = true;
-                    floorNormal = contact.Normal;
-                }
+                if (IsFloor(contact.Normal, up)) floor = true;
             }
             if (!floor) return;
             pos = probe;
             _onFloor = true;
-            _floorNormal = floorNormal;
             return;
         }
     }
@@ -136,13 +123,7 @@ public partial class CharacterBody3D : PhysicsBody3D
 
     private void Classify(Vector3 normal, Vector3 up)
     {
-        if (IsFloor(normal, up))
-        {
-            _onFloor = true;
-            _floorNormal = normal;
-        }
-        else if (IsFloor(normal, -up)) _onCeiling = true;
-        else _onWall = true;
+        if (IsFloor(normal, up)) _onFloor = true;
     }
 
     // The capsule's segment ends relative to the body's origin, in world axes.

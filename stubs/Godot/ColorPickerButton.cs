@@ -6,10 +6,6 @@ namespace Godot;
 
 public partial class ColorPickerButton : Button
 {
-    public new class SignalName : Button.SignalName
-    {
-        public static readonly StringName ColorChanged = "color_changed";
-    }
 
     public delegate void ColorChangedEventHandler(Color color);
 

@@ -41,14 +41,6 @@ public partial class Control : CanvasItem
 
     public enum GrowDirection : long { Begin = 0, End = 1, Both = 2 }
 
-    public enum Anchor : long { Begin = 0, End = 1 }
-
-    public enum CursorShape : long
-    {
-        Arrow = 0, Ibeam = 1, PointingHand = 2, Cross = 3, Wait = 4, Busy = 5, Drag = 6, CanDrop = 7, Forbidden = 8,
-        Vsize = 9, Hsize = 10, Bdiagsize = 11, Fdiagsize = 12, Move = 13, Vsplit = 14, Hsplit = 15, Help = 16,
-    }
-
     public delegate void GuiInputEventHandler(InputEvent @event);
 
     public event Action? Resized;
@@ -84,25 +76,15 @@ public partial class Control : CanvasItem
     public GrowDirection GrowHorizontal { get; set; } = GrowDirection.End;
     public GrowDirection GrowVertical { get; set; } = GrowDirection.End;
     public float Rotation { get; set; }
-    public float RotationDegrees
-    {
-        get => Rotation * 180f / MathF.PI;
-        set => Rotation = value * MathF.PI / 180f;
-    }
     public Vector2 Scale { get; set; } = Vector2.One;
-    public Vector2 PivotOffset { get; set; }
     public float SizeFlagsStretchRatio { get; set; } = 1f;
     public string TooltipText { get; set; } = "";
     public NodePath FocusNeighborLeft { get; set; } = new();
     public NodePath FocusNeighborTop { get; set; } = new();
     public NodePath FocusNeighborRight { get; set; } = new();
     public NodePath FocusNeighborBottom { get; set; } = new();
-    public NodePath FocusNext { get; set; } = new();
-    public NodePath FocusPrevious { get; set; } = new();
     public FocusModeEnum FocusMode { get; set; } = FocusModeEnum.None;
     public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
-    public bool MouseForcePassScrollEvents { get; set; } = true;
-    public CursorShape MouseDefaultCursorShape { get; set; }
     public StringName ThemeTypeVariation { get; set; } = new();
 
     private Theme? _theme;
@@ -141,9 +123,6 @@ public partial class Control : CanvasItem
         }
     }
 
-    public void SetCustomMinimumSize(Vector2 size) => CustomMinimumSize = size;
-    public Vector2 GetCustomMinimumSize() => _customMinimumSize;
-
     // ---- anchors and offsets ----
 
     public float AnchorLeft { get => _anchor[0]; set => SetAnchorValue(0, value); }
@@ -180,12 +159,6 @@ public partial class Control : CanvasItem
         _anchor[i] = anchor;
         CheckResized();
     }
-
-    public float GetAnchor(Side side) => _anchor[(int)side];
-
-    public void SetOffset(Side side, float offset) => SetOffsetValue((int)side, offset);
-
-    public float GetOffset(Side offset) => _offset[(int)offset];
 
     // The rectangle the anchors refer to.
     public Vector2 GetParentAreaSize()
@@ -264,29 +237,6 @@ public partial class Control : CanvasItem
         SetRectFromParent(new Vector2(x, y), new Vector2(Math.Max(size.X, min.X), Math.Max(size.Y, min.Y)));
     }
 
-    public void ResetSize() => SetSize(Vector2.Zero);
-
-    public void SetBegin(Vector2 position)
-    {
-        var area = GetParentAreaSize();
-        _offset[0] = position.X - _anchor[0] * area.X;
-        _offset[1] = position.Y - _anchor[1] * area.Y;
-        CheckResized();
-    }
-
-    public void SetEnd(Vector2 position)
-    {
-        var area = GetParentAreaSize();
-        _offset[2] = position.X - _anchor[2] * area.X;
-        _offset[3] = position.Y - _anchor[3] * area.Y;
-        CheckResized();
-    }
-
-    public Vector2 GetBegin() => new(_offset[0], _offset[1]);
-    public Vector2 GetEnd() => new(_offset[2], _offset[3]);
-    public Vector2 GetPosition() => Position;
-    public Vector2 GetSize() => Size;
-
     public Vector2 GetGlobalPosition()
     {
         var pos = Position;
@@ -299,12 +249,6 @@ public partial class Control : CanvasItem
         var parentPos = !TopLevel && ParentInternal is Control parent ? parent.GetGlobalPosition() : Vector2.Zero;
         SetPosition(position - parentPos, keepOffsets);
     }
-
-    public Vector2 GetScreenPosition() => GetGlobalPosition();
-
-    public Rect2 GetRect() => ComputedRect();
-
-    public Rect2 GetGlobalRect() => new(GetGlobalPosition(), Size);
 
     internal override Vector2 GlobalOrigin => GetGlobalPosition();
 
@@ -519,23 +463,10 @@ public partial class Control : CanvasItem
     public void AddThemeColorOverride(StringName name, Color color) { _colorOverrides[name] = color; QueueRedraw(); }
     public void AddThemeConstantOverride(StringName name, int constant) { _constantOverrides[name] = constant; UpdateMinimumSize(); }
     public void AddThemeFontSizeOverride(StringName name, int fontSize) { _fontSizeOverrides[name] = fontSize; UpdateMinimumSize(); }
-    public void AddThemeFontOverride(StringName name, Font font) { _fontOverrides[name] = font; UpdateMinimumSize(); }
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) { _styleboxOverrides[name] = stylebox; UpdateMinimumSize(); }
-    public void AddThemeIconOverride(StringName name, Texture2D texture) { _iconOverrides[name] = texture; UpdateMinimumSize(); }
 
     public void RemoveThemeColorOverride(StringName name) { _colorOverrides.Remove(name); QueueRedraw(); }
-    public void RemoveThemeConstantOverride(StringName name) { _constantOverrides.Remove(name); UpdateMinimumSize(); }
     public void RemoveThemeFontSizeOverride(StringName name) { _fontSizeOverrides.Remove(name); UpdateMinimumSize(); }
-    public void RemoveThemeFontOverride(StringName name) { _fontOverrides.Remove(name); UpdateMinimumSize(); }
-    public void RemoveThemeStyleboxOverride(StringName name) { _styleboxOverrides.Remove(name); UpdateMinimumSize(); }
-    public void RemoveThemeIconOverride(StringName name) { _iconOverrides.Remove(name); UpdateMinimumSize(); }
-
-    public bool HasThemeColorOverride(StringName name) => _colorOverrides.ContainsKey(name);
-    public bool HasThemeConstantOverride(StringName name) => _constantOverrides.ContainsKey(name);
-    public bool HasThemeFontSizeOverride(StringName name) => _fontSizeOverrides.ContainsKey(name);
-    public bool HasThemeFontOverride(StringName name) => _fontOverrides.ContainsKey(name);
-    public bool HasThemeStyleboxOverride(StringName name) => _styleboxOverrides.ContainsKey(name);
-    public bool HasThemeIconOverride(StringName name) => _iconOverrides.ContainsKey(name);
 
     // Theme type names tried for this control: the variation, then the engine classes up to Control.
     private IEnumerable<string> ThemeTypes(StringName? themeType)
@@ -572,12 +503,6 @@ public partial class Control : CanvasItem
         return false;
     }
 
-    public Color GetThemeColor(StringName name, StringName? themeType = null)
-    {
-        if ((themeType == null || themeType.IsEmpty) && _colorOverrides.TryGetValue(name, out var c)) return c;
-        return FindInThemes(name, themeType, (t, ty) => t.HasColor(name, ty), (t, ty) => t.GetColor(name, ty), out Color v) ? v : new Color(0, 0, 0, 1);
-    }
-
     public int GetThemeConstant(StringName name, StringName? themeType = null)
     {
         if ((themeType == null || themeType.IsEmpty) && _constantOverrides.TryGetValue(name, out var c)) return c;
@@ -607,21 +532,6 @@ public partial class Control : CanvasItem
             ? v : ThemeDB.FallbackStylebox;
     }
 
-    public Texture2D GetThemeIcon(StringName name, StringName? themeType = null)
-    {
-        if ((themeType == null || themeType.IsEmpty) && _iconOverrides.TryGetValue(name, out var c)) return c;
-        return FindInThemes(name, themeType, (t, ty) => t.HasIcon(name, ty), (t, ty) => t.GetIcon(name, ty), out Texture2D v) ? v : null!;
-    }
-
-    public bool HasThemeColor(StringName name, StringName? themeType = null) =>
-        _colorOverrides.ContainsKey(name) || FindInThemes(name, themeType, (t, ty) => t.HasColor(name, ty), (t, ty) => true, out bool _);
-
-    public bool HasThemeConstant(StringName name, StringName? themeType = null) =>
-        _constantOverrides.ContainsKey(name) || FindInThemes(name, themeType, (t, ty) => t.HasConstant(name, ty), (t, ty) => true, out bool _);
-
-    public bool HasThemeStylebox(StringName name, StringName? themeType = null) =>
-        _styleboxOverrides.ContainsKey(name) || FindInThemes(name, themeType, (t, ty) => t.HasStylebox(name, ty), (t, ty) => true, out bool _);
-
     public Font GetThemeDefaultFont()
     {
         foreach (var theme in ThemesUpTree())
@@ -629,10 +539,4 @@ public partial class Control : CanvasItem
         return ThemeDB.FallbackFont;
     }
 
-    public int GetThemeDefaultFontSize()
-    {
-        foreach (var theme in ThemesUpTree())
-            if (theme.HasDefaultFontSize()) return theme.DefaultFontSize;
-        return ThemeDB.FallbackFontSize;
-    }
 }

@@ -31,16 +31,6 @@ public static partial class DisplayServer
 
     public static void ClipboardSet(string clipboard) => _clipboard = clipboard ?? "";
 
-    public static string ClipboardGet() => _clipboard;
-
-    public static bool IsTouchscreenAvailable() => false;
-
-    public static Vector2I ScreenGetSize(int screen = -1) => new(1920, 1080);
-
-    public static int ScreenGetDpi(int screen = -1) => 96;
-
-    public static float ScreenGetScale(int screen = -1) => 1f;
-
     public static Vector2I WindowGetSize(int windowId = 0) => SceneTree.Current?.Root.Size ?? _size;
 
     public static void WindowSetSize(Vector2I size, int windowId = 0)
@@ -56,11 +46,4 @@ public static partial class DisplayServer
 
     public static void WindowSetVsyncMode(VSyncMode vsyncMode, int windowId = 0) => _vsync = vsyncMode;
 
-    public static VSyncMode WindowGetVsyncMode(int windowId = 0) => _vsync;
-
-    public static void WindowSetTitle(string title, int windowId = 0)
-    {
-        var root = SceneTree.Current?.Root;
-        if (root != null) root.Title = title;
-    }
 }

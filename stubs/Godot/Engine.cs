@@ -9,8 +9,6 @@ public static partial class Engine
     private static readonly Dictionary<string, GodotObject> Singletons = new();
 
     public static int MaxFps { get; set; }
-    public static double TimeScale { get; set; } = 1.0;
-    public static int PhysicsTicksPerSecond { get; set; } = 60;
 
     public static bool HasSingleton(StringName name)
     {
@@ -25,16 +23,6 @@ public static partial class Engine
         return null!;
     }
 
-    public static void RegisterSingleton(StringName name, GodotObject instance)
-    {
-        lock (Singletons) Singletons[name] = instance;
-    }
-
-    public static void UnregisterSingleton(StringName name)
-    {
-        lock (Singletons) Singletons.Remove(name);
-    }
-
     public static bool IsEditorHint() => false;
 
     // Frames per second of the running tree, from the length of its last frame.
@@ -44,7 +32,4 @@ public static partial class Engine
         return d > 0 ? 1.0 / d : 0;
     }
 
-    public static ulong GetProcessFrames() => (ulong)(SceneTree.Current?.FrameCount ?? 0);
-
-    public static ulong GetPhysicsFrames() => (ulong)(SceneTree.Current?.FrameCount ?? 0);
 }

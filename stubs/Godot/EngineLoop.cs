@@ -16,12 +16,6 @@ public static class EngineLoop
     private static SceneTree? _tree;
     private static int _exceptionCount;
 
-    // The tree last started (or made current).
-    public static SceneTree? Tree => _tree;
-
-    // Exit code given to SceneTree.Quit on the tree last started.
-    public static int ExitCode => _tree?.ExitCode ?? 0;
-
     public static SceneTree Start(string[] cmdlineArgs, string[] userArgs)
     {
         Input.ResetState();
@@ -43,9 +37,6 @@ public static class EngineLoop
         SceneTree.SetDefault(tree);
     }
 
-    public static bool Iteration(double delta) =>
-        Iteration(_tree ?? throw new InvalidOperationException("EngineLoop.Start was not called."), delta);
-
     public static bool Iteration(SceneTree tree, double delta)
     {
         MultiplayerApi.HookFrames(tree);
@@ -58,27 +49,6 @@ public static class EngineLoop
 
     // Runs the pending deferred calls and frees without advancing time.
     public static void Flush(SceneTree tree) => tree.Flush();
-
-    // ---- what the operating system would tell the game ----
-
-    public static void SetFeatures(params string[] tags)
-    {
-        lock (OS.Features)
-        {
-            OS.Features.Clear();
-            foreach (var t in OS.DefaultFeatures().Concat(tags)) OS.Features.Add(t);
-        }
-    }
-
-    public static void AddFeature(string tag)
-    {
-        lock (OS.Features) OS.Features.Add(tag);
-    }
-
-    public static void RemoveFeature(string tag)
-    {
-        lock (OS.Features) OS.Features.Remove(tag);
-    }
 
     // res:// and user:// folders (default: see ProjectSettings).
     public static string ProjectRoot
@@ -94,42 +64,6 @@ public static class EngineLoop
         {
             System.IO.Directory.CreateDirectory(value);
             ProjectSettings.UserDir = value;
-        }
-    }
-
-    public static void SetJoypadConnected(int device, string name, bool connected) =>
-        Input.SetJoypadConnected(device, name, connected);
-
-    // The window's close button: every node gets NotificationWMCloseRequest, then the tree quits
-    // when SceneTree.AutoAcceptQuit is on.
-    public static void RequestClose(SceneTree tree)
-    {
-        SendNotification(tree, (int)Node.NotificationWMCloseRequest);
-        tree.Root.EmitCloseRequested();
-        if (tree.AutoAcceptQuit) tree.Quit();
-    }
-
-    // The system back button (mobile).
-    public static void RequestGoBack(SceneTree tree)
-    {
-        SendNotification(tree, (int)Node.NotificationWMGoBackRequest);
-        tree.Root.EmitGoBackRequested();
-        if (tree.QuitOnGoBack) tree.Quit();
-    }
-
-    public static void SendNotification(SceneTree tree, int what)
-    {
-        foreach (var n in tree.AllNodes())
-        {
-            if (n.IsFreed) continue;
-            try
-            {
-                n._Notification(what);
-            }
-            catch (Exception e)
-            {
-                ReportException(e);
-            }
         }
     }
 

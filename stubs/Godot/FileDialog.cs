@@ -6,10 +6,6 @@ namespace Godot;
 
 public partial class FileDialog : ConfirmationDialog
 {
-    public new class SignalName : ConfirmationDialog.SignalName
-    {
-        public static readonly StringName FileSelected = "file_selected";
-    }
 
     public enum FileModeEnum : long { OpenFile = 0, OpenFiles = 1, OpenDir = 2, OpenAny = 3, SaveFile = 4 }
 

@@ -37,5 +37,4 @@ public partial class Font : Resource
         return new Vector2(w, lines.Length * GetHeight(fontSize));
     }
 
-    public Vector2 GetCharSize(long @char, int fontSize) => new(MathF.Round(fontSize * 0.55f), GetHeight(fontSize));
 }

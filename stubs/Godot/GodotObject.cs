@@ -37,8 +37,6 @@ public partial class GodotObject : IDisposable
 
     public virtual void _Notification(int what) { }
 
-    public void Notification(int what, bool reversed = false) => _Notification(what);
-
     public void Free()
     {
         if (IsFreed) return;
@@ -172,11 +170,6 @@ public partial class GodotObject : IDisposable
         return false;
     }
 
-    public void SetDeferred(StringName property, Variant value)
-    {
-        SceneTree.QueueDeferred(this, () => Set(property, value));
-    }
-
     // Engine property names (snake_case, as tweens use them) map to the C# member names.
     private static string PascalCase(string name)
     {
@@ -228,8 +221,6 @@ public partial class GodotObject : IDisposable
     }
 
     public void Set(StringName property, Variant value) => SetMemberValue(this, property, value);
-
-    public Variant Get(StringName property) => Variant.FromObject(GetMemberValue(this, property));
 
     public void SetIndexed(NodePath propertyPath, Variant value)
     {
@@ -289,13 +280,6 @@ public partial class GodotObject : IDisposable
 
     public bool HasSignal(StringName signal) =>
         FindEvent(GetType(), signal) != null || (_connections != null && _connections.ContainsKey(signal));
-
-    public void AddUserSignal(string signal, Collections.Array? arguments = null)
-    {
-        (_connections ??= new()).TryAdd(signal, new List<Callable>());
-    }
-
-    public bool HasUserSignal(StringName signal) => _connections != null && _connections.ContainsKey(signal);
 
     public Error Connect(StringName signal, Callable callable, uint flags = 0)
     {

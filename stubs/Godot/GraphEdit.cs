@@ -7,13 +7,6 @@ namespace Godot;
 
 public partial class GraphEdit : Control
 {
-    public new class SignalName : Control.SignalName
-    {
-        public static readonly StringName ConnectionRequest = "connection_request";
-        public static readonly StringName DisconnectionRequest = "disconnection_request";
-        public static readonly StringName DeleteNodesRequest = "delete_nodes_request";
-        public static readonly StringName NodeSelected = "node_selected";
-    }
 
     public delegate void ConnectionRequestEventHandler(StringName fromNode, long fromPort, StringName toNode, long toPort);
     public delegate void DisconnectionRequestEventHandler(StringName fromNode, long fromPort, StringName toNode, long toPort);

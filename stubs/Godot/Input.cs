@@ -37,25 +37,10 @@ public static partial class Input
     private static bool _delivering;
 
     public static MouseModeEnum MouseMode { get; set; }
-    public static bool UseAccumulatedInput { get; set; } = true;
-    public static bool EmulateMouseFromTouch { get; set; } = true;
-    public static bool EmulateTouchFromMouse { get; set; }
 
     internal static Vector2 MousePosition { get; set; }
 
-    public static void SetMouseMode(MouseModeEnum mode) => MouseMode = mode;
-    public static MouseModeEnum GetMouseMode() => MouseMode;
-
     private static long Frame => SceneTree.Current?.FrameCount ?? 0;
-
-    // ---- queries ----
-
-    public static bool IsAnythingPressed()
-    {
-        lock (Lock)
-            return KeysPressed.Count > 0 || MouseButtonsPressed.Count > 0 || JoyButtonsPressed.Values.Any(s => s.Count > 0)
-                || ActionStates.Values.Any(a => a.pressed);
-    }
 
     public static bool IsKeyPressed(Key keycode)
     {
@@ -75,17 +60,6 @@ public static partial class Input
     internal static bool AnyMouseButtonPressed()
     {
         lock (Lock) return MouseButtonsPressed.Count > 0;
-    }
-
-    public static MouseButtonMask GetMouseButtonMask()
-    {
-        lock (Lock)
-        {
-            MouseButtonMask mask = 0;
-            foreach (var b in MouseButtonsPressed)
-                if (b is > 0 and <= MouseButton.Middle) mask |= (MouseButtonMask)(1L << ((int)b - 1));
-            return mask;
-        }
     }
 
     public static bool IsJoyButtonPressed(int device, JoyButton button)
@@ -112,58 +86,6 @@ public static partial class Input
     {
         lock (Lock) return Joypads.ContainsKey(device);
     }
-
-    public static bool IsActionPressed(StringName action, bool exactMatch = false)
-    {
-        lock (Lock) return ActionStates.TryGetValue(action, out var a) && a.pressed;
-    }
-
-    public static bool IsActionJustPressed(StringName action, bool exactMatch = false)
-    {
-        lock (Lock) return ActionStates.TryGetValue(action, out var a) && a.pressed && a.frame == Frame;
-    }
-
-    public static bool IsActionJustReleased(StringName action, bool exactMatch = false)
-    {
-        lock (Lock) return ActionStates.TryGetValue(action, out var a) && !a.pressed && a.frame == Frame;
-    }
-
-    public static float GetActionStrength(StringName action, bool exactMatch = false)
-    {
-        lock (Lock) return ActionStates.TryGetValue(action, out var a) && a.pressed ? a.strength : 0f;
-    }
-
-    public static float GetActionRawStrength(StringName action, bool exactMatch = false) => GetActionStrength(action, exactMatch);
-
-    public static float GetAxis(StringName negativeAction, StringName positiveAction) =>
-        GetActionStrength(positiveAction) - GetActionStrength(negativeAction);
-
-    public static Vector2 GetVector(StringName negativeX, StringName positiveX, StringName negativeY, StringName positiveY, float deadzone = -1)
-    {
-        var v = new Vector2(GetAxis(negativeX, positiveX), GetAxis(negativeY, positiveY));
-        float len = v.Length();
-        return len > 1 ? v / len : v;
-    }
-
-    public static void ActionPress(StringName action, float strength = 1)
-    {
-        lock (Lock) ActionStates[action] = (true, strength, Frame);
-    }
-
-    public static void ActionRelease(StringName action)
-    {
-        lock (Lock) ActionStates[action] = (false, 0f, Frame);
-    }
-
-    public static void WarpMouse(Vector2 position) => MousePosition = position;
-
-    public static void StartJoyVibration(int device, float weakMagnitude, float strongMagnitude, float duration = 0) { }
-
-    public static void StopJoyVibration(int device) { }
-
-    public static void VibrateHandheld(int durationMs = 500, float amplitude = -1) { }
-
-    public static void FlushBufferedEvents() { }
 
     internal static void SetJoypadConnected(int device, string name, bool connected)
     {

@@ -215,13 +215,6 @@ public enum KeyModifierMask : long
     MaskGroupSwitch = 1073741824,
 }
 
-public enum KeyLocation : long
-{
-    Unspecified = 0,
-    Left = 1,
-    Right = 2,
-}
-
 public enum MouseButton : long
 {
     None = 0,
@@ -234,16 +227,6 @@ public enum MouseButton : long
     WheelRight = 7,
     Xbutton1 = 8,
     Xbutton2 = 9,
-}
-
-[Flags]
-public enum MouseButtonMask : long
-{
-    Left = 1,
-    Right = 2,
-    Middle = 4,
-    MbXbutton1 = 128,
-    MbXbutton2 = 256,
 }
 
 public enum JoyButton : long

@@ -11,13 +11,8 @@ public partial class InputEvent : Resource
 
     public int Device { get; set; }
 
-    public int GetDevice() => Device;
-
     public bool IsPressed() => PressedCore();
-    public bool IsReleased() => !PressedCore() && IsActionTypeCore();
     public bool IsEcho() => EchoCore();
-    public bool IsCanceled() => false;
-    public bool IsActionType() => IsActionTypeCore();
 
     internal virtual bool PressedCore() => false;
     internal virtual bool EchoCore() => false;
@@ -27,30 +22,22 @@ public partial class InputEvent : Resource
     // Whether this event is the same input as the bound event (ignoring pressed state).
     internal virtual bool SameInput(InputEvent bound, bool exactMatch) => false;
 
-    public bool IsMatch(InputEvent @event, bool exactMatch = true) => @event != null && SameInput(@event, exactMatch);
-
     public bool IsAction(StringName action, bool exactMatch = false) => InputMap.EventIsAction(this, action, exactMatch);
 
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
         IsAction(action, exactMatch) && InputMap.EventPressedFor(this, action) && (allowEcho || !IsEcho());
 
-    public bool IsActionReleased(StringName action, bool exactMatch = false) =>
-        IsAction(action, exactMatch) && !InputMap.EventPressedFor(this, action);
-
     public float GetActionStrength(StringName action, bool exactMatch = false) =>
         IsAction(action, exactMatch) && InputMap.EventPressedFor(this, action) ? StrengthCore() : 0f;
 
-    public string AsText() => GetType().Name;
 }
 
 public partial class InputEventFromWindow : InputEvent
 {
-    public long WindowId { get; set; }
 }
 
 public partial class InputEventWithModifiers : InputEventFromWindow
 {
-    public bool CommandOrControlAutoremap { get; set; }
     public bool AltPressed { get; set; }
     public bool ShiftPressed { get; set; }
     public bool CtrlPressed { get; set; }
@@ -69,7 +56,6 @@ public partial class InputEventKey : InputEventWithModifiers
     public Key PhysicalKeycode { get; set; }
     public Key KeyLabel { get; set; }
     public long Unicode { get; set; }
-    public KeyLocation Location { get; set; }
     public bool Echo { get; set; }
 
     internal override bool PressedCore() => Pressed;
@@ -86,13 +72,10 @@ public partial class InputEventKey : InputEventWithModifiers
         return same && (!exactMatch || SameModifiers(k));
     }
 
-    public string AsTextKeycode() => OS.GetKeycodeString(Keycode);
-    public string AsTextPhysicalKeycode() => OS.GetKeycodeString(PhysicalKeycode);
 }
 
 public partial class InputEventMouse : InputEventWithModifiers
 {
-    public MouseButtonMask ButtonMask { get; set; }
     public Vector2 Position { get; set; }
     public Vector2 GlobalPosition { get; set; }
 }
@@ -101,11 +84,8 @@ public partial class InputEventMouseButton : InputEventMouse
 {
     public InputEventMouseButton() { }
 
-    public float Factor { get; set; } = 1f;
     public MouseButton ButtonIndex { get; set; }
-    public bool Canceled { get; set; }
     public bool Pressed { get; set; }
-    public bool DoubleClick { get; set; }
 
     internal override bool PressedCore() => Pressed;
     internal override bool IsActionTypeCore() => true;
@@ -118,13 +98,7 @@ public partial class InputEventMouseMotion : InputEventMouse
 {
     public InputEventMouseMotion() { }
 
-    public Vector2 Tilt { get; set; }
-    public float Pressure { get; set; }
-    public bool PenInverted { get; set; }
     public Vector2 Relative { get; set; }
-    public Vector2 ScreenRelative { get; set; }
-    public Vector2 Velocity { get; set; }
-    public Vector2 ScreenVelocity { get; set; }
 }
 
 public partial class InputEventJoypadButton : InputEvent
@@ -132,7 +106,6 @@ public partial class InputEventJoypadButton : InputEvent
     public InputEventJoypadButton() { }
 
     public JoyButton ButtonIndex { get; set; }
-    public float Pressure { get; set; }
     public bool Pressed { get; set; }
 
     internal override bool PressedCore() => Pressed;
@@ -163,9 +136,7 @@ public partial class InputEventScreenTouch : InputEventFromWindow
 
     public int Index { get; set; }
     public Vector2 Position { get; set; }
-    public bool Canceled { get; set; }
     public bool Pressed { get; set; }
-    public bool DoubleTap { get; set; }
 
     internal override bool PressedCore() => Pressed;
 }
@@ -175,14 +146,8 @@ public partial class InputEventScreenDrag : InputEventFromWindow
     public InputEventScreenDrag() { }
 
     public int Index { get; set; }
-    public Vector2 Tilt { get; set; }
-    public float Pressure { get; set; }
-    public bool PenInverted { get; set; }
     public Vector2 Position { get; set; }
     public Vector2 Relative { get; set; }
-    public Vector2 ScreenRelative { get; set; }
-    public Vector2 Velocity { get; set; }
-    public Vector2 ScreenVelocity { get; set; }
 }
 
 public partial class InputEventAction : InputEvent
@@ -192,7 +157,6 @@ public partial class InputEventAction : InputEvent
     public StringName Action { get; set; } = new();
     public bool Pressed { get; set; }
     public float Strength { get; set; } = 1f;
-    public int EventIndex { get; set; } = -1;
 
     internal override bool PressedCore() => Pressed;
     internal override bool IsActionTypeCore() => true;

@@ -35,26 +35,6 @@ public static partial class InputMap
         }
     }
 
-    public static void EraseAction(StringName action)
-    {
-        lock (Lock) Actions.Remove(action);
-    }
-
-    public static Collections.Array<StringName> GetActions()
-    {
-        lock (Lock) return new(Actions.Keys.Select(k => new StringName(k)).ToArray());
-    }
-
-    public static void ActionSetDeadzone(StringName action, float deadzone)
-    {
-        lock (Lock) if (Actions.TryGetValue(action, out var a)) a.Deadzone = deadzone;
-    }
-
-    public static float ActionGetDeadzone(StringName action)
-    {
-        lock (Lock) return Actions.TryGetValue(action, out var a) ? a.Deadzone : 0f;
-    }
-
     public static void ActionAddEvent(StringName action, InputEvent @event)
     {
         lock (Lock)
@@ -66,16 +46,6 @@ public static partial class InputMap
             }
             if (!a.Events.Any(e => @event.SameInput(e, true))) a.Events.Add(@event);
         }
-    }
-
-    public static bool ActionHasEvent(StringName action, InputEvent @event)
-    {
-        lock (Lock) return Actions.TryGetValue(action, out var a) && a.Events.Any(e => @event.SameInput(e, true));
-    }
-
-    public static void ActionEraseEvent(StringName action, InputEvent @event)
-    {
-        lock (Lock) if (Actions.TryGetValue(action, out var a)) a.Events.RemoveAll(e => @event.SameInput(e, true));
     }
 
     public static void ActionEraseEvents(StringName action)
@@ -93,8 +63,6 @@ public static partial class InputMap
         if (@event is InputEventAction ia) return ia.Action == action;
         lock (Lock) return Actions.TryGetValue(action, out var a) && a.Events.Any(e => @event.SameInput(e, exactMatch));
     }
-
-    public static void LoadFromProjectSettings() { }
 
     // Pressed as seen by this action (axis motion counts once past the action's deadzone).
     internal static bool EventPressedFor(InputEvent @event, StringName action)

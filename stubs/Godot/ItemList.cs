@@ -8,11 +8,6 @@ namespace Godot;
 
 public partial class ItemList : Control
 {
-    public new class SignalName : Control.SignalName
-    {
-        public static readonly StringName ItemSelected = "item_selected";
-        public static readonly StringName MultiSelected = "multi_selected";
-    }
 
     public enum SelectModeEnum : long { Single = 0, Multi = 1, Toggle = 2 }
 

@@ -11,61 +11,40 @@ public static class Mathf
 
     public static int Abs(int s) => Math.Abs(s);
     public static float Abs(float s) => MathF.Abs(s);
-    public static double Abs(double s) => Math.Abs(s);
 
     public static float Acos(float s) => MathF.Acos(s);
-    public static double Acos(double s) => Math.Acos(s);
 
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static double Atan2(double y, double x) => Math.Atan2(y, x);
 
     public static float Cos(float s) => MathF.Cos(s);
-    public static double Cos(double s) => Math.Cos(s);
     public static float Sin(float s) => MathF.Sin(s);
     public static double Sin(double s) => Math.Sin(s);
 
     public static float Exp(float s) => MathF.Exp(s);
-    public static double Exp(double s) => Math.Exp(s);
     public static float Pow(float x, float y) => MathF.Pow(x, y);
-    public static double Pow(double x, double y) => Math.Pow(x, y);
     public static float Sqrt(float s) => MathF.Sqrt(s);
-    public static double Sqrt(double s) => Math.Sqrt(s);
 
     public static float Floor(float s) => MathF.Floor(s);
-    public static double Floor(double s) => Math.Floor(s);
     public static float Round(float s) => MathF.Round(s);
-    public static double Round(double s) => Math.Round(s);
     public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
-    public static int CeilToInt(double s) => (int)Math.Ceiling(s);
     public static int FloorToInt(float s) => (int)MathF.Floor(s);
-    public static int FloorToInt(double s) => (int)Math.Floor(s);
     public static int RoundToInt(float s) => (int)MathF.Round(s);
-    public static int RoundToInt(double s) => (int)Math.Round(s);
 
-    public static int Sign(int s) => Math.Sign(s);
     public static int Sign(float s) => Math.Sign(s);
-    public static int Sign(double s) => Math.Sign(s);
 
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
 
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static double Max(double a, double b) => a > b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Min(float a, float b) => a < b ? a : b;
-    public static double Min(double a, double b) => a < b ? a : b;
 
     public static float DegToRad(float deg) => deg * (Pi / 180f);
-    public static double DegToRad(double deg) => deg * (Math.PI / 180.0);
     public static float RadToDeg(float rad) => rad * (180f / Pi);
-    public static double RadToDeg(double rad) => rad * (180.0 / Math.PI);
 
     public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
-    public static double Lerp(double from, double to, double weight) => from + (to - from) * weight;
     public static float InverseLerp(float from, float to, float weight) => (weight - from) / (to - from);
-    public static double InverseLerp(double from, double to, double weight) => (weight - from) / (to - from);
 
     public static float SmoothStep(float from, float to, float weight)
     {
@@ -74,16 +53,7 @@ public static class Mathf
         return x * x * (3f - 2f * x);
     }
 
-    public static double SmoothStep(double from, double to, double weight)
-    {
-        if (IsEqualApprox(from, to)) return from;
-        double x = Clamp((weight - from) / (to - from), 0.0, 1.0);
-        return x * x * (3.0 - 2.0 * x);
-    }
-
     public static float MoveToward(float from, float to, float delta)
-        => Math.Abs(to - from) <= delta ? to : from + Math.Sign(to - from) * delta;
-    public static double MoveToward(double from, double to, double delta)
         => Math.Abs(to - from) <= delta ? to : from + Math.Sign(to - from) * delta;
 
     // Shortest signed angle from 'from' to 'to', in -Pi..Pi.
@@ -93,21 +63,7 @@ public static class Mathf
         return (2f * d) % Tau - d;
     }
 
-    public static double AngleDifference(double from, double to)
-    {
-        double d = (to - from) % (2.0 * Math.PI);
-        return (2.0 * d) % (2.0 * Math.PI) - d;
-    }
-
     public static float LerpAngle(float from, float to, float weight) => from + AngleDifference(from, to) * weight;
-    public static double LerpAngle(double from, double to, double weight) => from + AngleDifference(from, to) * weight;
-
-    public static int PosMod(int a, int b)
-    {
-        int c = a % b;
-        if ((c < 0 && b > 0) || (c > 0 && b < 0)) c += b;
-        return c;
-    }
 
     public static float PosMod(float a, float b)
     {
@@ -116,29 +72,10 @@ public static class Mathf
         return c;
     }
 
-    public static double PosMod(double a, double b)
-    {
-        double c = a % b;
-        if ((c < 0 && b > 0) || (c > 0 && b < 0)) c += b;
-        return c;
-    }
-
-    public static int Wrap(int value, int min, int max)
-    {
-        int range = max - min;
-        return range == 0 ? min : min + PosMod(value - min, range);
-    }
-
     public static float Wrap(float value, float min, float max)
     {
         float range = max - min;
         return IsZeroApprox(range) ? min : min + PosMod(value - min, range);
-    }
-
-    public static double Wrap(double value, double min, double max)
-    {
-        double range = max - min;
-        return Math.Abs(range) < Epsilon ? min : min + PosMod(value - min, range);
     }
 
     public static bool IsEqualApprox(float a, float b)
@@ -147,14 +84,7 @@ public static class Mathf
         return IsEqualApprox(a, b, Math.Max(Epsilon * Math.Abs(a), Epsilon));
     }
 
-    public static bool IsEqualApprox(double a, double b)
-    {
-        if (a == b) return true;
-        return IsEqualApprox(a, b, Math.Max(Epsilon * Math.Abs(a), Epsilon));
-    }
-
     public static bool IsEqualApprox(float a, float b, float tolerance) => a == b || Math.Abs(a - b) < tolerance;
-    public static bool IsEqualApprox(double a, double b, double tolerance) => a == b || Math.Abs(a - b) < tolerance;
 
     internal static bool IsZeroApprox(float s) => Math.Abs(s) < Epsilon;
 }

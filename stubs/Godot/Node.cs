@@ -54,7 +54,6 @@ public partial class Node : GodotObject
     private HashSet<StringName>? _groups;
     private ProcessModeEnum _processMode = ProcessModeEnum.Inherit;
     private bool? _processEnabled;
-    private bool? _physicsProcessEnabled;
     private InternalMode _internalMode;
     private bool _queuedForDeletion;
 
@@ -81,9 +80,6 @@ public partial class Node : GodotObject
             _name = n;
         }
     }
-
-    public void SetName(string name) => Name = name;
-    public StringName GetName() => _name;
 
     private static string ValidName(string n)
     {
@@ -191,15 +187,6 @@ public partial class Node : GodotObject
         return list[idx];
     }
 
-    public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (T)(object)GetChild(idx, includeInternal);
-
-    public T GetChildOrNull<T>(int idx, bool includeInternal = false) where T : class
-    {
-        var list = ChildList(includeInternal);
-        if (idx < 0) idx += list.Count;
-        return idx >= 0 && idx < list.Count ? list[idx] as T : null!;
-    }
-
     public int GetIndex(bool includeInternal = false) =>
         _parent == null ? -1 : _parent.ChildList(includeInternal || _internalMode != InternalMode.Disabled).IndexOf(this);
 
@@ -212,10 +199,6 @@ public partial class Node : GodotObject
     }
 
     public Node GetParent() => _parent!;
-
-    public T GetParent<T>() where T : class => (T)(object)_parent!;
-
-    public T GetParentOrNull<T>() where T : class => (_parent as T)!;
 
     public bool IsAncestorOf(Node node)
     {
@@ -238,8 +221,6 @@ public partial class Node : GodotObject
         parts.Reverse();
         return new NodePath("/" + string.Join("/", parts));
     }
-
-    public bool HasNode(NodePath path) => Resolve(path) != null;
 
     public Node GetNode(NodePath path)
     {
@@ -344,15 +325,9 @@ public partial class Node : GodotObject
 
     public bool IsInGroup(StringName group) => _groups != null && _groups.Contains(group);
 
-    public Collections.Array<StringName> GetGroups() => new(_groups?.ToArray() ?? System.Array.Empty<StringName>());
-
     // ---- tree membership ----
 
     public bool IsInsideTree() => _tree != null;
-
-    public bool IsNodeReady() => _readyDone;
-
-    public void RequestReady() => _readyDone = false;
 
     public SceneTree GetTree()
     {
@@ -375,8 +350,6 @@ public partial class Node : GodotObject
     }
 
     public MultiplayerApi Multiplayer => (_tree ?? SceneTree.Current)?.GetMultiplayer()!;
-
-    public MultiplayerApi GetMultiplayer() => Multiplayer;
 
     internal IReadOnlyList<Node> ChildrenInternal => _children;
     internal bool IsInsideTreeInternal => _tree != null;
@@ -473,8 +446,6 @@ public partial class Node : GodotObject
         tree.QueueDelete(this);
     }
 
-    public bool IsQueuedForDeletion() => _queuedForDeletion;
-
     internal override void FreeCore()
     {
         if (_freeing) return;
@@ -499,13 +470,9 @@ public partial class Node : GodotObject
         set => _processMode = value;
     }
 
-    public void SetProcessMode(ProcessModeEnum mode) => ProcessMode = mode;
-    public ProcessModeEnum GetProcessMode() => _processMode;
-
     public void SetProcess(bool enable) => _processEnabled = enable;
     public bool IsProcessing() => _processEnabled ?? Overrides(nameof(_Process));
-    public void SetPhysicsProcess(bool enable) => _physicsProcessEnabled = enable;
-    public bool IsPhysicsProcessing() => _physicsProcessEnabled ?? Overrides(nameof(_PhysicsProcess));
+    public bool IsPhysicsProcessing() => Overrides(nameof(_PhysicsProcess));
 
     internal ProcessModeEnum EffectiveProcessMode()
     {
@@ -545,9 +512,6 @@ public partial class Node : GodotObject
     public virtual void _ShortcutInput(InputEvent @event) { }
     public virtual void _UnhandledInput(InputEvent @event) { }
     public virtual void _UnhandledKeyInput(InputEvent @event) { }
-
-    public double GetProcessDeltaTime() => _tree?.LastProcessDelta ?? 0;
-    public double GetPhysicsProcessDeltaTime() => _tree?.LastPhysicsDelta ?? 0;
 
     // ---- tweens ----
 

@@ -149,5 +149,4 @@ public partial class Node3D : Node
 
     public Vector3 ToGlobal(Vector3 localPoint) => GlobalTransform * localPoint;
 
-    public Vector3 ToLocal(Vector3 globalPoint) => GlobalTransform.AffineInverse() * globalPoint;
 }

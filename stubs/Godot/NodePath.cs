@@ -10,14 +10,6 @@ public sealed class NodePath : IDisposable, IEquatable<NodePath?>
     public NodePath() { _path = ""; }
     public NodePath(string path) { _path = path ?? ""; }
 
-    public bool IsEmpty => _path.Length == 0;
-
-    public bool IsAbsolute() => _path.StartsWith('/');
-
-    public int GetNameCount() => Names().Length;
-
-    public string GetName(int idx) => Names()[idx];
-
     private string[] Names()
     {
         var p = _path;

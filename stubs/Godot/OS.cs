@@ -36,10 +36,6 @@ public static partial class OS
 
     public static int GetProcessId() => System.Environment.ProcessId;
 
-    public static int GetProcessorCount() => System.Environment.ProcessorCount;
-
-    public static string GetLocale() => "en";
-
     // The process's memory stands in for the engine's own allocations.
     public static ulong GetStaticMemoryUsage() => (ulong)System.Environment.WorkingSet;
 
@@ -48,18 +44,6 @@ public static partial class OS
         using var p = Process.GetCurrentProcess();
         return (ulong)p.PeakWorkingSet64;
     }
-
-    public static bool IsDebugBuild() => HasFeature("debug");
-
-    public static string GetUserDataDir() => ProjectSettings.GlobalizePath("user://");
-
-    public static bool HasEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) != null;
-
-    public static string GetEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) ?? "";
-
-    public static void SetEnvironment(string variable, string value) => System.Environment.SetEnvironmentVariable(variable, value);
-
-    public static void DelayMsec(int msec) => System.Threading.Thread.Sleep(msec);
 
     public static int CreateProcess(string path, string[] arguments, bool openConsole = false)
     {
@@ -74,50 +58,6 @@ public static partial class OS
         {
             GD.PushError($"Could not create child process: {path} ({e.Message})");
             return -1;
-        }
-    }
-
-    public static int Execute(string path, string[] arguments, Collections.Array? output = null, bool readStderr = false, bool openConsole = false)
-    {
-        try
-        {
-            var psi = new ProcessStartInfo(path) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = readStderr };
-            foreach (var a in arguments) psi.ArgumentList.Add(a);
-            using var p = Process.Start(psi)!;
-            string text = p.StandardOutput.ReadToEnd();
-            if (readStderr) text += p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            output?.Add(text);
-            return p.ExitCode;
-        }
-        catch (Exception)
-        {
-            return -1;
-        }
-    }
-
-    public static Error Kill(int pid)
-    {
-        try
-        {
-            Process.GetProcessById(pid).Kill();
-            return Error.Ok;
-        }
-        catch (Exception)
-        {
-            return Error.Failed;
-        }
-    }
-
-    public static bool IsProcessRunning(int pid)
-    {
-        try
-        {
-            return !Process.GetProcessById(pid).HasExited;
-        }
-        catch (Exception)
-        {
-            return false;
         }
     }
 

@@ -8,10 +8,6 @@ namespace Godot;
 
 public partial class Range : Control
 {
-    public new class SignalName : Control.SignalName
-    {
-        public static readonly StringName ValueChanged = "value_changed";
-    }
 
     public delegate void ValueChangedEventHandler(double value);
 

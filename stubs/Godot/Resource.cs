@@ -4,11 +4,8 @@ namespace Godot;
 public partial class Resource : RefCounted
 {
     public string ResourcePath { get; set; } = "";
-    public string ResourceName { get; set; } = "";
 
     public event System.Action? Changed;
-
-    public void EmitChanged() => Changed?.Invoke();
 
     // A shallow copy of the holder (sub-resources stay shared unless asked).
     public Resource Duplicate(bool subresources = false)

@@ -27,8 +27,6 @@ public static partial class ResourceLoader
         return File.Exists(full);
     }
 
-    public static bool HasCached(string path) => Cache.ContainsKey(ProjectSettings.GlobalizePath(path));
-
     public static Resource Load(string path, string typeHint = "", CacheMode cacheMode = CacheMode.Reuse)
     {
         var full = ProjectSettings.GlobalizePath(path);

@@ -41,12 +41,6 @@ public partial class RichTextLabel : Control
         UpdateMinimumSize();
     }
 
-    public void Clear()
-    {
-        _shown = "";
-        UpdateMinimumSize();
-    }
-
     public string GetParsedText() => BbcodeEnabled ? Regex.Replace(_shown, @"\[/?[a-z_]+(=[^\]]*)?( [^\]]*)?\]", "") : _shown;
 
     // With FitContent the label is as tall as its lines; otherwise it scrolls and needs no room.

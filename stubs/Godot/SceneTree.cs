@@ -7,15 +7,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-
 namespace Godot;
 
 public partial class MainLoop : GodotObject
 {
-    public virtual void _Initialize() { }
-    public virtual bool _PhysicsProcess(double delta) => false;
-    public virtual bool _Process(double delta) => false;
-    public virtual void _Finalize() { }
 }
 
 public partial class SceneTree : MainLoop
@@ -66,13 +61,9 @@ public partial class SceneTree : MainLoop
     }
 
     public Window Root => _root;
-    public Window GetRoot() => _root;
 
     public Node CurrentScene { get; set; } = null!;
-    public void SetCurrentScene(Node childNode) => CurrentScene = childNode;
-    public Node GetCurrentScene() => CurrentScene;
 
-    public bool AutoAcceptQuit { get; set; } = true;
     public bool QuitOnGoBack { get; set; } = true;
 
     public bool Paused
@@ -81,16 +72,11 @@ public partial class SceneTree : MainLoop
         set => _paused = value;
     }
 
-    public void SetPause(bool enable) => Paused = enable;
-    public bool IsPaused() => _paused;
-
     public void Quit(int exitCode = 0)
     {
         QuitRequested = true;
         ExitCode = exitCode;
     }
-
-    public long GetFrame() => FrameCount;
 
     public int GetNodeCount() => TreeOrder().Count;
 
@@ -107,20 +93,8 @@ public partial class SceneTree : MainLoop
         if (_groups.TryGetValue(group, out var list)) list.Remove(node);
     }
 
-    public bool HasGroup(StringName name) => _groups.TryGetValue(name, out var l) && l.Count > 0;
-
     public Collections.Array<Node> GetNodesInGroup(StringName group) =>
         new(_groups.TryGetValue(group, out var list) ? list.ToArray() : System.Array.Empty<Node>());
-
-    public Node GetFirstNodeInGroup(StringName group) =>
-        _groups.TryGetValue(group, out var list) && list.Count > 0 ? list[0] : null!;
-
-    public int GetNodeCountInGroup(StringName group) => _groups.TryGetValue(group, out var list) ? list.Count : 0;
-
-    public void CallGroup(StringName group, StringName method, params Variant[] args)
-    {
-        foreach (var n in GetNodesInGroup(group)) n.Call(method, args);
-    }
 
     internal void OnNodeAdded(Node node) => NodeAdded?.Invoke(node);
     internal void OnNodeRemoved(Node node) => NodeRemoved?.Invoke(node);
@@ -134,22 +108,11 @@ public partial class SceneTree : MainLoop
         return t;
     }
 
-    public Tween CreateTween()
-    {
-        var t = new Tween();
-        AddTween(t);
-        return t;
-    }
-
     internal void AddTween(Tween tween) => _tweens.Add(tween);
-
-    public Collections.Array<Tween> GetProcessedTweens() => new(_tweens.Where(t => t.IsValid()).ToArray());
 
     // ---- multiplayer ----
 
     public MultiplayerApi GetMultiplayer(NodePath? forPath = null) => _multiplayer;
-
-    public void SetMultiplayer(MultiplayerApi multiplayer, NodePath? rootPath = null) => _multiplayer = multiplayer;
 
     // ---- scene reload ----
 
@@ -216,10 +179,6 @@ public partial class SceneTree : MainLoop
                 if (!o.IsFreed) o.Free();
         }
     }
-
-    // ---- one frame ----
-
-    internal List<Node> AllNodes() => TreeOrder();
 
     private List<Node> TreeOrder()
     {
@@ -421,9 +380,6 @@ public partial class SceneTreeTimer : RefCounted
     internal bool ProcessInPhysics { get; }
 
     public double TimeLeft { get; set; }
-
-    public void SetTimeLeft(double time) => TimeLeft = time;
-    public double GetTimeLeft() => TimeLeft;
 
     internal void EmitTimeout() => Timeout?.Invoke();
 }

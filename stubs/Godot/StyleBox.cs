@@ -16,17 +16,6 @@ public partial class StyleBox : Resource
 
     internal virtual float GetStyleMargin(Side side) => 0f;
 
-    public void SetContentMargin(Side margin, float offset)
-    {
-        switch (margin)
-        {
-            case Side.Left: ContentMarginLeft = offset; break;
-            case Side.Top: ContentMarginTop = offset; break;
-            case Side.Right: ContentMarginRight = offset; break;
-            case Side.Bottom: ContentMarginBottom = offset; break;
-        }
-    }
-
     public void SetContentMarginAll(float offset)
     {
         ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset;
@@ -53,5 +42,4 @@ public partial class StyleBox : Resource
         return new Vector2(System.Math.Max(min.X, custom.X), System.Math.Max(min.Y, custom.Y));
     }
 
-    public Vector2 GetOffset() => new(GetMargin(Side.Left), GetMargin(Side.Top));
 }

@@ -33,6 +33,4 @@ public partial class SubViewport : Viewport
     public ClearMode RenderTargetClearMode { get; set; } = ClearMode.Always;
     public UpdateMode RenderTargetUpdateMode { get; set; } = UpdateMode.WhenVisible;
 
-    public void SetSize(Vector2I size) => Size = size;
-    public Vector2I GetSize() => Size;
 }

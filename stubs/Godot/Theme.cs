@@ -15,23 +15,17 @@ public partial class Theme : Resource
 
     public Theme() { }
 
-    public float DefaultBaseScale { get; set; }
     public Font DefaultFont { get; set; } = null!;
     public int DefaultFontSize { get; set; } = -1;
 
     public void SetColor(StringName name, StringName themeType, Color color) => _colors[(name, themeType)] = color;
-    public Color GetColor(StringName name, StringName themeType) => _colors.TryGetValue((name, themeType), out var v) ? v : default;
-    public bool HasColor(StringName name, StringName themeType) => _colors.ContainsKey((name, themeType));
 
-    public void SetConstant(StringName name, StringName themeType, int constant) => _constants[(name, themeType)] = constant;
     public int GetConstant(StringName name, StringName themeType) => _constants.TryGetValue((name, themeType), out var v) ? v : 0;
     public bool HasConstant(StringName name, StringName themeType) => _constants.ContainsKey((name, themeType));
 
-    public void SetFontSize(StringName name, StringName themeType, int fontSize) => _fontSizes[(name, themeType)] = fontSize;
     public int GetFontSize(StringName name, StringName themeType) => _fontSizes.TryGetValue((name, themeType), out var v) ? v : DefaultFontSize;
     public bool HasFontSize(StringName name, StringName themeType) => _fontSizes.ContainsKey((name, themeType));
 
-    public void SetFont(StringName name, StringName themeType, Font font) => _fonts[(name, themeType)] = font;
     public Font GetFont(StringName name, StringName themeType) => _fonts.TryGetValue((name, themeType), out var v) ? v : DefaultFont;
     public bool HasFont(StringName name, StringName themeType) => _fonts.ContainsKey((name, themeType));
 
@@ -40,8 +34,6 @@ public partial class Theme : Resource
     public bool HasStylebox(StringName name, StringName themeType) => _styleboxes.ContainsKey((name, themeType));
 
     public void SetIcon(StringName name, StringName themeType, Texture2D texture) => _icons[(name, themeType)] = texture;
-    public Texture2D GetIcon(StringName name, StringName themeType) => _icons.TryGetValue((name, themeType), out var v) ? v : null!;
-    public bool HasIcon(StringName name, StringName themeType) => _icons.ContainsKey((name, themeType));
 
     public bool HasDefaultFont() => DefaultFont != null;
     public bool HasDefaultFontSize() => DefaultFontSize > 0;
@@ -51,9 +43,6 @@ public static partial class ThemeDB
 {
     public static Font FallbackFont { get; set; } = new Font();
     public static int FallbackFontSize { get; set; } = 16;
-    public static float FallbackBaseScale { get; set; } = 1f;
     public static StyleBox FallbackStylebox { get; set; } = new StyleBox();
 
-    public static Font GetFallbackFont() => FallbackFont;
-    public static int GetFallbackFontSize() => FallbackFontSize;
 }

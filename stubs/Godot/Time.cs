@@ -10,17 +10,9 @@ public static partial class Time
 
     public static ulong GetTicksMsec() => (ulong)Clock.ElapsedMilliseconds;
 
-    public static ulong GetTicksUsec() => (ulong)(Clock.ElapsedTicks * 1_000_000 / Stopwatch.Frequency);
-
     public static double GetUnixTimeFromSystem() => (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
-
-    public static string GetDatetimeStringFromSystem(bool utc = false, bool useSpace = false) =>
-        (utc ? DateTime.UtcNow : DateTime.Now).ToString(useSpace ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-ddTHH:mm:ss");
 
     public static string GetDatetimeStringFromUnixTime(long unixTimeVal, bool useSpace = false) =>
         DateTime.UnixEpoch.AddSeconds(unixTimeVal).ToString(useSpace ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-ddTHH:mm:ss");
 
-    public static string GetDateStringFromSystem(bool utc = false) => (utc ? DateTime.UtcNow : DateTime.Now).ToString("yyyy-MM-dd");
-
-    public static string GetTimeStringFromSystem(bool utc = false) => (utc ? DateTime.UtcNow : DateTime.Now).ToString("HH:mm:ss");
 }

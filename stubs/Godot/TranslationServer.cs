@@ -8,7 +8,5 @@ public static partial class TranslationServer
 
     public static void SetLocale(string locale) => _locale = locale ?? "en";
 
-    public static string GetLocale() => _locale;
-
     public static StringName Translate(StringName message, StringName? context = null) => message;
 }

@@ -10,7 +10,6 @@ namespace Godot;
 
 public partial class Tween : RefCounted
 {
-    public enum TweenProcessMode : long { Physics = 0, Idle = 1 }
     public enum TweenPauseMode : long { Bound = 0, Stop = 1, Process = 2 }
     public enum TransitionType : long { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
     public enum EaseType : long { In = 0, Out = 1, InOut = 2, OutIn = 3 }
@@ -24,7 +23,6 @@ public partial class Tween : RefCounted
 
     private readonly List<List<Tweener>> _steps = new();
     private bool _parallelNext;
-    private bool _defaultParallel;
     private int _loops = 1;
     private int _loopsDone;
     private int _current;
@@ -41,7 +39,7 @@ public partial class Tween : RefCounted
     {
         tweener.Trans = DefaultTrans;
         tweener.Ease = DefaultEase;
-        if ((_parallelNext || _defaultParallel) && _steps.Count > 0) _steps[^1].Add(tweener);
+        if (_parallelNext && _steps.Count > 0) _steps[^1].Add(tweener);
         else _steps.Add(new List<Tweener> { tweener });
         _parallelNext = false;
         return tweener;
@@ -63,53 +61,11 @@ public partial class Tween : RefCounted
         return this;
     }
 
-    public int GetLoopsLeft() => _loops <= 0 ? -1 : _loops - _loopsDone;
-
     public Tween Parallel()
     {
         _parallelNext = true;
         return this;
     }
-
-    public Tween Chain()
-    {
-        _parallelNext = false;
-        return this;
-    }
-
-    public Tween SetParallel(bool parallel = true)
-    {
-        _defaultParallel = parallel;
-        return this;
-    }
-
-    public Tween SetTrans(TransitionType trans)
-    {
-        DefaultTrans = trans;
-        return this;
-    }
-
-    public Tween SetEase(EaseType ease)
-    {
-        DefaultEase = ease;
-        return this;
-    }
-
-    public Tween SetSpeedScale(float speed)
-    {
-        _speed = speed;
-        return this;
-    }
-
-    public Tween SetPauseMode(TweenPauseMode mode)
-    {
-        _pauseMode = mode;
-        return this;
-    }
-
-    public Tween SetProcessMode(TweenProcessMode mode) => this;
-
-    public Tween SetIgnoreTimeScale(bool ignore = true) => this;
 
     public Tween BindNode(Node node)
     {
@@ -120,23 +76,6 @@ public partial class Tween : RefCounted
     public void Kill() => _valid = false;
 
     public bool IsValid() => _valid;
-
-    public bool IsRunning() => _valid && _running;
-
-    public void Pause() => _running = false;
-
-    public void Play() => _running = true;
-
-    public void Stop()
-    {
-        _running = false;
-        _current = 0;
-        _loopsDone = 0;
-        _stepStarted = false;
-        foreach (var s in _steps) foreach (var t in s) t.Reset();
-    }
-
-    public bool CustomStep(double delta) => Step(delta);
 
     internal bool CanStep(bool treePaused)
     {
@@ -214,11 +153,6 @@ public partial class Tween : RefCounted
         return true;
     }
 
-    public static Variant InterpolateValue(Variant initialValue, Variant deltaValue, double elapsedTime, double duration, TransitionType transType, EaseType easeType)
-    {
-        double w = duration <= 0 ? 1 : Tweener.EaseCurve(transType, easeType, Math.Clamp(elapsedTime / duration, 0, 1));
-        return Tweener.Add(initialValue, deltaValue, w);
-    }
 }
 
 public partial class Tweener : RefCounted
@@ -309,7 +243,6 @@ public partial class Tweener : RefCounted
         (long x, long y) => (double)(x - y),
         (Vector2 x, Vector2 y) => x - y,
         (Vector3 x, Vector3 y) => x - y,
-        (Vector4 x, Vector4 y) => new Vector4(x.X - y.X, x.Y - y.Y, x.Z - y.Z, x.W - y.W),
         (Vector2I x, Vector2I y) => new Vector2(x.X - y.X, x.Y - y.Y),
         (Vector3I x, Vector3I y) => new Vector3(x.X - y.X, x.Y - y.Y, x.Z - y.Z),
         (Color x, Color y) => new Color(x.R - y.R, x.G - y.G, x.B - y.B, x.A - y.A),
@@ -325,7 +258,6 @@ public partial class Tweener : RefCounted
             (long x, double y) => (long)Math.Round(x + y * w),
             (Vector2 x, Vector2 y) => x + y * f,
             (Vector3 x, Vector3 y) => x + y * f,
-            (Vector4 x, Vector4 y) => new Vector4(x.X + y.X * f, x.Y + y.Y * f, x.Z + y.Z * f, x.W + y.W * f),
             (Vector2I x, Vector2 y) => new Vector2I((int)Math.Round(x.X + y.X * f), (int)Math.Round(x.Y + y.Y * f)),
             (Vector3I x, Vector3 y) => new Vector3I((int)Math.Round(x.X + y.X * f), (int)Math.Round(x.Y + y.Y * f), (int)Math.Round(x.Z + y.Z * f)),
             (Color x, Color y) => new Color(x.R + y.R * f, x.G + y.G * f, x.B + y.B * f, x.A + y.A * f),
@@ -341,8 +273,6 @@ public partial class PropertyTweener : Tweener
     private readonly Variant _final;
     private readonly double _duration;
     private Variant _initial;
-    private bool _hasFrom;
-    private bool _relative;
     private bool _started;
 
     public PropertyTweener() { _property = new NodePath(); }
@@ -361,25 +291,6 @@ public partial class PropertyTweener : Tweener
     {
         base.Reset();
         _started = false;
-    }
-
-    public PropertyTweener From(Variant value)
-    {
-        _initial = value;
-        _hasFrom = true;
-        return this;
-    }
-
-    public PropertyTweener FromCurrent()
-    {
-        _hasFrom = false;
-        return this;
-    }
-
-    public PropertyTweener AsRelative()
-    {
-        _relative = true;
-        return this;
     }
 
     public PropertyTweener SetTrans(Tween.TransitionType trans)
@@ -406,9 +317,9 @@ public partial class PropertyTweener : Tweener
         if (!_started)
         {
             _started = true;
-            if (!_hasFrom) _initial = _object!.GetIndexed(_property);
+            _initial = _object!.GetIndexed(_property);
         }
-        var target = _relative ? Add(_initial, _final, 1) : _final;
+        var target = _final;
         double t = _duration <= 0 ? 1 : Math.Clamp((Elapsed - Delay) / _duration, 0, 1);
         var value = t >= 1 ? target : Lerp(_initial, target, EaseCurve(Trans, Ease, t));
         _object!.SetIndexed(_property, value);
@@ -433,12 +344,6 @@ public partial class MethodTweener : Tweener
     }
 
     internal override double TotalTime => Delay + _duration;
-
-    public MethodTweener SetDelay(double delay)
-    {
-        Delay = delay;
-        return this;
-    }
 
     public MethodTweener SetTrans(Tween.TransitionType trans)
     {
@@ -470,12 +375,6 @@ public partial class CallbackTweener : Tweener
     public CallbackTweener() { }
 
     internal CallbackTweener(Callable callback) { _callback = callback; }
-
-    public CallbackTweener SetDelay(double delay)
-    {
-        Delay = delay;
-        return this;
-    }
 
     internal override void Reset()
     {

@@ -101,15 +101,12 @@ public partial struct Variant : IDisposable, IEquatable<Variant>
             case Vector2I v2i: return new Variant(Type.Vector2I, v2i);
             case Vector3 v3: return new Variant(Type.Vector3, v3);
             case Vector3I v3i: return new Variant(Type.Vector3I, v3i);
-            case Vector4 v4: return new Variant(Type.Vector4, v4);
             case Rect2 r2: return new Variant(Type.Rect2, r2);
             case Rect2I r2i: return new Variant(Type.Rect2I, r2i);
-            case Transform2D t2: return new Variant(Type.Transform2D, t2);
             case Transform3D t3: return new Variant(Type.Transform3D, t3);
             case Basis bs: return new Variant(Type.Basis, bs);
             case Quaternion q: return new Variant(Type.Quaternion, q);
             case Aabb ab: return new Variant(Type.Aabb, ab);
-            case Plane pl: return new Variant(Type.Plane, pl);
             case Color col: return new Variant(Type.Color, col);
             case byte[] ba: return new Variant(Type.PackedByteArray, ba);
             case int[] ia: return new Variant(Type.PackedInt32Array, ia);
@@ -119,7 +116,6 @@ public partial struct Variant : IDisposable, IEquatable<Variant>
             case string[] sa: return new Variant(Type.PackedStringArray, sa);
             case Vector2[] v2a: return new Variant(Type.PackedVector2Array, v2a);
             case Vector3[] v3a: return new Variant(Type.PackedVector3Array, v3a);
-            case Vector4[] v4a: return new Variant(Type.PackedVector4Array, v4a);
             case Color[] ca: return new Variant(Type.PackedColorArray, ca);
             case StringName[] sna: return new Variant(Type.Array, new Collections.Array(System.Array.ConvertAll(sna, x => (Variant)x)));
             case NodePath[] npa: return new Variant(Type.Array, new Collections.Array(System.Array.ConvertAll(npa, x => (Variant)x)));
@@ -240,41 +236,22 @@ public partial struct Variant : IDisposable, IEquatable<Variant>
     public StringName AsStringName() => _obj as StringName ?? new StringName(AsString());
     public NodePath AsNodePath() => _obj as NodePath ?? new NodePath(_obj is string s ? s : "");
     public GodotObject AsGodotObject() => (_obj as GodotObject)!;
-    public Callable AsCallable() => _obj is Callable c ? c : default;
 
     public Collections.Dictionary AsGodotDictionary() => _obj as Collections.Dictionary ?? new Collections.Dictionary();
     public Collections.Array AsGodotArray() => _obj as Collections.Array ?? new Collections.Array();
-    public Dictionary<TKey, TValue> AsGodotDictionary<TKey, TValue>() => new(AsGodotDictionary());
-    public Array<T> AsGodotArray<T>() => new(AsGodotArray());
 
     public Vector2 AsVector2() => _obj is Vector2 v ? v : _obj is Vector2I vi ? new Vector2(vi.X, vi.Y) : default;
     public Vector2I AsVector2I() => _obj is Vector2I v ? v : _obj is Vector2 vf ? new Vector2I((int)vf.X, (int)vf.Y) : default;
     public Vector3 AsVector3() => _obj is Vector3 v ? v : _obj is Vector3I vi ? new Vector3(vi.X, vi.Y, vi.Z) : default;
     public Vector3I AsVector3I() => _obj is Vector3I v ? v : _obj is Vector3 vf ? new Vector3I((int)vf.X, (int)vf.Y, (int)vf.Z) : default;
-    public Vector4 AsVector4() => _obj is Vector4 v ? v : default;
-    public Rect2 AsRect2() => _obj is Rect2 v ? v : default;
-    public Rect2I AsRect2I() => _obj is Rect2I v ? v : default;
-    public Transform2D AsTransform2D() => _obj is Transform2D v ? v : default;
-    public Transform3D AsTransform3D() => _obj is Transform3D v ? v : default;
-    public Basis AsBasis() => _obj is Basis v ? v : default;
-    public Quaternion AsQuaternion() => _obj is Quaternion v ? v : default;
-    public Aabb AsAabb() => _obj is Aabb v ? v : default;
-    public Plane AsPlane() => _obj is Plane v ? v : default;
     public Color AsColor() => _obj is Color v ? v : default;
 
     public byte[] AsByteArray() => (byte[])ConvertTo(typeof(byte[]))!;
     public int[] AsInt32Array() => (int[])ConvertTo(typeof(int[]))!;
     public long[] AsInt64Array() => (long[])ConvertTo(typeof(long[]))!;
     public float[] AsFloat32Array() => (float[])ConvertTo(typeof(float[]))!;
-    public double[] AsFloat64Array() => (double[])ConvertTo(typeof(double[]))!;
     public string[] AsStringArray() => (string[])ConvertTo(typeof(string[]))!;
-    public Vector2[] AsVector2Array() => (Vector2[])ConvertTo(typeof(Vector2[]))!;
     public Vector3[] AsVector3Array() => (Vector3[])ConvertTo(typeof(Vector3[]))!;
-    public Vector4[] AsVector4Array() => (Vector4[])ConvertTo(typeof(Vector4[]))!;
-    public Color[] AsColorArray() => (Color[])ConvertTo(typeof(Color[]))!;
-    public T[] AsGodotObjectArray<T>() where T : GodotObject => (T[])ConvertTo(typeof(T[]))!;
-    public StringName[] AsSystemArrayOfStringName() => (StringName[])ConvertTo(typeof(StringName[]))!;
-    public NodePath[] AsSystemArrayOfNodePath() => (NodePath[])ConvertTo(typeof(NodePath[]))!;
 
     public override string ToString() => AsString();
 
@@ -301,97 +278,31 @@ public partial struct Variant : IDisposable, IEquatable<Variant>
         _ => _obj.GetHashCode(),
     };
 
-    // ---- explicit conversions out ----
-
-    public static explicit operator bool(Variant from) => from.AsBool();
-    public static explicit operator char(Variant from) => from.AsChar();
-    public static explicit operator sbyte(Variant from) => from.AsSByte();
-    public static explicit operator short(Variant from) => from.AsInt16();
-    public static explicit operator int(Variant from) => from.AsInt32();
-    public static explicit operator long(Variant from) => from.AsInt64();
-    public static explicit operator byte(Variant from) => from.AsByte();
-    public static explicit operator ushort(Variant from) => from.AsUInt16();
-    public static explicit operator uint(Variant from) => from.AsUInt32();
-    public static explicit operator ulong(Variant from) => from.AsUInt64();
     public static explicit operator float(Variant from) => from.AsSingle();
     public static explicit operator double(Variant from) => from.AsDouble();
-    public static explicit operator string(Variant from) => from.AsString();
-    public static explicit operator Vector2(Variant from) => from.AsVector2();
-    public static explicit operator Vector2I(Variant from) => from.AsVector2I();
-    public static explicit operator Rect2(Variant from) => from.AsRect2();
-    public static explicit operator Rect2I(Variant from) => from.AsRect2I();
-    public static explicit operator Transform2D(Variant from) => from.AsTransform2D();
-    public static explicit operator Vector3(Variant from) => from.AsVector3();
-    public static explicit operator Vector3I(Variant from) => from.AsVector3I();
-    public static explicit operator Basis(Variant from) => from.AsBasis();
-    public static explicit operator Quaternion(Variant from) => from.AsQuaternion();
-    public static explicit operator Transform3D(Variant from) => from.AsTransform3D();
-    public static explicit operator Vector4(Variant from) => from.AsVector4();
-    public static explicit operator Aabb(Variant from) => from.AsAabb();
-    public static explicit operator Color(Variant from) => from.AsColor();
-    public static explicit operator Plane(Variant from) => from.AsPlane();
-    public static explicit operator Callable(Variant from) => from.AsCallable();
-    public static explicit operator byte[](Variant from) => from.AsByteArray();
-    public static explicit operator int[](Variant from) => from.AsInt32Array();
-    public static explicit operator long[](Variant from) => from.AsInt64Array();
-    public static explicit operator float[](Variant from) => from.AsFloat32Array();
-    public static explicit operator double[](Variant from) => from.AsFloat64Array();
-    public static explicit operator string[](Variant from) => from.AsStringArray();
-    public static explicit operator Vector2[](Variant from) => from.AsVector2Array();
-    public static explicit operator Vector3[](Variant from) => from.AsVector3Array();
-    public static explicit operator Vector4[](Variant from) => from.AsVector4Array();
-    public static explicit operator Color[](Variant from) => from.AsColorArray();
-    public static explicit operator StringName[](Variant from) => from.AsSystemArrayOfStringName();
-    public static explicit operator NodePath[](Variant from) => from.AsSystemArrayOfNodePath();
-    public static explicit operator GodotObject(Variant from) => from.AsGodotObject();
-    public static explicit operator StringName(Variant from) => from.AsStringName();
-    public static explicit operator NodePath(Variant from) => from.AsNodePath();
-    public static explicit operator Collections.Dictionary(Variant from) => from.AsGodotDictionary();
-    public static explicit operator Collections.Array(Variant from) => from.AsGodotArray();
 
     // ---- implicit conversions in ----
 
     public static implicit operator Variant(bool from) => new(Type.Bool, from);
-    public static implicit operator Variant(char from) => new(Type.Int, (long)from);
-    public static implicit operator Variant(sbyte from) => new(Type.Int, (long)from);
-    public static implicit operator Variant(short from) => new(Type.Int, (long)from);
     public static implicit operator Variant(int from) => new(Type.Int, (long)from);
     public static implicit operator Variant(long from) => new(Type.Int, from);
-    public static implicit operator Variant(byte from) => new(Type.Int, (long)from);
-    public static implicit operator Variant(ushort from) => new(Type.Int, (long)from);
     public static implicit operator Variant(uint from) => new(Type.Int, (long)from);
-    public static implicit operator Variant(ulong from) => new(Type.Int, unchecked((long)from));
     public static implicit operator Variant(float from) => new(Type.Float, (double)from);
     public static implicit operator Variant(double from) => new(Type.Float, from);
     public static implicit operator Variant(string from) => from == null ? default : new(Type.String, from);
     public static implicit operator Variant(Vector2 from) => new(Type.Vector2, from);
     public static implicit operator Variant(Vector2I from) => new(Type.Vector2I, from);
-    public static implicit operator Variant(Rect2 from) => new(Type.Rect2, from);
-    public static implicit operator Variant(Rect2I from) => new(Type.Rect2I, from);
-    public static implicit operator Variant(Transform2D from) => new(Type.Transform2D, from);
     public static implicit operator Variant(Vector3 from) => new(Type.Vector3, from);
     public static implicit operator Variant(Vector3I from) => new(Type.Vector3I, from);
-    public static implicit operator Variant(Basis from) => new(Type.Basis, from);
-    public static implicit operator Variant(Quaternion from) => new(Type.Quaternion, from);
-    public static implicit operator Variant(Transform3D from) => new(Type.Transform3D, from);
-    public static implicit operator Variant(Vector4 from) => new(Type.Vector4, from);
-    public static implicit operator Variant(Aabb from) => new(Type.Aabb, from);
     public static implicit operator Variant(Color from) => new(Type.Color, from);
-    public static implicit operator Variant(Plane from) => new(Type.Plane, from);
-    public static implicit operator Variant(Callable from) => new(Type.Callable, from);
     public static implicit operator Variant(byte[] from) => FromObject(from);
     public static implicit operator Variant(int[] from) => FromObject(from);
     public static implicit operator Variant(long[] from) => FromObject(from);
     public static implicit operator Variant(float[] from) => FromObject(from);
-    public static implicit operator Variant(double[] from) => FromObject(from);
     public static implicit operator Variant(string[] from) => FromObject(from);
     public static implicit operator Variant(Vector2[] from) => FromObject(from);
     public static implicit operator Variant(Vector3[] from) => FromObject(from);
-    public static implicit operator Variant(Vector4[] from) => FromObject(from);
     public static implicit operator Variant(Color[] from) => FromObject(from);
-    public static implicit operator Variant(GodotObject[] from) => FromObject(from);
-    public static implicit operator Variant(StringName[] from) => FromObject(from);
-    public static implicit operator Variant(NodePath[] from) => FromObject(from);
     public static implicit operator Variant(GodotObject from) => FromObject(from);
     public static implicit operator Variant(StringName from) => FromObject(from);
     public static implicit operator Variant(NodePath from) => FromObject(from);

@@ -25,7 +25,6 @@ public struct Vector2 : IEquatable<Vector2>
     public readonly float LengthSquared() => X * X + Y * Y;
     public readonly float DistanceTo(Vector2 to) => (to - this).Length();
     public readonly float DistanceSquaredTo(Vector2 to) => (to - this).LengthSquared();
-    public readonly Vector2 Lerp(Vector2 to, float weight) => new(Mathf.Lerp(X, to.X, weight), Mathf.Lerp(Y, to.Y, weight));
 
     public readonly Vector2 MoveToward(Vector2 to, float delta)
     {

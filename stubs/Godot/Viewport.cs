@@ -23,10 +23,7 @@ public partial class Viewport : Node
     private Control? _mouseFocus;
     private readonly Dictionary<int, Control> _touchFocus = new();
 
-    public bool Disable3D { get; set; }
     public bool OwnWorld3D { get; set; }
-    public bool TransparentBg { get; set; }
-    public Msaa Msaa2D { get; set; }
     public Msaa Msaa3D { get; set; }
     public ScreenSpaceAAEnum ScreenSpaceAA { get; set; }
     public bool UseTaa { get; set; }
@@ -44,10 +41,6 @@ public partial class Viewport : Node
     }
 
     public Rect2 GetVisibleRect() => new(Vector2.Zero, new Vector2(ViewportSize.X, ViewportSize.Y));
-
-    public Vector2 GetMousePosition() => Input.MousePosition;
-
-    public void WarpMouse(Vector2 position) => Input.MousePosition = position;
 
     // ---- focus ----
 
@@ -118,14 +111,6 @@ public partial class Viewport : Node
                 if (Callable(n) && n.Overrides(nameof(_UnhandledKeyInput))) n._UnhandledKeyInput(@event);
             }
         }
-        PushUnhandledInputCore(@event, nodes);
-    }
-
-    public void PushUnhandledInput(InputEvent @event, bool inLocalCoords = false)
-    {
-        _inputHandled = false;
-        var nodes = NodesInOrder();
-        nodes.Reverse();
         PushUnhandledInputCore(@event, nodes);
     }
 
@@ -212,10 +197,6 @@ public partial class Viewport : Node
     private Vector2 _dragStart;
     private Variant? _dragData;
     private Control? _dragPreview;
-
-    public bool GuiIsDragging() => _dragData != null;
-
-    public Variant GuiGetDragData() => _dragData ?? default;
 
     internal void SetDragPreview(Control control)
     {

@@ -10,8 +10,6 @@ public partial class ViewportTexture : Texture2D
 
     internal ViewportTexture(Viewport viewport) { _viewport = viewport; }
 
-    public NodePath ViewportPath { get; set; } = new();
-
     internal override int WidthCore() => _viewport?.ViewportSize.X ?? 0;
 
     internal override int HeightCore() => _viewport?.ViewportSize.Y ?? 0;

@@ -6,14 +6,6 @@ namespace Godot;
 
 public partial class Window : Viewport
 {
-    public enum ModeEnum : long
-    {
-        Windowed = 0,
-        Minimized = 1,
-        Maximized = 2,
-        Fullscreen = 3,
-        ExclusiveFullscreen = 4,
-    }
 
     public event Action? CloseRequested;
     public event Action? GoBackRequested;
@@ -23,17 +15,8 @@ public partial class Window : Viewport
 
     public Window() { }
 
-    public ModeEnum Mode { get; set; }
     public string Title { get; set; } = "";
     public Vector2I Position { get; set; }
-    public Vector2I MinSize { get; set; }
-    public Vector2I MaxSize { get; set; }
-    public bool Transient { get; set; }
-    public bool Exclusive { get; set; }
-    public bool Unresizable { get; set; }
-    public bool Borderless { get; set; }
-    public Vector2I ContentScaleSize { get; set; }
-    public float ContentScaleFactor { get; set; } = 1f;
     public Theme Theme { get; set; } = null!;
 
     public Vector2I Size
@@ -53,26 +36,7 @@ public partial class Window : Viewport
         }
     }
 
-    public void SetSize(Vector2I size) => Size = size;
-    public Vector2I GetSize() => Size;
-    public void SetPosition(Vector2I position) => Position = position;
-    public Vector2I GetPosition() => Position;
-
-    public void Show() => Visible = true;
-
     public void Hide() => Visible = false;
-
-    public bool IsVisible() => _visible;
-
-    public void Popup(Rect2I? rect = null)
-    {
-        if (rect is { } r)
-        {
-            Position = r.Position;
-            if (r.Size.X > 0 && r.Size.Y > 0) Size = r.Size;
-        }
-        Visible = true;
-    }
 
     public void PopupCentered(Vector2I? minsize = null)
     {
@@ -88,6 +52,4 @@ public partial class Window : Viewport
         Visible = true;
     }
 
-    internal void EmitCloseRequested() => CloseRequested?.Invoke();
-    internal void EmitGoBackRequested() => GoBackRequested?.Invoke();
 }

@@ -15,7 +15,6 @@ internal interface IGenericGodotArray
 public sealed class Array : IList<Variant>, IReadOnlyList<Variant>, IDisposable
 {
     private readonly List<Variant> _items;
-    private bool _readOnly;
 
     public Array() { _items = new List<Variant>(); }
     public Array(IEnumerable<Variant> collection) { _items = new List<Variant>(collection); }
@@ -26,18 +25,13 @@ public sealed class Array : IList<Variant>, IReadOnlyList<Variant>, IDisposable
     public Variant this[int index]
     {
         get => _items[index];
-        set { CheckWritable(); _items[index] = value; }
+        set { _items[index] = value; }
     }
 
     public int Count => _items.Count;
-    public bool IsReadOnly => _readOnly;
+    public bool IsReadOnly => false;
 
     public void Dispose() { }
-
-    private void CheckWritable()
-    {
-        if (_readOnly) throw new InvalidOperationException("Array instance is read-only.");
-    }
 
     public Array Duplicate(bool deep = false)
     {
@@ -50,45 +44,22 @@ public sealed class Array : IList<Variant>, IReadOnlyList<Variant>, IDisposable
         }));
     }
 
-    public void Fill(Variant value)
-    {
-        CheckWritable();
-        for (int i = 0; i < _items.Count; i++) _items[i] = value;
-    }
-
     public Error Resize(int newSize)
     {
-        CheckWritable();
         if (newSize < 0) return Error.InvalidParameter;
         if (newSize < _items.Count) _items.RemoveRange(newSize, _items.Count - newSize);
         while (_items.Count < newSize) _items.Add(default);
         return Error.Ok;
     }
 
-    public void Reverse() { CheckWritable(); _items.Reverse(); }
-
-    public Variant PickRandom() => _items.Count == 0 ? default : _items[Random.Shared.Next(_items.Count)];
-
-    public Array Slice(int start) => new(_items.Skip(start));
-    public Array Slice(int start, int length) => new(_items.Skip(start).Take(length));
-
-    public void Add(Variant item) { CheckWritable(); _items.Add(item); }
-
-    public void AddRange<T>(IEnumerable<T> collection)
-    {
-        CheckWritable();
-        foreach (var x in collection) _items.Add(Variant.FromObject(x));
-    }
+    public void Add(Variant item) { _items.Add(item); }
 
     public bool Contains(Variant item) => _items.Contains(item);
-    public void Clear() { CheckWritable(); _items.Clear(); }
+    public void Clear() { _items.Clear(); }
     public int IndexOf(Variant item) => _items.IndexOf(item);
-    public int IndexOf(Variant item, int index) => _items.IndexOf(item, index);
-    public int LastIndexOf(Variant item) => _items.LastIndexOf(item);
-    public void Insert(int index, Variant item) { CheckWritable(); _items.Insert(index, item); }
-    public bool Remove(Variant item) { CheckWritable(); return _items.Remove(item); }
-    public void RemoveAt(int index) { CheckWritable(); _items.RemoveAt(index); }
-    public void MakeReadOnly() => _readOnly = true;
+    public void Insert(int index, Variant item) { _items.Insert(index, item); }
+    public bool Remove(Variant item) { return _items.Remove(item); }
+    public void RemoveAt(int index) { _items.RemoveAt(index); }
     public void CopyTo(Variant[] array, int arrayIndex) => _items.CopyTo(array, arrayIndex);
 
     public IEnumerator<Variant> GetEnumerator() => _items.GetEnumerator();
@@ -96,7 +67,6 @@ public sealed class Array : IList<Variant>, IReadOnlyList<Variant>, IDisposable
 
     public override string ToString() => "[" + string.Join(", ", _items.Select(v => v.AsString())) + "]";
 
-    public static Array operator +(Array left, Array right) => new(left._items.Concat(right._items));
 }
 
 public sealed class Array<T> : IList<T>, IReadOnlyList<T>, IGenericGodotArray
@@ -108,7 +78,6 @@ public sealed class Array<T> : IList<T>, IReadOnlyList<T>, IGenericGodotArray
     public Array() { _underlying = new Array(); }
     public Array(IEnumerable<T> collection) : this() { AddRange(collection); }
     public Array(T[] array) : this((IEnumerable<T>)array) { }
-    public Array(Array array) { _underlying = array; }
 
     private static Variant In(T item) => Variant.From(item);
     private static T Out(Variant v) => v.As<T>();
@@ -122,18 +91,9 @@ public sealed class Array<T> : IList<T>, IReadOnlyList<T>, IGenericGodotArray
     public int Count => _underlying.Count;
     public bool IsReadOnly => _underlying.IsReadOnly;
 
-    public Array<T> Duplicate(bool deep = false) => new(_underlying.Duplicate(deep));
-    public void Fill(T value) => _underlying.Fill(In(value));
-    public T PickRandom() => Out(_underlying.PickRandom());
-    public Error Resize(int newSize) => _underlying.Resize(newSize);
-    public void Reverse() => _underlying.Reverse();
-    public Array<T> Slice(int start) => new(_underlying.Slice(start));
-    public Array<T> Slice(int start, int length) => new(_underlying.Slice(start, length));
     public int IndexOf(T item) => _underlying.IndexOf(In(item));
-    public int IndexOf(T item, int index) => _underlying.IndexOf(In(item), index);
     public void Insert(int index, T item) => _underlying.Insert(index, In(item));
     public void RemoveAt(int index) => _underlying.RemoveAt(index);
-    public void MakeReadOnly() => _underlying.MakeReadOnly();
     public void Add(T item) => _underlying.Add(In(item));
 
     public void AddRange(IEnumerable<T> collection)
@@ -160,8 +120,4 @@ public sealed class Array<T> : IList<T>, IReadOnlyList<T>, IGenericGodotArray
 
     public override string ToString() => _underlying.ToString();
 
-    public static explicit operator Array(Array<T> from) => from._underlying;
-    public static implicit operator Variant(Array<T> from) => Variant.FromObject(from._underlying);
-    public static explicit operator Array<T>(Variant from) => from.AsGodotArray<T>();
-    public static Array<T> operator +(Array<T> left, Array<T> right) => new(left._underlying + right._underlying);
 }

@@ -16,7 +16,6 @@ internal interface IGenericGodotDictionary
 public sealed class Dictionary : IDictionary<Variant, Variant>, IReadOnlyDictionary<Variant, Variant>, IDisposable
 {
     private readonly OrderedDictionary<Variant, Variant> _map = new();
-    private bool _readOnly;
 
     public Dictionary() { }
 
@@ -28,18 +27,13 @@ public sealed class Dictionary : IDictionary<Variant, Variant>, IReadOnlyDiction
     public Variant this[Variant key]
     {
         get => _map.TryGetValue(key, out var v) ? v : throw new KeyNotFoundException($"The given key '{key}' was not present in the dictionary.");
-        set { CheckWritable(); _map[key] = value; }
+        set { _map[key] = value; }
     }
 
     public int Count => _map.Count;
-    public bool IsReadOnly => _readOnly;
+    public bool IsReadOnly => false;
 
     public void Dispose() { }
-
-    private void CheckWritable()
-    {
-        if (_readOnly) throw new InvalidOperationException("Dictionary instance is read-only.");
-    }
 
     public Dictionary Duplicate(bool deep = false)
     {
@@ -54,24 +48,15 @@ public sealed class Dictionary : IDictionary<Variant, Variant>, IReadOnlyDiction
         return copy;
     }
 
-    public void Merge(Dictionary dictionary, bool overwrite = false)
-    {
-        CheckWritable();
-        foreach (var kv in dictionary._map)
-            if (overwrite || !_map.ContainsKey(kv.Key)) _map[kv.Key] = kv.Value;
-    }
-
     public void Add(Variant key, Variant value)
     {
-        CheckWritable();
         if (_map.ContainsKey(key)) throw new ArgumentException("An element with the same key already exists.", nameof(key));
         _map[key] = value;
     }
 
-    public void Clear() { CheckWritable(); _map.Clear(); }
+    public void Clear() { _map.Clear(); }
     public bool ContainsKey(Variant key) => _map.ContainsKey(key);
-    public bool Remove(Variant key) { CheckWritable(); return _map.Remove(key); }
-    public void MakeReadOnly() => _readOnly = true;
+    public bool Remove(Variant key) { return _map.Remove(key); }
     public bool TryGetValue(Variant key, out Variant value) => _map.TryGetValue(key, out value);
 
     void ICollection<KeyValuePair<Variant, Variant>>.Add(KeyValuePair<Variant, Variant> item) => Add(item.Key, item.Value);
@@ -96,13 +81,6 @@ public sealed class Dictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadO
 
     public Dictionary() { _underlying = new Dictionary(); }
 
-    public Dictionary(IDictionary<TKey, TValue> dictionary) : this()
-    {
-        foreach (var kv in dictionary) Add(kv.Key, kv.Value);
-    }
-
-    public Dictionary(Dictionary dictionary) { _underlying = dictionary; }
-
     private static Variant In<T>(T x) => Variant.From(x);
 
     public TValue this[TKey key]
@@ -119,8 +97,6 @@ public sealed class Dictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadO
     public int Count => _underlying.Count;
     public bool IsReadOnly => _underlying.IsReadOnly;
 
-    public Dictionary<TKey, TValue> Duplicate(bool deep = false) => new(_underlying.Duplicate(deep));
-    public void Merge(Dictionary<TKey, TValue> dictionary, bool overwrite = false) => _underlying.Merge(dictionary._underlying, overwrite);
     public void Add(TKey key, TValue value) => _underlying.Add(In(key), In(value));
     public bool ContainsKey(TKey key) => _underlying.ContainsKey(In(key));
     public bool Remove(TKey key) => _underlying.Remove(In(key));
@@ -136,7 +112,6 @@ public sealed class Dictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadO
         return false;
     }
 
-    public void MakeReadOnly() => _underlying.MakeReadOnly();
     public void Clear() => _underlying.Clear();
 
     void ICollection<KeyValuePair<TKey, TValue>>.Add(KeyValuePair<TKey, TValue> item) => Add(item.Key, item.Value);
@@ -158,7 +133,4 @@ public sealed class Dictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadO
 
     public override string ToString() => _underlying.ToString();
 
-    public static explicit operator Dictionary(Dictionary<TKey, TValue> from) => from._underlying;
-    public static implicit operator Variant(Dictionary<TKey, TValue> from) => Variant.FromObject(from._underlying);
-    public static explicit operator Dictionary<TKey, TValue>(Variant from) => from.AsGodotDictionary<TKey, TValue>();
 }
