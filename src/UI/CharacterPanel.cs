@@ -236,6 +236,6 @@ public partial class CharacterPanel : PanelContainer
         "poison" => "Trucizna",
         "arcane" => "Arkana",
         "shadow" => "Cień",
-        _ => key.Length == 0 ? key : char.ToUpper(key[0]) + key[1..]
+        _ => char.ToUpper(key[0]) + key[1..]
     };
 }
