@@ -121,7 +121,7 @@ public struct Basis : IEquatable<Basis>
     // Inverse of FromEuler for the Yxz order (the one Node3D.Rotation uses).
     public readonly Vector3 GetEuler(EulerOrder order = EulerOrder.Yxz)
     {
-        if (order != EulerOrder.Yxz) throw new NotImplementedException("TODO Basis.GetEuler for orders other than Yxz");
+        if (order != EulerOrder.Yxz) throw new NotSupportedException("The stand-in reads Euler angles in Yxz order only");
         Basis m = Orthonormalized();
         float sx = -m.Row1.Z;
         float x = MathF.Asin(Math.Clamp(sx, -1f, 1f));

@@ -126,7 +126,7 @@ public class ConfigFile : RefCounted
                 for (int i = 0; i < items.Length; i++) parts[i] = Quote(items[i]);
                 return "PackedStringArray(" + string.Join(", ", parts) + ")";
             default:
-                throw new NotImplementedException("TODO ConfigFile value of type " + v.VariantType);
+                throw new NotSupportedException("The stand-in does not store ConfigFile values of type " + v.VariantType);
         }
     }
 
