@@ -119,7 +119,7 @@ public sealed class DungeonPlacer
     {
         def = null;
         ox = oz = 0;
-        uint h = Hash(_world.BaseSeed, cx, cz, dim);
+        uint h = StructurePlacer.CellHash(_world.BaseSeed, Salt, cx, cz, dim);
         if (h % Occupancy != 0u) return false;
         def = Pick(dim, h);
         if (def == null || DungeonDb.GetSegment(def.EntranceSegment) == null) return false;
@@ -157,20 +157,5 @@ public sealed class DungeonPlacer
             if (r <= 0d) return d;
         }
         return list[list.Count - 1];
-    }
-
-    private static uint Hash(long baseSeed, int cx, int cz, int dim)
-    {
-        unchecked
-        {
-            uint a = (uint)baseSeed ^ Salt;
-            a = (a ^ (uint)cx * 0x9E3779B1u) * 0x85EBCA6Bu;
-            a = (a ^ (uint)cz * 0xC2B2AE35u) * 0x27D4EB2Fu;
-            a = (a ^ (uint)dim * 0x165667B1u) * 0x85EBCA6Bu;
-            a ^= a >> 15;
-            a *= 0x2C1B3C6Du;
-            a ^= a >> 13;
-            return a;
-        }
     }
 }

@@ -148,7 +148,8 @@ public static class CharacterSaveManager
         }
     }
 
-    private static string Sanitize(string name)
+    /// <summary>Character file name, as the sidecar saves map it (blank → "hero").</summary>
+    internal static string Sanitize(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) return "hero";
         var sb = new StringBuilder();

@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using Godot;
 using QubeQraft.Items;
 
@@ -18,7 +17,7 @@ public static class InventorySave
     private const uint Magic = 0x51_51_49_56; // 'QQIV'
     private const uint Version = 1;
 
-    private static string PathFor(string name) => $"{Dir}/{Sanitize(name)}.inv";
+    private static string PathFor(string name) => $"{Dir}/{CharacterSaveManager.Sanitize(name)}.inv";
 
     public static void Save(string charName, Inventory.Inventory inv, Equipment equipment)
     {
@@ -105,14 +104,5 @@ public static class InventorySave
         int dur = (int)f.Get32();
         if (id == ItemId.Air || count <= 0) return ItemStack.Empty;
         return new ItemStack { Id = id, Count = count, Durability = dur };
-    }
-
-    private static string Sanitize(string name)
-    {
-        if (string.IsNullOrWhiteSpace(name)) return "hero";
-        var sb = new StringBuilder();
-        foreach (char c in name)
-            sb.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_');
-        return sb.ToString();
     }
 }

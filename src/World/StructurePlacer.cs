@@ -62,7 +62,7 @@ public sealed class StructurePlacer
                 // Sites out of reach stay open and are tried again when the player comes closer.
                 if (new Vector2(playerPos.X - mx, playerPos.Z - mz).Length() > BuildRadius) continue;
                 _done.Add((cx, cz, dim));
-                if (Place(t, ox, oz, Hash(_world.BaseSeed, cx, cz, dim))) return;
+                if (Place(t, ox, oz, CellHash(_world.BaseSeed, Salt, cx, cz, dim))) return;
             }
     }
 
@@ -163,7 +163,7 @@ public sealed class StructurePlacer
     {
         t = null;
         ox = oz = 0;
-        uint h = Hash(_world.BaseSeed, cx, cz, dim);
+        uint h = CellHash(_world.BaseSeed, Salt, cx, cz, dim);
         if (h % Occupancy != 0u) return false;
         int room = CellSize - 2 * Margin;
         // Fixed key order keeps the choice the same in every session.
@@ -182,11 +182,12 @@ public sealed class StructurePlacer
         return true;
     }
 
-    private static uint Hash(long baseSeed, int cx, int cz, int dim)
+    /// <summary>Hash mieszający seed mapy, sól, kratę i wymiar (wspólny z DungeonPlacer).</summary>
+    internal static uint CellHash(long baseSeed, uint salt, int cx, int cz, int dim)
     {
         unchecked
         {
-            uint a = (uint)baseSeed ^ Salt;
+            uint a = (uint)baseSeed ^ salt;
             a = (a ^ (uint)cx * 0x9E3779B1u) * 0x85EBCA6Bu;
             a = (a ^ (uint)cz * 0xC2B2AE35u) * 0x27D4EB2Fu;
             a = (a ^ (uint)dim * 0x165667B1u) * 0x85EBCA6Bu;
