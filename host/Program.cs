@@ -1,9 +1,8 @@
 // The engine's part here (no Godot 4 engine on this machine): creates the scene tree on the
 // engine stand-in, adds Main as the current scene, hands the command line on as Godot would
 // (every argument to OS.GetCmdlineArgs, those after "--" or "++" also to OS.GetCmdlineUserArgs)
-// and runs frames at 60 per second until the game calls Quit(code), then exits with that code.
+// and runs frames (EngineLoop.Run) until the game calls Quit(code), then exits with that code.
 using System;
-using System.Diagnostics;
 using System.Linq;
 using Godot;
 using QubeQraft.Core;
@@ -16,14 +15,4 @@ var tree = EngineLoop.Start(engineArgs, userArgs);
 var main = new Main { Name = "Main" };
 tree.Root.AddChild(main);
 tree.CurrentScene = main;
-
-const double Frame = 1.0 / 60.0;
-var clock = Stopwatch.StartNew();
-long frames = 0;
-while (EngineLoop.Iteration(tree, Frame))
-{
-    frames++;
-    double ahead = frames * Frame - clock.Elapsed.TotalSeconds;
-    if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
-}
-return EngineLoop.GetExitCode(tree);
+return EngineLoop.Run(tree);

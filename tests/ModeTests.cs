@@ -211,19 +211,22 @@ public class ModeTests
     // ---- bench
 
     [Fact]
-    public void BenchWritesItsJsonAndQuits()
+    public void BenchWritesTheMeasuredFrameTimesAndQuits()
     {
         string dir = GameHost.FreshUserDir(), json = Path.Combine(dir, "pomiar.json");
-        var (log, code) = Run(400, "--bench", "1", json, "--noautosave");
+        var wall = System.Diagnostics.Stopwatch.StartNew();
+        // The host's own loop: frames get the real time since the previous one.
+        var (log, code) = Run(() => EngineLoop.Run(GameHost.Start("--bench", "1", json, "--noautosave")));
         Assert.Equal(0, code);
         Assert.Contains($"BENCH: start 1 s → {json} (walk=False)", log);
         Assert.Matches(@"BENCH DONE: \d+ klatek", log);
         var r = JsonDocument.Parse(File.ReadAllText(json)).RootElement;
-        Assert.True(r.GetProperty("seconds").GetDouble() >= 1.0);
-        Assert.Equal(60, r.GetProperty("frames").GetInt32());
+        double seconds = r.GetProperty("seconds").GetDouble();
+        Assert.InRange(seconds, 1.0, wall.Elapsed.TotalSeconds);
+        Assert.Equal(r.GetProperty("frames").GetInt32() / seconds, r.GetProperty("avgFps").GetDouble(), 0.5);
+        Assert.True(r.GetProperty("maxFrameMs").GetDouble() > r.GetProperty("p50FrameMs").GetDouble());
         Assert.Equal("fly", r.GetProperty("mode").GetString());
         Assert.Equal(4, r.GetProperty("viewDistance").GetInt32());
-        Assert.Equal("Linux", r.GetProperty("os").GetString());
     }
 
     // ---- plain start

@@ -331,6 +331,21 @@ public class UiTests : IDisposable
     }
 
     [Fact]
+    public void TouchStickDraggedUpWalksForward()
+    {
+        var (tree, player) = Session("--touch");
+        var stick = Find<TouchJoystick>(tree.Root);
+        var centre = stick.GetGlobalPosition() + stick.Size / 2;
+        GameHost.RunUntil(tree, () => player.IsOnFloor(), 300);
+        var start = player.GlobalPosition;
+        Input.ParseInputEvent(new InputEventScreenTouch { Index = 0, Pressed = true, Position = centre });
+        Input.ParseInputEvent(new InputEventScreenDrag { Index = 0, Position = centre + new Vector2(0, -80) });
+        GameHost.RunUntil(tree, () => false, 60);
+        var moved = player.GlobalPosition - start;
+        Assert.True(new Vector3(moved.X, 0, moved.Z).Dot(-player.GlobalTransform.Basis.Z) > 1f, moved.ToString());
+    }
+
+    [Fact]
     public void MinimapShowsTheSurfaceBlock()
     {
         var (tree, player) = Session();

@@ -22,6 +22,10 @@ public partial class InputEvent : Resource
     // Whether this event is the same input as the bound event (ignoring pressed state).
     internal virtual bool SameInput(InputEvent bound, bool exactMatch) => false;
 
+    // The event as a control whose top-left is at origin (viewport coordinates) gets it: a
+    // pointer's position is in the control's coordinates.
+    internal virtual InputEvent LocalTo(Vector2 origin) => this;
+
     public bool IsAction(StringName action, bool exactMatch = false) => InputMap.EventIsAction(this, action, exactMatch);
 
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
@@ -78,6 +82,13 @@ public partial class InputEventMouse : InputEventWithModifiers
 {
     public Vector2 Position { get; set; }
     public Vector2 GlobalPosition { get; set; }
+
+    internal override InputEvent LocalTo(Vector2 origin)
+    {
+        var e = (InputEventMouse)Duplicate();
+        e.Position -= origin;
+        return e;
+    }
 }
 
 public partial class InputEventMouseButton : InputEventMouse
@@ -138,6 +149,13 @@ public partial class InputEventScreenTouch : InputEventFromWindow
     public Vector2 Position { get; set; }
     public bool Pressed { get; set; }
 
+    internal override InputEvent LocalTo(Vector2 origin)
+    {
+        var e = (InputEventScreenTouch)Duplicate();
+        e.Position -= origin;
+        return e;
+    }
+
     internal override bool PressedCore() => Pressed;
 }
 
@@ -148,6 +166,13 @@ public partial class InputEventScreenDrag : InputEventFromWindow
     public int Index { get; set; }
     public Vector2 Position { get; set; }
     public Vector2 Relative { get; set; }
+
+    internal override InputEvent LocalTo(Vector2 origin)
+    {
+        var e = (InputEventScreenDrag)Duplicate();
+        e.Position -= origin;
+        return e;
+    }
 }
 
 public partial class InputEventAction : InputEvent

@@ -1,5 +1,7 @@
 // Stand-in for the Godot engine (GodotSharp 4.4.1 API), written from the game's calls.
-// The command line and the feature tags come from the host (EngineLoop); the system is "Linux".
+// The command line comes from the host (EngineLoop); the system is "Linux". Feature tags are the
+// platform's, and "debug" when the stand-in is built in the Debug configuration (as `dotnet run`
+// builds it), as Godot's debug template has it and its release template doesn't.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -18,6 +20,9 @@ public static partial class OS
         yield return "pc";
         yield return "64";
         yield return RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x86_64";
+#if DEBUG
+        yield return "debug";
+#endif
     }
 
     // The command line the host gave the running tree (EngineLoop.Start).

@@ -193,29 +193,35 @@ public partial class SceneTree : MainLoop
         return list;
     }
 
-    internal bool Iterate(double delta)
+    internal bool Iterate(double delta) => Iterate(delta, delta, 1);
+
+    // One frame: physicsSteps fixed physics steps of physicsDelta, then the process step of delta.
+    internal bool Iterate(double delta, double physicsDelta, int physicsSteps)
     {
         if (_finished) return false;
         var previous = _running;
         _running = this;
         try
         {
-            LastPhysicsDelta = delta;
-            Node.Guard(() => PhysicsFrame?.Invoke());
-            foreach (var n in TreeOrder())
+            for (int step = 0; step < physicsSteps; step++)
             {
-                if (n.IsFreed || !n.IsInsideTree() || !n.IsPhysicsProcessing() || !n.CanProcess()) continue;
-                try
+                LastPhysicsDelta = physicsDelta;
+                Node.Guard(() => PhysicsFrame?.Invoke());
+                foreach (var n in TreeOrder())
                 {
-                    n._PhysicsProcess(delta);
+                    if (n.IsFreed || !n.IsInsideTree() || !n.IsPhysicsProcessing() || !n.CanProcess()) continue;
+                    try
+                    {
+                        n._PhysicsProcess(physicsDelta);
+                    }
+                    catch (Exception e)
+                    {
+                        EngineLoop.ReportException(e);
+                    }
                 }
-                catch (Exception e)
-                {
-                    EngineLoop.ReportException(e);
-                }
+                ProcessTimers(physicsDelta, physics: true);
+                FlushDeferred();
             }
-            ProcessTimers(delta, physics: true);
-            FlushDeferred();
 
             LastProcessDelta = delta;
             Node.Guard(() => ProcessFrame?.Invoke());

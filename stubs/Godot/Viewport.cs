@@ -277,7 +277,8 @@ public partial class Viewport : Node
             }
     }
 
-    // Sends a pointer event to the control and up its parents until one accepts or stops it.
+    // Sends a pointer event to the control and up its parents until one accepts or stops it;
+    // each gets the pointer's position in its own coordinates.
     private void GuiCallInput(Control control, InputEvent e, bool pointer)
     {
         for (Node? n = control; n is Control c; n = n.ParentInternal)
@@ -285,7 +286,7 @@ public partial class Viewport : Node
             if (!IsInstanceValid(c) || !c.IsInsideTree()) return;
             if (c.MouseFilter != Control.MouseFilterEnum.Ignore && c.CanProcess())
             {
-                c.CallGuiInput(e);
+                c.CallGuiInput(e.LocalTo(c.GetGlobalPosition()));
                 if (_inputHandled) return;
                 if (c.MouseFilter == Control.MouseFilterEnum.Stop)
                 {
