@@ -95,6 +95,36 @@ public class CoreTests
     }
 
     [Fact]
+    public void LanguageChosenInSettingsTranslatesAndIsKept()
+    {
+        SettingsScreen Open(SceneTree tree)
+        {
+            UiTests.Press(UiTests.Find<MainMenu>(tree.Root), "Ustawienia");
+            return UiTests.Find<SettingsScreen>(tree.Root);
+        }
+        void Choose(SettingsScreen screen, int idx)
+        {
+            var lang = UiTests.All(UiTests.Find<Label>(screen, "Język / Language").GetParent()).OfType<OptionButton>().Single();
+            lang.Select(idx);
+            lang.EmitSignal(OptionButton.SignalName.ItemSelected, idx);
+        }
+        string Fov(SettingsScreen screen) => UiTests.All(screen).OfType<Label>().Single(l => l.Text.Contains("(FOV)")).Text;
+
+        var screen = Open(GameHost.Start());
+        Assert.Equal("Pole widzenia (FOV): 75°", Fov(screen));
+        Choose(screen, 1);
+        Assert.Equal("Field of view (FOV): 75°", Fov(screen));
+
+        // A restart in the same user folder comes back in English; Polski turns it back.
+        var again = EngineLoop.Start(Array.Empty<string>(), Array.Empty<string>());
+        again.Root.AddChild(new Main { Name = "Main" });
+        screen = Open(again);
+        Assert.Equal("Field of view (FOV): 75°", Fov(screen));
+        Choose(screen, 0);
+        Assert.Equal("Pole widzenia (FOV): 75°", Fov(screen));
+    }
+
+    [Fact]
     public void ShotDefStoreSavesAndLoadsADefinition()
     {
         GameHost.FreshUserDir();

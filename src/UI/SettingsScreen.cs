@@ -530,6 +530,10 @@ public partial class SettingsScreen : Control
         // The label updates before the change handler runs, so it shows the new value even if the
         // handler saves or applies slowly.
         slider.ValueChanged += val => { Refresh((float)val); onChange((float)val); };
+        // A language switch re-translates the label at once.
+        System.Action relabel = () => Refresh((float)slider.Value);
+        Loc.LanguageChanged += relabel;
+        lbl.TreeExiting += () => Loc.LanguageChanged -= relabel;
         block.AddChild(lbl);
         block.AddChild(slider);
         return block;
@@ -597,6 +601,9 @@ public partial class SettingsScreen : Control
         // Any manual change marks the profile as custom after the value is stored through
         // onChange.
         slider.ValueChanged += val => { RefreshLbl((float)val); onChange((float)val); MarkCustom(); };
+        System.Action relabel = () => RefreshLbl((float)slider.Value);
+        Loc.LanguageChanged += relabel;
+        lbl.TreeExiting += () => Loc.LanguageChanged -= relabel;
         block.AddChild(lbl);
         block.AddChild(slider);
 
