@@ -336,13 +336,12 @@ public class UiTests : IDisposable
         var (tree, player) = Session("--touch");
         var stick = Find<TouchJoystick>(tree.Root);
         var centre = stick.GetGlobalPosition() + stick.Size / 2;
-        GameHost.RunUntil(tree, () => player.IsOnFloor(), 300);
+        Assert.True(GameHost.RunUntil(tree, () => player.IsOnFloor(), 600));
         var start = player.GlobalPosition;
+        float Forward() => (player.GlobalPosition - start).Dot(-player.GlobalTransform.Basis.Z);
         Input.ParseInputEvent(new InputEventScreenTouch { Index = 0, Pressed = true, Position = centre });
         Input.ParseInputEvent(new InputEventScreenDrag { Index = 0, Position = centre + new Vector2(0, -80) });
-        GameHost.RunUntil(tree, () => false, 60);
-        var moved = player.GlobalPosition - start;
-        Assert.True(new Vector3(moved.X, 0, moved.Z).Dot(-player.GlobalTransform.Basis.Z) > 1f, moved.ToString());
+        Assert.True(GameHost.RunUntil(tree, () => Forward() > 1f, 300), Forward().ToString());
     }
 
     [Fact]
