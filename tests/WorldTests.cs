@@ -232,6 +232,23 @@ public class WorldTests
     }
 
     [Fact]
+    public void NewWorldSpawnStandsOnTheTopBlockUnderOpenSky()
+    {
+        foreach (long seed in new long[] { 4242, 2024 })
+        {
+            // As Main.StartSession finds the spawn.
+            var (tree, world, _) = NewWorld(seed, WorldTheme.Overworld);
+            world.PreloadAround(new Vector3(8, 0, 8), 2);
+            var at = world.FindSafeSpawn(8, 8);
+            int x = Mathf.FloorToInt(at.X), y = Mathf.FloorToInt(at.Y), z = Mathf.FloorToInt(at.Z);
+            Assert.True(Blocks.IsSolid(world.GetBlock(x, y - 1, z)), $"seed {seed}: {at}");
+            for (int up = y; up < 64; up++) Assert.Equal(Blocks.Air, world.GetBlock(x, up, z));
+            tree.Quit();
+            EngineLoop.Iteration(tree, 0.2);
+        }
+    }
+
+    [Fact]
     public void WaterSpreadsFromSourceAndDriesWhenSourceIsRemoved()
     {
         // Sandbox: flat grass at y 8, no caves or sea.
