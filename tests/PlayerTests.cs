@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Godot;
 using QubeQraft.Core;
 using QubeQraft.World;
@@ -112,7 +113,19 @@ public class PlayerTests
     }
 
     [Fact]
-    public void InteractKeyOnASignOpensTheSignEditor()
+    public void ConsoleOpenedAndClosedOnTheDeathScreenLeavesTheDeadPlayerStill()
+    {
+        var (tree, _, p) = StartOnFlatGround();
+        p.AdminKill();
+        for (int i = 0; i < 2; i++) { Press(Key.Quoteleft, true); Press(Key.Quoteleft, false); }
+        Frames(tree, 2);
+        Assert.False(p.AdminConsole.IsOpen);
+        Assert.True(p.DeathScreen.Visible && p.InputBlocked);
+        Assert.Equal(Input.MouseModeEnum.Visible, Input.MouseMode);
+    }
+
+    [Fact]
+    public void InteractKeyOnASignOpensTheSignEditorWhoseSaveShowsOnTheBoard()
     {
         var (tree, main, p) = StartOnFlatGround();
         p.World.ApplyEdit(40, 9, 38, (ushort)BlockId.Sign);
@@ -127,7 +140,11 @@ public class PlayerTests
         Press(Key.F, false);
         Frames(tree, 2);
         Assert.Equal(new Vector3I(40, 9, 38), asked);
-        Assert.NotNull(main.GetNodeOrNull("SignEdit"));
+        var edit = (LineEdit)main.GetNode("SignEdit").FindChildren("*", "LineEdit", true, false)[0];
+        edit.Text = "Witaj";
+        edit.EmitSignal(LineEdit.SignalName.TextSubmitted, edit.Text);
+        // The board's chunk is meshed again off the main thread.
+        Assert.True(GameHost.RunUntil(tree, () => p.World.FindChildren("*", "Label3D", true, false).Any(n => ((Label3D)n).Text == "Witaj"), 300));
     }
 
     [Fact]

@@ -760,7 +760,7 @@ public partial class Main
 
         {
 
-            _signs.Set(cell, edit.Text);
+            _net.RequestSetSign(cell.X, cell.Y, cell.Z, edit.Text);
 
             // Flags the world meta so the changed sign text is included in the next save.
             _world.Meta.DirtyForSave = true;

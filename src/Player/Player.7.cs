@@ -594,7 +594,7 @@ public partial class Player
             if (AdminConsole.IsOpen)
             {
                 // Closing only hides the console, and the input block then follows the console's
-                // IsOpen.
+                // IsOpen, or stays while the player is dead.
                 AdminConsole.Visible = false;
             }
             else
@@ -602,8 +602,8 @@ public partial class Player
                 AdminConsole.Open();
             }
 
-            InputBlocked = AdminConsole.IsOpen;
-            CaptureMouse(!AdminConsole.IsOpen && !TouchMode);
+            InputBlocked = AdminConsole.IsOpen || _dead;
+            CaptureMouse(!AdminConsole.IsOpen && !_dead && !TouchMode);
             return;
         }
 
@@ -614,8 +614,8 @@ public partial class Player
 
         CheatConsole.Toggle();
         var open = CheatConsole.IsOpen;
-        InputBlocked = open;
-        CaptureMouse(!open && !TouchMode);
+        InputBlocked = open || _dead;
+        CaptureMouse(!open && !_dead && !TouchMode);
     }
 
     /// <summary>Touch gesture: two fingers held still inside the top strip of the screen
