@@ -144,6 +144,18 @@ public class UiTests : IDisposable
     }
 
     [Fact]
+    public void JoinThatCannotStartReloadsToACleanMenuWithTheReason()
+    {
+        var tree = GameHost.Start();
+        Press(Find<MainMenu>(tree.Root), "Gra wieloosobowa");
+        Find<LineEdit>(tree.Root).Text = "nie-ma-takiego-hosta.invalid:7777";
+        Press(Find<MainMenu>(tree.Root), "Dołącz");
+        Assert.True(GameHost.RunUntil(tree, () => All(tree.Root).OfType<AcceptDialog>().Any(), 10));
+        Assert.Contains("Nie udało się połączyć", Find<AcceptDialog>(tree.Root).DialogText);
+        Assert.DoesNotContain(All(tree.Root), n => n is World.World or Net.NetSync);
+    }
+
+    [Fact]
     public void SlotDragMovesTheStackThroughInventoryScreen()
     {
         var tree = Bare();
@@ -314,20 +326,38 @@ public class UiTests : IDisposable
     }
 
     [Fact]
+    public void F1HelpShowsAKeyReboundInGame()
+    {
+        var (tree, _) = Session();
+        Player.InputSetup.Rebind("inventory", Godot.Key.J);   // as the settings screen does
+        Key(Godot.Key.F1);
+        Assert.Contains("J ekwipunek", All(tree.Root).OfType<Label>().Single(l => l.IsVisibleInTree() && l.Text.StartsWith("WASD")).Text);
+    }
+
+    [Fact]
     public void TouchButtonsDriveThePlayer()
     {
         var (tree, player) = Session("--touch");
         var touch = Find<TouchControls>(tree.Root);
+        var hit = new List<string>();
+        // A finger on the button's centre, as the viewport hands it on.
         void Tap(string text)
         {
             var pad = (Control)Find<Label>(touch, text).GetParent();
-            pad.EmitSignal("gui_input", new InputEventScreenTouch { Index = 3, Pressed = true });
-            pad.EmitSignal("gui_input", new InputEventScreenTouch { Index = 3 });
+            pad.GuiInput += _ => hit.Add(text);
+            var at = pad.GlobalPosition + pad.Size / 2;
+            Input.ParseInputEvent(new InputEventScreenTouch { Index = 3, Pressed = true, Position = at });
+            Input.ParseInputEvent(new InputEventScreenTouch { Index = 3, Position = at });
         }
-        Tap("Eq");
+        Tap("≡");
+        Press(tree.Root, "Wznów");
+        GameHost.RunUntil(tree, () => false, 1);
+        // None lies under the hotbar's side columns, whose layer is above the buttons.
+        foreach (string text in new[] { "Cel", "Kam", "‹", "›", "Eq" }) Tap(text);
         Assert.True(player.InventoryUI.IsOpen);
-        Tap("Eq");
-        Assert.False(player.InventoryUI.IsOpen);
+        player.TouchToggleInventory();
+        Tap("Użyj");   // last: a nearby NPC's dialogue may open
+        Assert.Equal(new[] { "≡", "Cel", "Kam", "‹", "›", "Eq", "Użyj" }, hit.Distinct());
     }
 
     [Fact]

@@ -623,6 +623,8 @@ public partial class Main : Node3D
             k.Keycode == Key.F1 && _helpLabel != null)
         {
             bool show = !_helpLabel.Visible;
+            // Rebuilt on each show, so keys rebound in game are current.
+            if (show) _helpLabel.Text = ControlsHelp();
             _helpLabel.Visible = show;
             // The short hint is shown exactly when the full help text is hidden.
             if (_helpHint != null) _helpHint.Visible = !show;

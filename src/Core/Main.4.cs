@@ -381,12 +381,16 @@ public partial class Main
         }
         if (networked)
         {
-            // On failure the session stops here, after the world and NetSync were added. A
+            // On failure the session is reloaded to the menu, which shows the reason. A
             // dedicated host gets no menu and only the pushed error.
             if (!NetworkManager.Start(kind, Multiplayer))
             {
                 GD.PushError("Could not start networking; aborting session.");
-                if (!dedicated) ShowMenu();
+                if (dedicated) return;
+                GameConfig.JoinError = kind == SessionKind.Client
+                    ? "Nie udało się połączyć z serwerem (sprawdź adres IP)."
+                    : $"Nie udało się uruchomić serwera na porcie {GameConfig.Port} (port zajęty?).";
+                AbortSessionToMenu();
                 return;
             }
             // LAN discovery beacon (authority only).

@@ -44,6 +44,8 @@ public partial class TouchControls : Control
         // the bottom-left corner above the stick (slot arrows, drop).
         float Right(Vector2 vp, float s, float col) => vp.X - 20f - (col + 1) * s - col * 10f;
         float Bottom(Vector2 vp, float s, float row) => vp.Y - 20f - (row + 1) * s - row * 10f;
+        // The hotbar's side columns (14 px margin, 48 px slots) lie on a layer above this one.
+        const float HotbarClear = 72f;
 
         Hold("Skok", 1.3f, (vp, s) => new Vector2(vp.X - 20f - 1.3f * s, vp.Y - 20f - 1.3f * s), d => _player?.SetTouchJump(d));
         Hold("Kop", 1f, (vp, s) => new Vector2(Right(vp, s, 1) - 0.3f * s, Bottom(vp, s, 0)), d => _player?.SetTouchBreak(d));
@@ -53,7 +55,7 @@ public partial class TouchControls : Control
         Hold("P", 0.8f, (vp, s) => new Vector2(vp.X - 20f - 1.05f * s, Bottom(vp, s, 1) - 0.3f * s), d => _player?.SetTouchRightHand(d));
         Hold("L", 0.8f, (vp, s) => new Vector2(Right(vp, s, 1) - 0.3f * s, Bottom(vp, s, 2) - 0.3f * s), d => _player?.SetTouchLeftHand(d));
         Tap("Ręce", 0.8f, (vp, s) => new Vector2(Right(vp, s, 2) - 0.3f * s, Bottom(vp, s, 2) - 0.3f * s), () => _player?.TouchSwapHand());
-        // Right edge column, going up above the cluster.
+        // Right column, going up above the cluster, clear of the hotbar's column.
         string[] column = { "Użyj", "Cel", "Eq", "Kam" };
         Action[] columnActions =
         {
@@ -63,13 +65,13 @@ public partial class TouchControls : Control
         for (int i = 0; i < column.Length; i++)
         {
             int row = i;
-            Tap(column[i], 0.8f, (vp, s) => new Vector2(vp.X - 20f - 0.8f * s, Bottom(vp, s, 2) - 0.3f * s - (row + 1) * (0.8f * s + 10f)), columnActions[i]);
+            Tap(column[i], 0.8f, (vp, s) => new Vector2(vp.X - HotbarClear - 0.8f * s, Bottom(vp, s, 2) - 0.3f * s - (row + 1) * (0.8f * s + 10f)), columnActions[i]);
         }
-        Tap("≡", 0.7f, (vp, s) => new Vector2(vp.X - 20f - 0.7f * s, 20f), () => _player?.TouchPause());
+        Tap("≡", 0.7f, (vp, s) => new Vector2(vp.X - HotbarClear - 0.7f * s, 20f), () => _player?.TouchPause());
         // Above the stick: slot arrows for the active hand and drop.
-        Tap("‹", 0.7f, (vp, s) => new Vector2(30f, StickTop(vp) - 0.7f * s - 12f), () => _player?.TouchPrevSlot());
-        Tap("›", 0.7f, (vp, s) => new Vector2(40f + 0.7f * s, StickTop(vp) - 0.7f * s - 12f), () => _player?.TouchNextSlot());
-        Tap("Wyrzuć", 0.7f, (vp, s) => new Vector2(50f + 1.4f * s, StickTop(vp) - 0.7f * s - 12f), () => _player?.TouchDrop());
+        Tap("‹", 0.7f, (vp, s) => new Vector2(HotbarClear, StickTop(vp) - 0.7f * s - 12f), () => _player?.TouchPrevSlot());
+        Tap("›", 0.7f, (vp, s) => new Vector2(HotbarClear + 10f + 0.7f * s, StickTop(vp) - 0.7f * s - 12f), () => _player?.TouchNextSlot());
+        Tap("Wyrzuć", 0.7f, (vp, s) => new Vector2(HotbarClear + 20f + 1.4f * s, StickTop(vp) - 0.7f * s - 12f), () => _player?.TouchDrop());
 
         GetViewport().SizeChanged += Relayout;
         Relayout();
