@@ -291,4 +291,20 @@ public class NetTests : IDisposable
         // The host's own player counts in the discovery reply.
         Assert.Equal(2, Probe(host, client, port).Players);
     }
+
+    [Fact]
+    public void PlayerWhoQuitsLeavesTheParty()
+    {
+        int port = GameHost.FreePort();
+        var (host, client) = Start(port, host: true);
+        JoinFromMenu(client, port);
+        Assert.True(Run(host, client, () => Joined(client), 900));
+        var label = host.Root.GetNode<Player.Player>("Main/Player").PartyLabel;
+        // The host's invite key, until the client's position has arrived.
+        Assert.True(Run(host, client, () => { NetOf(host).RequestPartyInvite(); return label.Text == "Party: 2"; }, 300));
+        client.Quit();
+        EngineLoop.Iteration(client, 1.0 / 60.0);
+        EngineLoop.SetCurrent(host);
+        Assert.True(GameHost.RunUntil(host, () => label.Text == "Party: 1", 300));
+    }
 }

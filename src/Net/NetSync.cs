@@ -251,6 +251,8 @@ namespace QubeQraft.Net
                 && !string.IsNullOrEmpty(n) && _peerPositions.TryGetValue((int)id, out var p))
                 PlayerStateSave.Save(GameConfig.WorldName, n,
                     p, _peerDimensions.TryGetValue((int)id, out var pdim) ? pdim : 0);
+            // The rest of the party sees it shrink.
+            DoLeave((int)id);
             _pendingPeers.Remove((int)id);
             _validatedPeers.Remove((int)id);
             _adminPeers.Remove((int)id);
