@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using Godot;
+using QubeQraft.Character;
 using QubeQraft.Core;
 using QubeQraft.Core.Store;
+using QubeQraft.Persistence;
 using Xunit;
 
 namespace QubeQraft.Tests;
@@ -30,5 +33,39 @@ public class StoreTests
         Assert.True(Entitlements.LiteCapped);
         Assert.False(Entitlements.FullVersion);
         Entitlements.SetLiteBuild(false);
+    }
+
+    [Fact]
+    public void LiteMenuShowsTheStoreAnswersInItsStatusLine()
+    {
+        var tree = GameHost.Start("--lite");
+        try
+        {
+            UiTests.Press(tree.Root, "💎 Pełna wersja");
+            UiTests.Find<ConfirmationDialog>(tree.Root).EmitSignal(AcceptDialog.SignalName.Confirmed);
+            Assert.NotNull(UiTests.Find<Label>(tree.Root, "sklep niedostępny — spróbuj później."));
+            UiTests.Press(tree.Root, "💎 Pełna wersja");
+            UiTests.Find<ConfirmationDialog>(tree.Root).EmitSignal(AcceptDialog.SignalName.CustomAction, "restore");
+            Assert.NotNull(UiTests.Find<Label>(tree.Root, "Przywracanie niedostępne w tej wersji."));
+        }
+        finally { Entitlements.SetLiteBuild(false); }
+    }
+
+    [Fact]
+    public void LiteBuildPlaysNoCharacterAboveTheCapWhateverTheSaveSays()
+    {
+        GameHost.Start("--lite");
+        try
+        {
+            var c = CharacterStats.CreateForClass("knight", "Zbyszko");
+            (c.Level, c.Exp) = (20, 5000);
+            CharacterSaveManager.Save(c);
+            c.Level = Entitlements.LiteLevelCap;
+            c.Recompute(full: true);
+            // Stats of the capped level; the EXP is kept, banked until a purchase.
+            var back = CharacterSaveManager.Load(c.Name);
+            Assert.Equal((c.Level, 5000L, c.MaxHealth), (back.Level, back.Exp, back.MaxHealth));
+        }
+        finally { Entitlements.SetLiteBuild(false); }
     }
 }

@@ -127,6 +127,9 @@ public static class CharacterSaveManager
             GD.PushWarning($"Postać '{name}': podpis nie pasuje — zapis niezaufany.");
             if (RejectUntrusted) return null;
         }
+        // An unpurchased lite build plays no character above its cap, whatever the save says.
+        if (Core.Entitlements.LiteCapped && c.Level > Core.Entitlements.LiteLevelCap)
+        { c.Level = Core.Entitlements.LiteLevelCap; c.Recompute(); }
         return c;
     }
 

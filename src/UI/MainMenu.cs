@@ -77,6 +77,10 @@ public partial class MainMenu : Control
         };
         UiTheme.FrameChanged += refreshFrame;
         TreeExiting += () => UiTheme.FrameChanged -= refreshFrame;
+        // The store's answers to "Kup" and "Przywróć zakup" go to the status line.
+        Action<string, bool> storeStatus = (text, _) => { _sectionPanel.Visible = true; SetStatus(text); };
+        Core.Store.StoreBilling.Status += storeStatus;
+        TreeExiting += () => Core.Store.StoreBilling.Status -= storeStatus;
 
         // A failed join (or a rejected character) reloads into the menu with a reason: shown once.
         if (!string.IsNullOrEmpty(GameConfig.JoinError))
