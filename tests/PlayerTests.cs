@@ -13,11 +13,11 @@ public class PlayerTests
 
     // A single-player session as the menu starts it; the world is switched to the flat Sandbox
     // plane (top block at y 8) and the player put down away from the hub NPCs.
-    private static (SceneTree Tree, Main Main, Player.Player Player) StartOnFlatGround()
+    private static (SceneTree Tree, Main Main, Player.Player Player) StartOnFlatGround(params string[] args)
     {
         GameConfig.Kind = SessionKind.SinglePlayer;
         GameConfig.AutoStart = true;
-        var tree = GameHost.Start();
+        var tree = GameHost.Start(args);
         var main = tree.Root.GetNode<Main>("Main");
         var player = main.GetNode<Player.Player>("Player");
         // A fresh user folder means a first run: the tutorial opens over the world; skip it.
@@ -72,6 +72,19 @@ public class PlayerTests
         Frames(tree, 40);
         Assert.True(p.IsOnFloor());
         Assert.Equal(9f, p.GlobalPosition.Y, 0.05f);
+    }
+
+    [Fact]
+    public void TouchStickDraggedUpWalksForward()
+    {
+        var (tree, main, p) = StartOnFlatGround("--touch");
+        var stick = (Control)main.FindChildren("*", "TouchJoystick", true, false)[0];
+        var centre = stick.GetGlobalPosition() + stick.Size / 2;
+        Input.ParseInputEvent(new InputEventScreenTouch { Index = 0, Pressed = true, Position = centre });
+        Input.ParseInputEvent(new InputEventScreenDrag { Index = 0, Position = centre + new Vector2(0, -80) });
+        Frames(tree, 60);
+        // Facing -Z (yaw 0), a little slower than a full push.
+        Assert.InRange(40.5f - p.GlobalPosition.Z, 2f, 5f);
     }
 
     [Fact]

@@ -361,20 +361,6 @@ public class UiTests : IDisposable
     }
 
     [Fact]
-    public void TouchStickDraggedUpWalksForward()
-    {
-        var (tree, player) = Session("--touch");
-        var stick = Find<TouchJoystick>(tree.Root);
-        var centre = stick.GetGlobalPosition() + stick.Size / 2;
-        Assert.True(GameHost.RunUntil(tree, () => player.IsOnFloor(), 600));
-        var start = player.GlobalPosition;
-        float Forward() => (player.GlobalPosition - start).Dot(-player.GlobalTransform.Basis.Z);
-        Input.ParseInputEvent(new InputEventScreenTouch { Index = 0, Pressed = true, Position = centre });
-        Input.ParseInputEvent(new InputEventScreenDrag { Index = 0, Position = centre + new Vector2(0, -80) });
-        Assert.True(GameHost.RunUntil(tree, () => Forward() > 1f, 300), Forward().ToString());
-    }
-
-    [Fact]
     public void MinimapShowsTheSurfaceBlock()
     {
         var (tree, player) = Session();

@@ -917,8 +917,10 @@ public partial class World : Node3D, IFluidGrid
         for (int y = 61; y >= 1; y--)
         {
             ushort b = GetBlock(wx, y, wz);
-            // The first non-air block from the top decides the whole column.
             if (b == Blocks.Air) continue;
+            // Hitting either of these block ids before solid ground rejects the whole column.
+            if (b == 5 || b == 6) return -1;
+            // Otherwise the first non-air block from the top decides the whole column.
             return Blocks.IsSolid(b) && GetBlock(wx, y + 1, wz) == Blocks.Air && GetBlock(wx, y + 2, wz) == Blocks.Air ? y : -1;
         }
         return -1;
