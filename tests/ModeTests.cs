@@ -241,11 +241,21 @@ public class ModeTests
             var tree = GameHost.Start();
             Assert.True(GameHost.RunUntil(tree, () => Shown(tree, typeof(MainMenu)), 5));
             Assert.Null(tree.Root.GetNodeOrNull("Main/World"));
+            // The character's name and class, then a new world's name and seed.
+            Press(tree, "Postać");
+            var name = Visible<LineEdit>(tree).First();
+            name.Text = "Zbyszko";
+            name.EmitSignal(LineEdit.SignalName.TextChanged, name.Text);
+            var cls = Visible<OptionButton>(tree).First();
+            cls.Select(3);
+            cls.EmitSignal(OptionButton.SignalName.ItemSelected, 3);
             Press(tree, "Graj");
             Press(tree, "Nowy świat");
+            var fields = Visible<LineEdit>(tree).ToList();
+            (fields[0].Text, fields[1].Text) = ("Dolina", "12345");
             Press(tree, "Utwórz i graj");
-            Assert.Equal(SessionKind.SinglePlayer, GameConfig.Kind);
-            Assert.Equal("nowy_swiat", GameConfig.WorldName);
+            Assert.Equal((SessionKind.SinglePlayer, "Dolina", 12345L, "Zbyszko", "mage"),
+                (GameConfig.Kind, GameConfig.WorldName, GameConfig.Seed, GameConfig.CharacterName, GameConfig.ClassKey));
             Assert.False(Shown(tree, typeof(MainMenu)));
             Assert.True(Shown(tree, typeof(LoadingScreen)));
             // The loading screen gives way to the first-start tutorial, which pauses a single-player game.
@@ -306,6 +316,8 @@ public class ModeTests
         Nodes(tree.Root).Any(n => type.IsInstanceOfType(n) && (n is not Control c || c.IsVisibleInTree())
             && (n is not BuilderToolbar b || b.UiModeOpen));
 
+    private static IEnumerable<T> Visible<T>(SceneTree tree) where T : Control => Nodes(tree.Root).OfType<T>().Where(c => c.IsVisibleInTree());
+
     private static void Press(SceneTree tree, string text)
     {
         Nodes(tree.Root).OfType<Button>().First(b => b.Text == text && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
@@ -313,7 +325,7 @@ public class ModeTests
     }
 
 
-    /// <summary>Writes OTBM (GAPS §F): nodes 0xFE type props children 0xFF, with 0xFD/0xFE/0xFF in props escaped.</summary>
+    /// <summary>Writes OTBM: "OTBM", then nodes 0xFE type props children 0xFF, with 0xFD/0xFE/0xFF in props escaped by 0xFD.</summary>
     private static class Otbm
     {
         public static byte[] Map(string description, params byte[][] areas)

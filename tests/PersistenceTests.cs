@@ -106,22 +106,13 @@ public class PersistenceTests
     }
 
     [Fact]
-    public void WorldSaveLoadRoundTripsEditsPerDimensionAndMeta()
+    public void WorldSaveLoadExportAndImportKeepEditsPerDimensionAndMeta()
     {
         SaveWorld("Moja wyspa");
         AssertSameWorld("Moja wyspa");
         var none = WorldMetaStore.Load("nie ma takiego");
         Assert.Equal((1, null), (none.Schema, none.Theme));
-        // The dedicated server's hand-off to its next start after /newworld.
-        ServerWorldConfig.Save("Nowy świat", 9_000_000_000L);
-        Assert.True(ServerWorldConfig.TryLoad(out string name, out long seed));
-        Assert.Equal(("Nowy świat", 9_000_000_000L), (name, seed));
-    }
 
-    [Fact]
-    public void WorldExportThenImportGivesTheSameWorldUnderANewName()
-    {
-        SaveWorld("Moja wyspa");
         PlayerStateSave.Save("Moja wyspa", "hero", new Vector3(3, 70, 3), 0);
         string zip = WorldFiles.ExportWorld("Moja wyspa");
         Assert.True(WorldFiles.ImportWorld(zip, "Kopia wyspy") >= 4);
@@ -133,6 +124,11 @@ public class PersistenceTests
         AssertSameWorld("Z wzoru");
         Assert.False(PlayerStateSave.Load("Z wzoru", "hero").Valid);
         Assert.False(WorldTemplateStore.Materialize("brak", "Inny"));
+
+        // The dedicated server's hand-off to its next start after /newworld.
+        ServerWorldConfig.Save("Nowy świat", 9_000_000_000L);
+        Assert.True(ServerWorldConfig.TryLoad(out string name, out long seed));
+        Assert.Equal(("Nowy świat", 9_000_000_000L), (name, seed));
     }
 
     [Fact]

@@ -74,36 +74,6 @@ public class UiTests : IDisposable
     }
 
     [Fact]
-    public void MainMenuSinglePlayerFillsGameConfigAndPlays()
-    {
-        var tree = GameHost.Start();
-        var menu = Find<MainMenu>(tree.Root);
-        int plays = 0;
-        menu.Play += () => plays++;
-        Press(menu, "Postać");
-        var name = Find<LineEdit>(menu);
-        name.Text = "Zbyszko";
-        name.EmitSignal(LineEdit.SignalName.TextChanged, name.Text);
-        var cls = Find<OptionButton>(menu);
-        cls.Select(3);
-        cls.EmitSignal(OptionButton.SignalName.ItemSelected, 3);
-        Press(menu, "Graj");
-        Press(menu, "Nowy świat");
-        var fields = All(menu).OfType<LineEdit>().Where(l => l.IsVisibleInTree()).ToList();
-        fields[0].Text = "Dolina";
-        fields[1].Text = "12345";
-        Press(menu, "Utwórz i graj");
-
-        Assert.Equal(1, plays);
-        Assert.Equal((SessionKind.SinglePlayer, "Dolina", 12345L, "Zbyszko", "mage"),
-            (GameConfig.Kind, GameConfig.WorldName, GameConfig.Seed, GameConfig.CharacterName, GameConfig.ClassKey));
-        // Main gave the screen to the session.
-        GameHost.RunUntil(tree, () => false, 2);
-        Assert.Empty(All(tree.Root).OfType<MainMenu>());
-        Assert.Single(All(tree.Root).OfType<Player.Player>());
-    }
-
-    [Fact]
     public void MainMenuCopiesAndDeletesWorlds()
     {
         var tree = GameHost.Start();
@@ -128,9 +98,7 @@ public class UiTests : IDisposable
     {
         var tree = GameHost.Start();
         Press(Find<MainMenu>(tree.Root), "Gra wieloosobowa");
-        var addr = Find<LineEdit>(tree.Root);
-        addr.Text = "127.0.0.1:1";
-        Press(Find<MainMenu>(tree.Root), "Dołącz");
+        Find<LineEdit>(tree.Root).EmitSignal(LineEdit.SignalName.TextSubmitted, "127.0.0.1:1");
         Assert.Equal((SessionKind.Client, "127.0.0.1", 1), (GameConfig.Kind, GameConfig.Address, GameConfig.Port));
 
         // The failed join reloads into the menu, which shows the reason.
@@ -148,8 +116,7 @@ public class UiTests : IDisposable
     {
         var tree = GameHost.Start();
         Press(Find<MainMenu>(tree.Root), "Gra wieloosobowa");
-        Find<LineEdit>(tree.Root).Text = "nie-ma-takiego-hosta.invalid:7777";
-        Press(Find<MainMenu>(tree.Root), "Dołącz");
+        Find<LineEdit>(tree.Root).EmitSignal(LineEdit.SignalName.TextSubmitted, "nie-ma-takiego-hosta.invalid:7777");
         Assert.True(GameHost.RunUntil(tree, () => All(tree.Root).OfType<AcceptDialog>().Any(), 10));
         Assert.Contains("Nie udało się połączyć", Find<AcceptDialog>(tree.Root).DialogText);
         Assert.DoesNotContain(All(tree.Root), n => n is World.World or Net.NetSync);

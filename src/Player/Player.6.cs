@@ -609,7 +609,7 @@ public partial class Player
 		if (Character == null) return;
 
 		Character.AddCurrency(currency, amount);
-		UpdateXpHud();
+		UpdateCurrencyHud();
 		CurrencyDefinition def = CurrencyDb.Get(currency);
 		ShowToast($"+{amount} {def?.DisplayName ?? currency}");
 	}

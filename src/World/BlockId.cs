@@ -86,7 +86,6 @@ public enum BlockId : ushort
     BlightBloom = 290,
 
     // Nazwy używane w kodzie, ale bez wpisu w Blocks: czytane jak powietrze.
-    PortalFrame = 300,
     TowerPlatform = 301,
     ProceduralObelisk = 302,
     VaultChest = 303,
