@@ -112,6 +112,11 @@ public class QuestTests
         void RightClick(SlotControl.Region kind, int index) => slots.First(s => s.Kind == kind && s.Index == index)
             ._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true });
         long craftExp0 = player.Professions.Exp("crafting");
+        // The crafting profession's perk may put a bonus stick straight into the inventory
+        // (Player.OnCrafted); the grid's own output is counted without it.
+        int bonus = 0;
+        var onCrafted = screen.Crafted;
+        screen.Crafted = s => { int n = inv.CountItem((ushort)ItemId.Stick); onCrafted(s); bonus += inv.CountItem((ushort)ItemId.Stick) - n; };
 
         // Two planks side by side are not the sticks' column: nothing to take.
         RightClick(SlotControl.Region.Inventory, 20);
@@ -127,7 +132,7 @@ public class QuestTests
         RightClick(SlotControl.Region.Result, 0);
         RightClick(SlotControl.Region.Result, 0);
         screen.Close();
-        Assert.Equal(4, inv.CountItem((ushort)ItemId.Stick));
+        Assert.Equal(4, inv.CountItem((ushort)ItemId.Stick) - bonus);
         Assert.Equal(0, inv.CountItem((ushort)ItemId.Planks));
         Assert.True(player.Professions.Exp("crafting") > craftExp0);
         tree.Quit();
