@@ -260,6 +260,35 @@ public class NetTests : IDisposable
     }
 
     [Fact]
+    public void ClientGetsTheServersSafeZoneAndFallsInItUnhurt()
+    {
+        int port = GameHost.FreePort();
+        var (server, client) = Start(port, () => WorldMetaStore.Save("w1", new WorldMeta
+        {
+            Zones = new() { new World.SafeZone { Name = "strefa", MinX = -500, MaxX = 500, MinY = -10, MaxY = 200, MinZ = -500, MaxZ = 500, Exact = true } },
+        }));
+        JoinFromMenu(client, port);
+        Assert.True(Run(server, client, () => Joined(client), 900));
+        // The client's session start emptied the meta both trees share; the server's own process
+        // keeps its loaded meta, so it is put back and the client asks for the world once more.
+        WorldMetaStore.Current = WorldMetaStore.Load("w1");
+        NetOf(client).RpcId(1, "RequestWorld");
+        Run(server, client, () => false, 30);
+        Assert.Equal("strefa", Assert.Single(World.SafeZoneDb.WorldZones).Name);
+
+        // Twelve blocks above a stone block inside the zone: a fall that hurts outside it.
+        NetOf(server).ForceEditInDim(0, 8, 60, 8, 1);
+        var player = client.Root.GetNode<Player.Player>("Main/Player");
+        var c = player.Character;
+        Assert.True(Run(server, client, () => WorldOf(client)!.EditAtInDim(0, 8, 60, 8) == 1, 120));
+        player.AdminTeleport(8.5f, 73f, 8.5f);
+        Run(server, client, () => false, 20);
+        Assert.True(Run(server, client, () => player.IsOnFloor(), 300));
+        Assert.Equal(61f, player.GlobalPosition.Y, 0.1f);
+        Assert.Equal(c.MaxHealth, c.Health);
+    }
+
+    [Fact]
     public void ProbeFindsServerWithNameAndPlayerCount()
     {
         int port = GameHost.FreePort();

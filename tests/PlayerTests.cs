@@ -126,15 +126,18 @@ public class PlayerTests
     }
 
     [Fact]
-    public void ConsoleOpenedAndClosedOnTheDeathScreenLeavesTheDeadPlayerStill()
+    public void ConsoleAndDataEditorOpenedAndClosedOnTheDeathScreenLeaveTheDeadPlayerStill()
     {
         var (tree, _, p) = StartOnFlatGround();
         p.AdminKill();
-        for (int i = 0; i < 2; i++) { Press(Key.Quoteleft, true); Press(Key.Quoteleft, false); }
-        Frames(tree, 2);
-        Assert.False(p.AdminConsole.IsOpen);
-        Assert.True(p.DeathScreen.Visible && p.InputBlocked);
-        Assert.Equal(Input.MouseModeEnum.Visible, Input.MouseMode);
+        foreach (var key in new[] { Key.Quoteleft, Key.F9 })
+        {
+            for (int i = 0; i < 2; i++) { Press(key, true); Press(key, false); }
+            Frames(tree, 2);
+            Assert.False(p.AdminConsole.IsOpen || p.AssetEditor.IsOpen);
+            Assert.True(p.DeathScreen.Visible && p.InputBlocked);
+            Assert.Equal(Input.MouseModeEnum.Visible, Input.MouseMode);
+        }
     }
 
     [Fact]

@@ -184,6 +184,7 @@ namespace QubeQraft.Net
                 SerializeClaims(out var cd, out var cp);
                 RpcId(id, "ClientReceiveClaims", cd, cp);
             }
+            RpcId(id, "ClientReceiveWorldMeta", WorldMetaStore.ToJson(WorldMetaStore.Current));
             foreach (var kv in _peerOutfits)
                 RpcId(id, "ClientSetOutfit", kv.Key, kv.Value);
             // A rejoining player resumes where they left off (a missing/corrupt
@@ -243,6 +244,16 @@ namespace QubeQraft.Net
         public void ClientReceiveClaims(int[] claimData, int[] postData)
         {
             _claims?.LoadReplica(claimData, postData);
+        }
+
+        /// <summary>Client: the server's world meta; its safe zones replace this world's.</summary>
+        [Rpc(MultiplayerApi.RpcMode.Authority, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+        public void ClientReceiveWorldMeta(string json)
+        {
+            WorldMetaStore.Current = WorldMetaStore.FromJson(json);
+            SafeZoneDb.ClearWorldZones();
+            foreach (var z in WorldMetaStore.Current.Zones ?? new()) SafeZoneDb.RegisterWorldZone(z);
+            GetParent()?.GetNodeOrNull<SafeZoneBoundaryView>("SafeZones")?.Rebuild();
         }
         private void OnPeerDisconnected(long id)
         {

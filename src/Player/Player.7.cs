@@ -684,8 +684,8 @@ public partial class Player
 
         AssetEditor.Toggle();
         var open = AssetEditor.IsOpen;
-        InputBlocked = open;
-        CaptureMouse(!open && !TouchMode);
+        InputBlocked = open || _dead;
+        CaptureMouse(!open && !_dead && !TouchMode);
     }
 
     public void CheatAddExp(long amount)
