@@ -129,7 +129,8 @@ public class NetTests : IDisposable
         var cWorld = WorldOf(client)!;
         var cNet = NetOf(client);
         var player = client.Root.GetNode<Player.Player>("Main/Player");
-        Run(server, client, () => false, 10);
+        Assert.True(Run(server, client, () => Math.Abs(player.GlobalPosition.X - 40.5f) < 0.01f
+            && Math.Abs(player.GlobalPosition.Z - 40.5f) < 0.01f && cWorld.EditAtInDim(0, 300, 50, 300) == 1 && !cNet.CanLocalPlayerEdit(65, 30, 65), 120));
         Assert.Equal(4242, cWorld.Seed);
         Assert.Equal(sWorld.Theme, cWorld.Theme);
         Assert.Equal(1, cWorld.EditAtInDim(0, 300, 50, 300));
@@ -243,7 +244,8 @@ public class NetTests : IDisposable
         int dirt = player.Inventory.CountItem((int)Items.ItemId.Dirt);
         cmd.Text = "give me Dirt 5";
         cmd.EmitSignal(LineEdit.SignalName.TextSubmitted, cmd.Text);
-        Assert.True(Run(server, client, () => player.Inventory.CountItem((int)Items.ItemId.Dirt) == dirt + 5, 120));
+        Assert.True(Run(server, client, () => player.Inventory.CountItem((int)Items.ItemId.Dirt) == dirt + 5
+            && replies.Contains("Dano 5× Dirt → hero"), 120));
         Assert.Contains("Dano 5× Dirt → hero", replies);
     }
 
@@ -268,12 +270,14 @@ public class NetTests : IDisposable
             Zones = new() { new World.SafeZone { Name = "strefa", MinX = -500, MaxX = 500, MinY = -10, MaxY = 200, MinZ = -500, MaxZ = 500, Exact = true } },
         }));
         JoinFromMenu(client, port);
-        Assert.True(Run(server, client, () => Joined(client), 900));
-        // The client's session start emptied the meta both trees share; the server's own process
-        // keeps its loaded meta, so it is put back and the client asks for the world once more.
+        // The client's session start emptied the meta both trees share, and the join sends that
+        // meta; once it has arrived, the meta the server's own process keeps is put back and the
+        // client asks for the world once more.
+        var emptied = WorldMetaStore.Current;
+        Assert.True(Run(server, client, () => Joined(client) && WorldMetaStore.Current != emptied, 900));
         WorldMetaStore.Current = WorldMetaStore.Load("w1");
         NetOf(client).RpcId(1, "RequestWorld");
-        Run(server, client, () => false, 30);
+        Assert.True(Run(server, client, () => World.SafeZoneDb.WorldZones.Count > 0, 120));
         Assert.Equal("strefa", Assert.Single(World.SafeZoneDb.WorldZones).Name);
 
         // Twelve blocks above a stone block inside the zone: a fall that hurts outside it.
