@@ -145,8 +145,8 @@ public class NetTests : IDisposable
         Assert.True(Run(server, client, () => cWorld.EditAtInDim(0, 301, 50, 300) == 2, 120));
         var at = player.GlobalPosition;
         int bx = Mathf.FloorToInt(at.X) + 2, by = Mathf.FloorToInt(at.Y) + 1, bz = Mathf.FloorToInt(at.Z);
-        cNet.SubmitEdit(bx, by, bz, 1);
-        Assert.True(Run(server, client, () => sWorld.EditAtInDim(0, bx, by, bz) == 1, 120));
+        // The client's edit, until the server has the player's rejoin position to check its reach.
+        Assert.True(Run(server, client, () => { cNet.SubmitEdit(bx, by, bz, 1); return sWorld.EditAtInDim(0, bx, by, bz) == 1; }, 120));
         server.Root.GetNode<Mobs.MobManager>("Main/Mobs").SpawnForDungeon("zombie", at + new Vector3(3, 0, 0), 1f, -1);
         Assert.True(Run(server, client, () => cNet.MobAvatars.Any(a => a.GlobalPosition.DistanceTo(at) < 6f), 120));
 
