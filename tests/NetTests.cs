@@ -130,7 +130,8 @@ public class NetTests : IDisposable
         var cNet = NetOf(client);
         var player = client.Root.GetNode<Player.Player>("Main/Player");
         Assert.True(Run(server, client, () => Math.Abs(player.GlobalPosition.X - 40.5f) < 0.01f
-            && Math.Abs(player.GlobalPosition.Z - 40.5f) < 0.01f && cWorld.EditAtInDim(0, 300, 50, 300) == 1 && !cNet.CanLocalPlayerEdit(65, 30, 65), 120));
+            && Math.Abs(player.GlobalPosition.Z - 40.5f) < 0.01f
+            && cWorld.EditAtInDim(0, 300, 50, 300) == 1 && !cNet.CanLocalPlayerEdit(65, 30, 65), 120));
         Assert.Equal(4242, cWorld.Seed);
         Assert.Equal(sWorld.Theme, cWorld.Theme);
         Assert.Equal(1, cWorld.EditAtInDim(0, 300, 50, 300));
