@@ -153,11 +153,17 @@ public class UiTests : IDisposable
         var inv = new Inventory.Inventory();
         inv.Set(20, ItemStack.Of(ItemId.Dirt, 12));
         var chest = new ItemStack[27];
+        chest[5] = ItemStack.Of(ItemId.IronPickaxe, 1) with { Durability = 7 };
         int closed = 0;
         var screen = new ChestScreen(chest, inv);
         screen.Closed += () => closed++;
         tree.Root.AddChild(screen);
         var slots = All(screen).OfType<SlotControl>().Where(s => s.Visible).ToList();   // chest first, then backpack
+        // Shift-click takes a worn tool into the backpack with its wear.
+        Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.Shift, Pressed = true });
+        Click(slots[5]);
+        Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.Shift });
+        Assert.Equal((ItemId.IronPickaxe, 7), (inv.Get(18).Id, inv.Get(18).Durability));
 
         Click(slots.Last(s => s.Index == 20));
         Click(slots[3]);

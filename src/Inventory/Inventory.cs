@@ -79,7 +79,7 @@ public sealed class Inventory
                 // A free backpack slot is filled up to MaxStack, for example 40 of a 16-stack
                 // gives 16, 16, 8.
                 int n = System.Math.Min(remaining, stack.Type.MaxStack);
-                _slots[i] = ItemStack.Of(stack.Id, n);
+                _slots[i] = new ItemStack { Id = stack.Id, Count = n, Durability = stack.Durability };
                 remaining -= n;
             }
             else if (_slots[i].Id == stack.Id && stack.Type.MaxStack > 1)
@@ -92,7 +92,7 @@ public sealed class Inventory
         Changed?.Invoke();
         // Whatever the backpack cannot hold goes through Add, which merges and fills from slot 0
         // onwards, hotbar included.
-        return remaining > 0 ? Add(ItemStack.Of(stack.Id, remaining)) : 0;
+        return remaining > 0 ? Add(stack with { Count = remaining }) : 0;
     }
 
     /// <summary>Czy całość [stack] zmieści się, z opcjonalnym wyłączeniem [excludeIndex] (np. własnego slotu w ruchu).</summary>
@@ -143,7 +143,7 @@ public sealed class Inventory
             if (!_slots[i].IsEmpty) continue;
             if (i < HotbarSize && _spells[i] != null) continue; // spell'ów nie nadpisujemy
             int add = System.Math.Min(it.MaxStack, remaining);
-            // New slots copy the incoming Durability, and this is the only add path that keeps it.
+            // New slots copy the incoming Durability, as the empty-slot path of AddToBackpack does.
             _slots[i] = new ItemStack { Id = stack.Id, Count = add, Durability = stack.Durability };
             remaining -= add;
         }
