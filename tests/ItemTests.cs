@@ -199,6 +199,11 @@ public class ItemTests
         // Max is a possible roll, not an exclusive bound.
         Assert.Contains(1, gains[(int)ItemId.Ruby]);
         Assert.Contains(2, gains[(int)ItemId.Ruby]);
+        // An area hit spares the attacker's own pet, so it pays no exp for it.
+        mobs.SummonPet(1, "wolf", 60f, 1);
+        long exp = player.Character.Exp;
+        mobs.DamageArea(player.GlobalPosition, 5f, 100000, (int)DamageType.Physical, 1);
+        Assert.Equal(exp, player.Character.Exp);
         tree.Quit();
         EngineLoop.Iteration(tree, 1.0 / 60);
     }

@@ -418,7 +418,7 @@ public partial class MobManager : Node
         float r2 = radius * radius;
         // A copy is taken because a kill removes entries from _mobs during the loop.
         foreach (var m in new List<MobState>(_mobs.Values))
-            if (m.Pos.DistanceSquaredTo(center) <= r2) DamageTyped(m.Id, peer, amount, type);
+            if (!(m.IsPet && m.OwnerPeer == peer) && m.Pos.DistanceSquaredTo(center) <= r2) DamageTyped(m.Id, peer, amount, type);
     }
 
     /// <summary>Spowolnienie / otrucie / ogłuszenie (host).</summary>
