@@ -78,7 +78,7 @@ public partial class Player
 		l.LightColor      = color;
 		l.LightEnergy     = energy;
 		l.OmniRange       = range;
-		l.OmniAttenuation = EyeHeight;
+		l.OmniAttenuation = 1.6f;
 		l.ShadowEnabled   = false;
 		return l;
 	}
