@@ -259,8 +259,8 @@ public partial class Player : CharacterBody3D
     {
         if (count > 0)
         {
-            Inventory?.Add(ItemStack.Of((ItemId)(ushort)itemId, count));
-            Quests?.OnItemGained(itemId, count);
+            int left = Inventory?.Add(ItemStack.Of((ItemId)(ushort)itemId, count)) ?? 0;
+            if (count - left > 0) Quests?.OnItemGained(itemId, count - left);
         }
     }
 
