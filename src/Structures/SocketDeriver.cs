@@ -32,9 +32,9 @@ namespace QubeQraft.Structures
                 case Dir6.NegX:
                 case Dir6.PosX:
                 {
-                    // NegX reads the slab at x = size.X - 1 and PosX reads x = 0; NegY and NegZ
-                    // read index 0. So the X faces are swapped relative to Y and Z.
-                    int wallX = dir == Dir6.NegX ? size.X - 1 : 0;
+                    // PosX reads the slab at x = size.X - 1 and NegX reads x = 0; NegY and NegZ
+                    // read index 0. So the X faces follow the same rule as Y and Z.
+                    int wallX = dir == Dir6.PosX ? size.X - 1 : 0;
                     for (int y = 0; y < size.Y; y++)
                         for (int z = 0; z < size.Z; z++)
                             Append(sb, dense[StructureVolume.Index(wallX, y, z, size)]);
@@ -75,7 +75,7 @@ namespace QubeQraft.Structures
                 {
                     // The same slab choice as FaceSocket, so the two methods agree on which side
                     // is which.
-                    int wallX = dir == Dir6.NegX ? size.X - 1 : 0;
+                    int wallX = dir == Dir6.PosX ? size.X - 1 : 0;
                     for (int y = 0; y < size.Y; y++)
                         for (int z = 0; z < size.Z; z++)
                             if (dense[StructureVolume.Index(wallX, y, z, size)] == 0) return true;

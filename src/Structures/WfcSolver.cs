@@ -114,15 +114,14 @@ public static class WfcSolver
         return new List<WfcPlacement>();
     }
 
-    // Physical neighbour directions +X, -X, +Y, -Y, +Z, -Z. The X faces of SocketDeriver are swapped
-    // (NegX reads the slab at x = size.X - 1), so the slab touching the +X neighbour is NegX.
+    // Physical neighbour directions +X, -X, +Y, -Y, +Z, -Z; the slab touching the +X neighbour is PosX.
     private static readonly Vector3I[] Step =
     {
         new Vector3I(1, 0, 0), new Vector3I(-1, 0, 0), new Vector3I(0, 1, 0),
         new Vector3I(0, -1, 0), new Vector3I(0, 0, 1), new Vector3I(0, 0, -1),
     };
-    private static readonly Dir6[] OwnFace = { Dir6.NegX, Dir6.PosX, Dir6.PosY, Dir6.NegY, Dir6.PosZ, Dir6.NegZ };
-    private static readonly Dir6[] OtherFace = { Dir6.PosX, Dir6.NegX, Dir6.NegY, Dir6.PosY, Dir6.NegZ, Dir6.PosZ };
+    private static readonly Dir6[] OwnFace = { Dir6.PosX, Dir6.NegX, Dir6.PosY, Dir6.NegY, Dir6.PosZ, Dir6.NegZ };
+    private static readonly Dir6[] OtherFace = { Dir6.NegX, Dir6.PosX, Dir6.NegY, Dir6.PosY, Dir6.NegZ, Dir6.PosZ };
 
     private static List<Variant> BuildVariants(List<StructureTemplate> modules, Vector3I tile, bool includeEmpty)
     {
@@ -187,10 +186,9 @@ public static class WfcSolver
             {
                 if (closedBorder)
                 {
-                    // Outward X/Z faces of border cells must be closed: low x is PosX and high x is
-                    // NegX in SocketDeriver's convention.
+                    // Outward X/Z faces of border cells must be closed.
                     var open = variants[b].Open;
-                    if ((x == 0 && open[(int)Dir6.PosX]) || (x == nx - 1 && open[(int)Dir6.NegX])
+                    if ((x == 0 && open[(int)Dir6.NegX]) || (x == nx - 1 && open[(int)Dir6.PosX])
                         || (z == 0 && open[(int)Dir6.NegZ]) || (z == nz - 1 && open[(int)Dir6.PosZ]))
                         continue;
                 }
