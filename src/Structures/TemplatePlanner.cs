@@ -116,7 +116,7 @@ public static class TemplatePlanner
         var oz = cz * CellSize + insetMin + (int)((h >> 10) % (uint)maxZ);
 
         // spawn-clear: (0,0) to centrum świata — 96 bloków odstępu od (0,0) w XZ.
-        if (new Vector2(ox, oz).Length() < 96f)
+        if (new Vector2(Math.Clamp(0, ox, ox + w), Math.Clamp(0, oz, oz + d)).Length() < 96f)
             return null;
 
         // The set's border and empty-tile flags are copied into the solver options here, so the
