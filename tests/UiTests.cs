@@ -178,6 +178,29 @@ public class UiTests : IDisposable
     }
 
     [Fact]
+    public void DataEditorKeepsAnItemPickedForALootDropWhenItRebuilds()
+    {
+        var tree = Bare();
+        var editor = new Tools.DataEditorScreen();
+        tree.Root.AddChild(editor);
+        editor.Toggle();
+        static void Choose(OptionButton pick, Func<string, bool> match)
+        {
+            int i = Enumerable.Range(0, pick.ItemCount).First(i => { pick.Select(i); return match(pick.Text); });
+            pick.EmitSignal(OptionButton.SignalName.ItemSelected, i);
+        }
+        Choose(Find<OptionButton>(editor), t => t == "monsters");
+        // The first monster's loot drop names its item in a dropdown; the raw mode switch rebuilds it.
+        var item = All(editor).OfType<OptionButton>().First(o => o.Text.StartsWith("1530 "));
+        Choose(item, t => !t.StartsWith("1530 "));
+        string picked = item.Text;
+        var raw = Find<CheckButton>(editor);
+        raw.EmitSignal(BaseButton.SignalName.Toggled, true);
+        raw.EmitSignal(BaseButton.SignalName.Toggled, false);
+        Assert.Contains(All(editor).OfType<OptionButton>(), o => o.Text == picked);
+    }
+
+    [Fact]
     public void SkillTreeSpendsPointsOnlyWhenPrerequisitesAreMet()
     {
         var tree = Bare();

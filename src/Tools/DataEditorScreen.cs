@@ -517,7 +517,7 @@ public partial class DataEditorScreen : Control
 
         // Known content references: close the dropdown over the real content.
         if (lower == "itemid" && kind == JsonValueKind.Number && _itemRefs.Count > 0)
-            return BuildItemPicker((long)node.GetValue<double>(), replace);
+            return BuildItemPicker((long)node.Deserialize<double>(), replace);
         if (lower == "classkey" && (kind == JsonValueKind.String || kind == JsonValueKind.Null) && _classKeys.Count > 0)
         {
             // The empty string stays selectable, which lets a field be left without a class.
@@ -545,7 +545,7 @@ public partial class DataEditorScreen : Control
             var le = new LineEdit { Text = node.GetValue<double>().ToString(CultureInfo.InvariantCulture), CustomMinimumSize = new Vector2(180, 0) };
             Action commit = () =>
             {
-                if (double.TryParse(le.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
+                if (double.TryParse(le.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
                 {
                     replace(JsonValue.Create(d));
                     MarkDirty();
