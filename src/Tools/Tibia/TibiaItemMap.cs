@@ -160,6 +160,7 @@ public sealed class TibiaItemMap
             foreach (string kw in rule.Keywords)
             {
                 if (!n.Contains(kw, StringComparison.Ordinal)) continue;
+                if (kw == "ramp" && n.Contains("rampart", StringComparison.Ordinal)) continue;
                 block = rule.Block;
                 role = rule.Role;
 
