@@ -264,10 +264,10 @@ public sealed partial class MapPreviewSelector : Control
         // texel 12.7 gives x = 1000 + 12×4 = 1048.
         int x = _minX + (int)Math.Floor(r.Position.X) * _scale;
         int y = _minY + (int)Math.Floor(r.Position.Y) * _scale;
-        // Size is rounded up to whole texels and is never under one texel of tiles; texel 2.1 wide
-        // at scale 4 gives 12 tiles.
-        int w = Math.Max(_scale, (int)Math.Ceiling(r.Size.X) * _scale);
-        int h = Math.Max(_scale, (int)Math.Ceiling(r.Size.Y) * _scale);
+        // Size covers every texel the rect touches and is never under one texel of tiles; texels
+        // 0.5 to 2.6 at scale 4 give 12 tiles.
+        int w = Math.Max(_scale, ((int)Math.Ceiling(r.End.X) - (int)Math.Floor(r.Position.X)) * _scale);
+        int h = Math.Max(_scale, ((int)Math.Ceiling(r.End.Y) - (int)Math.Floor(r.Position.Y)) * _scale);
         // Clamp to the map.
         w = Math.Min(w, _maxX - x + 1);
         h = Math.Min(h, _maxY - y + 1);

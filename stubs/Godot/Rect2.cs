@@ -27,6 +27,8 @@ public struct Rect2 : IEquatable<Rect2>
         set => _size = value;
     }
 
+    public readonly Vector2 End => _position + _size;
+
     // The start edges are inside, the end edges are not.
     public readonly bool HasPoint(Vector2 point)
         => point.X >= _position.X && point.Y >= _position.Y
