@@ -75,7 +75,7 @@ public static class UiNav
 
 		foreach (Node c in n.GetChildren())
 		{
-			var r = FindButton(c);
+			var r = c is CanvasItem ci && !ci.Visible ? null : FindButton(c);
 			if (r != null)
 				return r;
 		}
