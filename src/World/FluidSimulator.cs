@@ -205,7 +205,7 @@ public sealed class FluidSimulator
     private void UpdateCell(Vector3I p)
     {
         ushort cur = Get(p);
-        if (cur != _air && !IsLiquid(cur)) return;
+        if (cur != _air && !IsLiquid(cur)) { _level.Remove(p); return; }
         // A cell is flowing exactly when it has an entry in _level. A liquid cell with no entry is
         // treated as a source.
         bool flowing = _level.ContainsKey(p);
