@@ -119,6 +119,7 @@ public sealed class TemplateStructurePlacer
         for (int dz = 0; dz < footprint.Z; dz++)
         for (int dx = 0; dx < footprint.X; dx++)
         {
+            if (_world.GroundSurfaceY(origin.X + dx, origin.Z + dz) > origin.Y) continue;
             var b = _world.GetBlock(origin.X + dx, origin.Y, origin.Z + dz);
             if (Blocks.IsSolid(b)) return true;
         }
