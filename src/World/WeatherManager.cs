@@ -63,7 +63,12 @@ public partial class WeatherManager : Node3D
     {
         // With world coordinates, particles already emitted stay where they are as the box moves.
         // Only new spawns follow the target.
-        var p = new GpuParticles3D { Name = "WeatherParticles", LocalCoords = false };
+        var p = new GpuParticles3D
+        {
+            Name = "WeatherParticles",
+            LocalCoords = false,
+            VisibilityAabb = new Aabb(new Vector3(-BoxXZ, -2f * Above, -BoxXZ), new Vector3(2f * BoxXZ, 4f * Above, 2f * BoxXZ)),
+        };
         AddChild(p);
         return p;
     }

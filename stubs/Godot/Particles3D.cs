@@ -37,4 +37,5 @@ public partial class GpuParticles3D : GeometryInstance3D
     public bool LocalCoords { get; set; }
     public Material? ProcessMaterial { get; set; }
     public Mesh? DrawPass1 { get; set; }
+    public Aabb VisibilityAabb { get; set; }
 }
