@@ -459,9 +459,9 @@ namespace QubeQraft.Tools
                 string captured = statKey;
                 Action commit = () =>
                 {
-                    // Text that does not parse is ignored and the old value is kept. The invariant
-                    // culture means a dot is the decimal separator, for example "1.5".
-                    if (double.TryParse(valEdit.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double num))
+                    // Text that does not parse is ignored and the old value is kept. A comma is read
+                    // as the decimal point, so "1,5" and "1.5" are both 1.5.
+                    if (double.TryParse(valEdit.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double num))
                     {
                         bon[captured] = JsonValue.Create(num);
                         RefreshNode(key); MarkDirty();
@@ -487,7 +487,7 @@ namespace QubeQraft.Tools
                 // A stat name must be non-empty and not already present. Matching is by exact key.
                 if (sk.Length == 0 || bon.ContainsKey(sk)) { SetStatus("Podaj nową, unikalną nazwę statystyki."); return; }
                 // An amount that does not parse becomes 0 rather than blocking the add.
-                double.TryParse(amtEdit.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double amt);
+                double.TryParse(amtEdit.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double amt);
                 bon[sk] = JsonValue.Create(amt);
                 // The panel is rebuilt so the new stat shows up as a normal editable row.
                 RefreshNode(key); MarkDirty(); ShowEdit(key);
