@@ -146,7 +146,7 @@ public sealed partial class ClaimBoundaryView : Node3D
         return Mathf.Sqrt(dx * dx + dz * dz) > (ProximityRadius + 2.0f);
     }
 
-    // ---- deed-post bar markers (Factions-style corner posts, DESIGN §6.5) ----
+    // ---- deed-post bar markers (Factions-style corner posts) ----
 
     /// <summary>Tall thin golden bars at every post of every nearby deed block,
     /// plus a connector strip between neighbouring posts.</summary>

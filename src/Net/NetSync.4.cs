@@ -226,7 +226,7 @@ public partial class NetSync : Node
         if (!Multiplayer.IsServer()) return;
         _mobs?.DropItemStack(itemId, count, new Vector3(x, y, z));
     }
-    // Party-aware kill exp (4B): split a shared bonus across the killer's party members standing near
+    // Party-aware kill exp: split a shared bonus across the killer's party members standing near
     // them; falls back to a plain award when the killer is solo or the party is spread out.
     public void AwardExpShared(int killerPeerId, int baseExp)
     {
@@ -253,7 +253,7 @@ public partial class NetSync : Node
         foreach (var m in nearby) AwardExp(m, each);
     }
 
-    // ---- parties (4B) --------------------------------------------------------------------
+    // ---- parties --------------------------------------------------------------------
 
     // A player asks to party-up with the nearest other player within range (server forms/joins).
     public void RequestPartyInvite()
@@ -317,7 +317,7 @@ public partial class NetSync : Node
     [Rpc(MultiplayerApi.RpcMode.Authority, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     public void ClientPartyState(int count) => _localPlayer?.SetPartyInfo(count);
 
-    // ---- party co-op buffs (4B) — authoritative on the server ----
+    // ---- party co-op buffs — authoritative on the server ----
 
     public void RequestPartyBuff(string spellKey, int amount)
     {
@@ -352,7 +352,7 @@ public partial class NetSync : Node
     [Rpc(MultiplayerApi.RpcMode.Authority, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     public void ClientPartyBuff(string spellKey, int amount) => _localPlayer?.ApplyPartyBuff(spellKey, amount);
 
-    // ---- land claims (4C) — host-authoritative ------------------------------------------
+    // ---- land claims — host-authoritative ------------------------------------------
 
     public void RequestPlaceClaimPost(int x, int y, int z)
     {
@@ -436,7 +436,7 @@ public partial class NetSync : Node
         }
         return false;
     }
-    // ---- door open/close (4C) ------------------------------------------------------------
+    // ---- door open/close ------------------------------------------------------------
 
     public void RequestToggleDoor(int x, int y, int z)
     {
@@ -498,7 +498,7 @@ public partial class NetSync : Node
         _world?.RefreshPropsAt(x, z);
     }
 
-    // ---- door privacy (4C) — owner only ------------------------------------------------------
+    // ---- door privacy — owner only ------------------------------------------------------
 
     public void RequestSetDoorPrivate(int x, int y, int z)
     {

@@ -26,7 +26,7 @@ public partial class Player : CharacterBody3D
         _ => "obrażenia w walce",
     };
 
-    // === Etap 12: death + respawn ===
+    // === death + respawn ===
 
     void Die()
     {
@@ -222,7 +222,7 @@ public partial class Player : CharacterBody3D
         _deathDrops.Clear();
     }
 
-    // === Etap 11: prog + level-up ===
+    // === prog + level-up ===
 
     public void GainExp(int amount)
     {
@@ -264,7 +264,7 @@ public partial class Player : CharacterBody3D
         }
     }
 
-    // === Etap 19a: party HUD + toast messagebox ===
+    // === party HUD + toast messagebox ===
 
     /// Update PartyLabel content. 1 member = hide (single-player by default).
     public void SetPartyInfo(int memberCount)
