@@ -408,18 +408,18 @@ public partial class NetSync : Node
     private bool HasClaimDeed(int peer)
     {
         if (peer != _localId) return false;   // remote deeds are not tracked server-side
-        return _localPlayer?.Inventory?.CountItem(250) > 0;  // ID 250 = Deed of Ownership
+        return _localPlayer?.Inventory?.CountItem((int)Items.ItemId.ClaimDeed) > 0;
     }
 
     private void ChargeClaimDeed(int peer)
     {
-        if (peer == _localId) { _localPlayer?.Inventory?.ConsumeItem(250); return; }
+        if (peer == _localId) { _localPlayer?.Inventory?.ConsumeItem((int)Items.ItemId.ClaimDeed); return; }
         if (_networked && Multiplayer.IsServer())
             RpcId(peer, nameof(ClientConsumeClaimDeed));
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    public void ClientConsumeClaimDeed() => _localPlayer?.Inventory?.ConsumeItem(250);
+    public void ClientConsumeClaimDeed() => _localPlayer?.Inventory?.ConsumeItem((int)Items.ItemId.ClaimDeed);
 
     // Home: the centre of one of the player's own claims in this dim. Returns false if they have none.
     public bool TryGetHome(int peer, int dim, out Vector3 home)
