@@ -146,7 +146,7 @@ public partial class DataEditorScreen : Control
         fileRow.AddChild(skillBtn);
 
         // Entry list (left) + field editor (right).
-        var split = new HBoxContainer { SizeFlagsVertical = (SizeFlags)3 };
+        var split = new HBoxContainer { SizeFlagsVertical = SizeFlags.ExpandFill };
         split.AddThemeConstantOverride("separation", 12);
         root.AddChild(split);
 
@@ -156,7 +156,7 @@ public partial class DataEditorScreen : Control
         _searchEdit = new LineEdit { PlaceholderText = "Szukaj…", ClearButtonEnabled = true };
         _searchEdit.TextChanged += _ => RefreshEntryList();
         left.AddChild(_searchEdit);
-        _entryList = new ItemList { SizeFlagsVertical = (SizeFlags)3, CustomMinimumSize = new Vector2(240, 340) };
+        _entryList = new ItemList { SizeFlagsVertical = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(240, 340) };
         _entryList.ItemSelected += OnEntrySelected;
         left.AddChild(_entryList);
         var entryButtons = new HBoxContainer();
@@ -166,24 +166,24 @@ public partial class DataEditorScreen : Control
         AddButton(entryButtons, "Duplikuj", DuplicateEntry);
         AddButton(entryButtons, "Usuń", DeleteEntry);
 
-        var right = new VBoxContainer { SizeFlagsHorizontal = (SizeFlags)3 };
+        var right = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         split.AddChild(right);
         var editHeader = new HBoxContainer();
         right.AddChild(editHeader);
-        editHeader.AddChild(new Label { Text = "Pola:", SizeFlagsHorizontal = (SizeFlags)3 });
+        editHeader.AddChild(new Label { Text = "Pola:", SizeFlagsHorizontal = SizeFlags.ExpandFill });
         var rawToggle = new CheckButton { Text = "Tryb tekstowy (raw JSON)" };
         // Switching modes rebuilds the editor for the same entry. Uncommitted text in the raw
         // editor is discarded.
         rawToggle.Toggled += on => { _rawMode = on; BuildFieldEditor(); };
         editHeader.AddChild(rawToggle);
-        var scroll = new ScrollContainer { SizeFlagsVertical = (SizeFlags)3, SizeFlagsHorizontal = (SizeFlags)3 };
+        var scroll = new ScrollContainer { SizeFlagsVertical = SizeFlags.ExpandFill, SizeFlagsHorizontal = SizeFlags.ExpandFill };
         scroll.CustomMinimumSize = new Vector2(560, 360);
         right.AddChild(scroll);
-        _fieldHost = new VBoxContainer { SizeFlagsHorizontal = (SizeFlags)3 };
+        _fieldHost = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         _fieldHost.AddThemeConstantOverride("separation", 6);
         scroll.AddChild(_fieldHost);
 
-        _status = new Label { Text = "", SizeFlagsHorizontal = (SizeFlags)3 };
+        _status = new Label { Text = "", SizeFlagsHorizontal = SizeFlags.ExpandFill };
         root.AddChild(_status);
 
         var actions = new HBoxContainer();
@@ -192,7 +192,7 @@ public partial class DataEditorScreen : Control
         _saveButton = AddButton(actions, "Zapisz plik", SaveFile);
         AddButton(actions, "Przeładuj plik", ReloadFile);
         AddButton(actions, "Sprawdź", Validate);
-        actions.AddChild(new Control { SizeFlagsHorizontal = (SizeFlags)3 });
+        actions.AddChild(new Control { SizeFlagsHorizontal = SizeFlags.ExpandFill });
         var hint = new Label { Text = "F9 — zamknij", VerticalAlignment = VerticalAlignment.Center };
         actions.AddChild(hint);
 
@@ -437,7 +437,7 @@ public partial class DataEditorScreen : Control
         {
             Text = entry.ToJsonString(WriteOptions),
             CustomMinimumSize = new Vector2(540, 320),
-            SizeFlagsHorizontal = (SizeFlags)3,
+            SizeFlagsHorizontal = SizeFlags.ExpandFill,
         };
         _fieldHost.AddChild(edit);
         var apply = new Button { Text = "Zastosuj JSON" };
@@ -560,7 +560,7 @@ public partial class DataEditorScreen : Control
             return le;
         }
 
-        var se = new LineEdit { Text = kind == JsonValueKind.Null ? "" : node.GetValue<string>(), PlaceholderText = kind == JsonValueKind.Null ? "(null)" : "", SizeFlagsHorizontal = (SizeFlags)3, CustomMinimumSize = new Vector2(280, 0) };
+        var se = new LineEdit { Text = kind == JsonValueKind.Null ? "" : node.GetValue<string>(), PlaceholderText = kind == JsonValueKind.Null ? "(null)" : "", SizeFlagsHorizontal = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(280, 0) };
         // String fields also commit on focus loss. A null field that is left untouched is
         // therefore written back as an empty string once it loses focus.
         Action commitStr = () => { replace(JsonValue.Create(se.Text)); MarkDirty(); };
@@ -676,7 +676,7 @@ public partial class DataEditorScreen : Control
 
     private Control BuildObjectEditor(JsonObject obj, int depth)
     {
-        var box = new VBoxContainer { SizeFlagsHorizontal = (SizeFlags)3 };
+        var box = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         box.AddThemeConstantOverride("separation", 4);
         // The top-level entry object is not indented. Nested objects are indented by their depth.
         if (depth > 0) Indent(box, depth);
@@ -688,7 +688,7 @@ public partial class DataEditorScreen : Control
             // from obj. Enumerating the live object while it changes would throw.
             foreach (var key in new List<string>(PropertyKeys(obj)))
             {
-                var row = new HBoxContainer { SizeFlagsHorizontal = (SizeFlags)3 };
+                var row = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
                 row.AddThemeConstantOverride("separation", 8);
                 row.AddChild(new Label { Text = key, CustomMinimumSize = new Vector2(140, 0) });
                 var capturedKey = key;
@@ -735,7 +735,7 @@ public partial class DataEditorScreen : Control
 
     private Control BuildArrayEditor(JsonArray arr, int depth)
     {
-        var box = new VBoxContainer { SizeFlagsHorizontal = (SizeFlags)3 };
+        var box = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         box.AddThemeConstantOverride("separation", 4);
         Indent(box, depth);
 
@@ -744,7 +744,7 @@ public partial class DataEditorScreen : Control
             ClearChildren(box);
             for (var i = 0; i < arr.Count; i++)
             {
-                var row = new HBoxContainer { SizeFlagsHorizontal = (SizeFlags)3 };
+                var row = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
                 row.AddThemeConstantOverride("separation", 8);
                 row.AddChild(new Label { Text = $"[{i}]", CustomMinimumSize = new Vector2(40, 0) });
                 var capturedIndex = i;
@@ -1202,7 +1202,7 @@ public partial class DataEditorScreen : Control
     {
         var dlg = new AcceptDialog { Title = "Walidacja", ProcessMode = ProcessModeEnum.Always };
         var scroll = new ScrollContainer { CustomMinimumSize = new Vector2(560, 320) };
-        var box = new VBoxContainer { SizeFlagsHorizontal = (SizeFlags)3 };
+        var box = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         if (problems.Count == 0)
         {
             box.AddChild(new Label { Text = "Brak problemów ✓" });
