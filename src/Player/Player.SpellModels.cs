@@ -28,7 +28,7 @@ public partial class Player : CharacterBody3D
 		// Models and recoloured parts glow with the material's emission colour when emission is
 		// on, otherwise with its albedo, so unlit materials still tint the effect.
 		var glowC = mat.EmissionEnabled ? mat.Emission : mat.AlbedoColor;
-		// Short names for the shared ornament helpers of Player.11, all bound to this root.
+		// Short names for the shared ornament helpers of Player.FxParts.cs, all bound to this root.
 		var fx = new OrnamentFxScope { Root = root, Mat = mat, GlowColor = glowC };
 		void AddPart(Mesh m, Vector3 scale, Vector3 pos, Vector3 rotDeg, StandardMaterial3D useMat) => AddMeshPart(ref fx, m, scale, pos, rotDeg, useMat);
 		void OmniLight3D(float radius, float alpha, float pulse) => AddGlowSphere(ref fx, radius, alpha, pulse);
