@@ -57,7 +57,7 @@ public partial class Player : CharacterBody3D
 			}
 			root.AddChild(fxModel);
 			OmniLight3D(r * 1.5f, 0.16f, 0.08f);
-			Tinsel(3, r * EyeHeight, r * CreativeBreakInterval, 220f);
+			Tinsel(3, r * 1.6f, r * 0.12f, 220f);
 			return root;
 		}
 
@@ -79,7 +79,7 @@ public partial class Player : CharacterBody3D
 					AddPart(new CylinderMesh { TopRadius = 0f, BottomRadius = b * 0.4f, Height = h * 0.5f, RadialSegments = 6 }, default, new Vector3(-b * 1.1f, 0f, 0.18f), new Vector3(-90f, 0f, 0f), null);
 				}
 				OmniLight3D(b * 2.1f, 0.1f, 0.05f);
-				Tinsel(3, b * EyeHeight, r * 0.1f, 240f);
+				Tinsel(3, b * 1.6f, r * 0.1f, 240f);
 				break;
 			}
 			case "arrow":
@@ -98,19 +98,19 @@ public partial class Player : CharacterBody3D
 				AddPart(new CylinderMesh { TopRadius = 0f, BottomRadius = r * 0.5f * sc, Height = 0.22f * sc, RadialSegments = 6 }, default, new Vector3(0f, 0f, -0.45f * sc), new Vector3(-90f, 0f, 0f), head);
 				// The two thin fletching boxes are crossed at right angles and share one position
 				// at the tail end.
-				AddPart(new BoxMesh { Size = new Vector3(0.015f, 0.11f * sc, 0.16f * sc) }, default, new Vector3(0f, 0f, HalfWidth * sc), default, feather);
-				AddPart(new BoxMesh { Size = new Vector3(0.11f * sc, 0.015f, 0.16f * sc) }, default, new Vector3(0f, 0f, HalfWidth * sc), default, feather);
+				AddPart(new BoxMesh { Size = new Vector3(0.015f, 0.11f * sc, 0.16f * sc) }, default, new Vector3(0f, 0f, 0.3f * sc), default, feather);
+				AddPart(new BoxMesh { Size = new Vector3(0.11f * sc, 0.015f, 0.16f * sc) }, default, new Vector3(0f, 0f, 0.3f * sc), default, feather);
 				break;
 			}
 			case "flame":
 				AddPart(new SphereMesh { Radius = r, Height = r * 2f }, new Vector3(0.95f, 1.5f, 0.95f), default, default, null);
 				OmniLight3D(r * 1.7f, 0.2f, 0.11f);
-				Tinsel(4, r * 1.4f, r * CreativeBreakInterval, 300f);
+				Tinsel(4, r * 1.4f, r * 0.12f, 300f);
 				break;
 			case "orb_small":
 				AddPart(new SphereMesh { Radius = r * 0.7f, Height = r * 1.4f }, default, default, default, null);
 				OmniLight3D(r * 1.15f, 0.16f, 0.07f);
-				OrbArms(r * StepHeight, new Vector3(64f, 0f, MaxBreathSeconds), new Vector3(0f, 150f, 0f), 0.03f);
+				OrbArms(r * 1.05f, new Vector3(64f, 0f, 12f), new Vector3(0f, 150f, 0f), 0.03f);
 				break;
 			case "orb_large":
 			case "orb_ornate":
@@ -148,11 +148,11 @@ public partial class Player : CharacterBody3D
 			{
 				var stone = Matte(new Color(0.42f, 0.38f, 0.33f));
 				var chip = Matte(new Color(0.3f, 0.27f, 0.23f));
-				AddPart(new BoxMesh { Size = new Vector3(r * 2.1f, r * BodyHeight, r * 2f) }, default, default, default, stone);
+				AddPart(new BoxMesh { Size = new Vector3(r * 2.1f, r * 1.8f, r * 2f) }, default, default, default, stone);
 				AddPart(new BoxMesh { Size = new Vector3(r * 1.4f, r * 1.5f, r * 1.4f) }, default, new Vector3(r * 0.7f, r * 0.5f, -r * 0.4f), new Vector3(20f, 35f, 10f), chip);
-				AddPart(new BoxMesh { Size = new Vector3(r * CrouchEyeHeight, r * 1.1f, r * 1.3f) }, default, new Vector3(-r * 0.6f, -r * 0.5f, r * 0.4f), new Vector3(-15f, 20f, -25f), stone);
+				AddPart(new BoxMesh { Size = new Vector3(r * 1.2f, r * 1.1f, r * 1.3f) }, default, new Vector3(-r * 0.6f, -r * 0.5f, r * 0.4f), new Vector3(-15f, 20f, -25f), stone);
 				AddPart(new BoxMesh { Size = new Vector3(r * 2.16f, r * 0.16f, r * 0.16f) }, default, new Vector3(0f, r * 0.2f, 0f), new Vector3(0f, 15f, 8f), null);
-				AddPart(new BoxMesh { Size = new Vector3(r * 0.16f, r * 0.16f, r * 2.06f) }, default, new Vector3(r * 0.2f, -r * HalfWidth, 0f), new Vector3(6f, 0f, MaxBreathSeconds), null);
+				AddPart(new BoxMesh { Size = new Vector3(r * 0.16f, r * 0.16f, r * 2.06f) }, default, new Vector3(r * 0.2f, -r * 0.3f, 0f), new Vector3(6f, 0f, 12f), null);
 				break;
 			}
 			case "meteor":
@@ -216,7 +216,7 @@ public partial class Player : CharacterBody3D
 				sm.RadialSegments = 10;
 				sm.Rings = 6;
 				AddPart(sm, default, default, default, iron);
-				AddPart(new BoxMesh { Size = new Vector3(r * HalfWidth, r * HalfWidth, r * HalfWidth) }, default, new Vector3(0f, r * CrouchEyeHeight, 0f), default, null);
+				AddPart(new BoxMesh { Size = new Vector3(r * 0.3f, r * 0.3f, r * 0.3f) }, default, new Vector3(0f, r * 1.2f, 0f), default, null);
 				break;
 			}
 			case "star":
@@ -251,7 +251,7 @@ public partial class Player : CharacterBody3D
 					orn.AddChild(bar);
 				}
 				root.AddChild(orn);
-				OmniLight3D(r * EyeHeight, 0.16f, 0.07f);
+				OmniLight3D(r * 1.6f, 0.16f, 0.07f);
 				OrbArms(r * 1.9f, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, -35f), 0.05f);
 				break;
 			}
@@ -450,6 +450,6 @@ public partial class Player : CharacterBody3D
 		tween.TweenProperty(holder, "scale", Vector3.One * 0.01f, 0.32).SetTrans(Tween.TransitionType.Quad).SetEase(Tween.EaseType.In);
 		tween.TweenCallback(Callable.From(holder.QueueFree));
 		SpawnSpellFlash(ground + Vector3.Up * size * 0.4f, sp.IconColor, 8f, Mathf.Max(7f, size * 2f));
-		AddShake(HalfWidth);
+		AddShake(0.3f);
 	}
 }
