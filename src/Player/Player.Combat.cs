@@ -49,7 +49,7 @@ public partial class Player
         parts.Holder.AddChild(core);
 
         // Mlhovitý oblak kolem jádra.
-        var aura = new MeshInstance3D { Mesh = new SphereMesh { Radius = 0.11f, Height = CheatRectX1 } };
+        var aura = new MeshInstance3D { Mesh = new SphereMesh { Radius = 0.11f, Height = 0.22f } };
         var auraMat = new StandardMaterial3D
         {
             AlbedoColor = new Color(glow.R, glow.G, glow.B, 0.28f),
@@ -67,7 +67,7 @@ public partial class Player
             EmissionEnabled = true, Emission = glow, EmissionEnergyMultiplier = 2.4f,
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
         };
-        parts.ShardMesh = new BoxMesh { Size = new Vector3(CheatRectX0, 0.072f, CheatRectX0) };
+        parts.ShardMesh = new BoxMesh { Size = new Vector3(0.02f, 0.072f, 0.02f) };
         parts.SparkMesh = new BoxMesh { Size = new Vector3(0.014f, 0.014f, 0.014f) };
 
         // Obíhající střepy/pásy/jiskry podle živlu kouzla.
@@ -91,18 +91,18 @@ public partial class Player
         {
             case "fire":
                 shardOrbit = MakeOrbit(0.14f, new Vector3(0.5f, 0f, 0f), 4, 0f, null, null, ref parts);
-                sOrb = EyeHeight;
+                sOrb = 1.6f;
                 sparkOrbit = MakeOrbit(5, 0.09f, 0.06f, ref parts);
                 yOrb = 2.4f;
                 break;
             case "ice":
                 shardOrbit = MakeOrbit(0.15f, Vector3.Zero, 4, 0f, null, null, ref parts);
-                bandOrbit  = MakeOrbit(CreativeBreakInterval, new Vector3(1.25f, 0f, 0f), 4, 0.4f, null, null, ref parts);
+                bandOrbit  = MakeOrbit(0.12f, new Vector3(1.25f, 0f, 0f), 4, 0.4f, null, null, ref parts);
                 sOrb = 5.5f; bOrb = -4.2f;
                 break;
             case "holy":
                 shardOrbit = MakeOrbit(0.15f, Vector3.Zero, 5, 0f, null, null, ref parts);
-                bandOrbit  = MakeOrbit(0.11f, Vector3.Zero, 5, HalfWidth, null, null, ref parts);
+                bandOrbit  = MakeOrbit(0.11f, Vector3.Zero, 5, 0.3f, null, null, ref parts);
                 sOrb = 4f; bOrb = -6f;
                 // The holy band is raised above the shards so the two rings don't overlap.
                 bandOrbit.Position = new Vector3(0, 0.09f, 0);
@@ -122,7 +122,7 @@ public partial class Player
         var eff = ItemIcons.ForSpell(spell);
         if (eff != null)
         {
-            var icon = new MeshInstance3D { Position = new Vector3(0, 0, CheatRectX0) };
+            var icon = new MeshInstance3D { Position = new Vector3(0, 0, 0.02f) };
             icon.Mesh = new QuadMesh { Size = new Vector2(0.155f, 0.155f) };
             icon.MaterialOverride = new StandardMaterial3D
             {
@@ -165,7 +165,7 @@ public partial class Player
             var zap = core.CreateTween().SetLoops();
             zap.TweenProperty(coreMat, "emission_energy_multiplier", 3.6f, 0.07);
             // The lightning flicker is a quick spike up and a slower fall, looping continuously.
-            zap.TweenProperty(coreMat, "emission_energy_multiplier", BodyHeight, 0.12);
+            zap.TweenProperty(coreMat, "emission_energy_multiplier", 1.8f, 0.12);
         }
 
         SetHandLight(hand, true, glow, 1.5f, 6f, 0.6f);
@@ -257,7 +257,7 @@ public partial class Player
         float mEnv = 1f - move;
 
         // Houpání při chůzi, v klidu jen jemné dýchání.
-        _bobPhase += dt * (6.0f + spd * CrouchEyeHeight);
+        _bobPhase += dt * (6.0f + spd * 1.2f);
         // The vertical bob runs at half the horizontal frequency, giving a figure-eight path.
         float bobY = Mathf.Sin(_bobPhase * 0.5f) * 0.01f * move
                    + Mathf.Sin(_vmTime * 1.1f) * 0.005f * mEnv;
@@ -279,10 +279,10 @@ public partial class Player
         float kdt = Mathf.Clamp(dt * 14f, 0f, 1f);
         _vmSway = _vmSway.Lerp(swayTarget, kdt);
         Vector3 momTarget = new Vector3(
-            Mathf.Clamp(dPitch * 0.7f, -0.12f, CreativeBreakInterval),
+            Mathf.Clamp(dPitch * 0.7f, -0.12f, 0.12f),
             Mathf.Clamp(-dYaw * 0.9f, -0.14f, 0.14f),       // stočení za otáčením
             Mathf.Clamp(dYaw * 0.5f, -0.1f, 0.1f));          // náklon do zatáčky
-        _vmSwayRot = _vmSwayRot.Lerp(momTarget, Mathf.Clamp(dt * MaxBreathSeconds, 0f, 1f));
+        _vmSwayRot = _vmSwayRot.Lerp(momTarget, Mathf.Clamp(dt * 12f, 0f, 1f));
 
         Vector3 motion = new Vector3(
             bobX + _vmSway.X,
@@ -353,7 +353,7 @@ public partial class Player
     /// Švih ruky (levá nebo pravá) s výchozí časovou osou.
     private void SwingHand(bool left)
     {
-        StartSwing(left, CheatRectY1, 0.45f);
+        StartSwing(left, 0.24f, 0.45f);
     }
 
     /// Švih s explicitní časovou osou (délka a podíl do zásahu).
@@ -393,7 +393,7 @@ public partial class Player
         }
         float f = _swingTime / _swingDuration;
         Vector3 straightened = restR + _swingArc;
-        Vector3 snap = restR - _swingArc * HalfWidth;
+        Vector3 snap = restR - _swingArc * 0.3f;
         // The swing has three phases. The windup runs until 40% of the contact fraction, a
         // quadratic strike runs to contact, and a smoothstep return runs to the end. With the
         // default contact of 0.45, the windup ends at f = 0.18 and the strike ends at f = 0.45.
@@ -429,7 +429,7 @@ public partial class Player
         float side = _swingLeft ? -1f : 1f;
         Vector3 basePos = hand.Position;
         // Rotace švihu kolem kotvy u rukojeti zbraně, zrcadleně pro levou ruku.
-        Vector3 anchor = basePos + new Vector3(side * -0.16f, HalfWidth, 0.55f);
+        Vector3 anchor = basePos + new Vector3(side * -0.16f, 0.3f, 0.55f);
         // This basis is the rotation relative to the rest pose only. Rotating the offset from the
         // anchor by it swings the weapon around its grip instead of its centre.
         Basis swing = new Basis(Quaternion.FromEuler(r))
