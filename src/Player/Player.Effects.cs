@@ -215,7 +215,7 @@ public partial class Player
 		{
 			float t = i / 8f;
 			Basis basis = Basis.FromEuler(rest.Lerp(rest + arc, t), EulerOrder.Yxz);
-			float alpha = 0.06f + HalfWidth * t;
+			float alpha = 0.06f + 0.3f * t;
 			st.SetColor(new Color(1f, 1f, 1f, alpha));
 			st.AddVertex(basis * new Vector3(0f, 0f, -0.24f));
 			// The outer edge is drawn at 60% of the inner alpha, so the ribbon thins towards its
@@ -318,7 +318,7 @@ public partial class Player
 		switch (element)
 		{
 			case DamageType.Fire:
-				spread = 35f; gravity = 3.5f; speed *= CrouchEyeHeight; life = 0.5f;
+				spread = 35f; gravity = 3.5f; speed *= 1.2f; life = 0.5f;
 				break;
 			case DamageType.Ice:
 				spread = 60f; gravity = -14f; speed *= 0.8f; count += 6; life = 0.9f;
@@ -388,7 +388,7 @@ public partial class Player
 				break;
 			case DamageType.Poison:
 				amount = 18; size = 0.06f; velMin = 0.05f; velMax = 0.4f;
-				life = 0.7f; gravity = -2f; spread = TargetRange;
+				life = 0.7f; gravity = -2f; spread = 30f;
 				additive = false;
 				break;
 			case DamageType.Arcane:
@@ -397,7 +397,7 @@ public partial class Player
 				break;
 			default:
 				amount = 14; size = 0.05f; velMin = 0.1f; velMax = 0.5f;
-				life = 0.4f; gravity = 0f; spread = CheatMoveTolerance;
+				life = 0.4f; gravity = 0f; spread = 28f;
 				break;
 		}
 
@@ -453,8 +453,8 @@ public partial class Player
 			float along = forward.Dot(toMob);
 			// Only mobs ahead of the head and within TargetRange along the view axis count.
 			if (along <= 0.01f || along > TargetRange) continue;
-			// Rejects mobs whose direction is further off the view axis than the HalfWidth cosine.
-			if (toMob.Normalized().Dot(forward) < HalfWidth) continue;
+			// Rejects mobs whose direction is further off the view axis than a cosine of 0.3.
+			if (toMob.Normalized().Dot(forward) < 0.3f) continue;
 			candidates.Add((mob, along));
 		}
 
