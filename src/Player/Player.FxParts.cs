@@ -99,7 +99,7 @@ public partial class Player : CharacterBody3D
             shard.MaterialOverride = material ?? scope.ShardMat;
             shard.Position = new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
             // Turning by -angle faces each shard along its position on the ring.
-            shard.Rotation = new Vector3(0f, -angle, StepHeight);
+            shard.Rotation = new Vector3(0f, -angle, 1.05f);
             shard.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
             ring.AddChild(shard);
         }
@@ -159,7 +159,7 @@ public partial class Player : CharacterBody3D
         mat.AlbedoColor = new Color(scope.GlowColor.R, scope.GlowColor.G, scope.GlowColor.B, alpha);
         mat.EmissionEnabled = true;
         mat.Emission = scope.GlowColor;
-        mat.EmissionEnergyMultiplier = EyeHeight;
+        mat.EmissionEnergyMultiplier = 1.6f;
         mat.Transparency = BaseMaterial3D.TransparencyEnum.Alpha;
         // Additive blending with alpha brightens whatever lies behind, so low alpha values such as
         // 0.16 give a faint halo.
