@@ -191,9 +191,9 @@ public partial class Player
             Audio.SoundManager.Instance?.Play(IsSoftDigBlock(id)
                 ? Audio.SoundManager.Sfx.DigDirt
                 : Audio.SoundManager.Sfx.Dig);
-            // HalfWidth sets the swing interval, so the swing rhythm follows that value and not
+            // A fixed 0.3 s sets the swing interval, so the swing rhythm follows that value and not
             // the block's break time.
-            _miningSwingTimer=HalfWidth; // machnięcia powtarzają się, aż przestaniesz kopać
+            _miningSwingTimer=0.3f; // machnięcia powtarzają się, aż przestaniesz kopać
         }
         var tool=HeldTool;
         // Creative needs zero time, so breaking waits only for the cooldown below.
@@ -354,7 +354,7 @@ public partial class Player
         }
         if (_attackCooldown>0f || _attackQueued)return;
         // Szybkość ataku z przedmiotu (AttackSpeed) — bez niego: ręka.
-        float period=t!=null && t.AttackSpeed>0f ? t.AttackSpeed : EyeHeight;
+        float period=t!=null && t.AttackSpeed>0f ? t.AttackSpeed : 1.6f;
         // period is attacks per second, held at least 0.2, so cooldown is at most 5 s; e.g.
         // AttackSpeed 2 gives cd 0.5 s and a windup of 0.225 s.
         float cd=1f/Mathf.Max(0.2f,period);
