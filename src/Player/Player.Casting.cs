@@ -356,8 +356,8 @@ public partial class Player : CharacterBody3D
             // Aim at empty air — clamp to range but don't snap to the surface below.
             var origin = _head.GlobalPosition;
             var fwd = -_head.GlobalTransform.Basis.Z;
-            // Free aim is capped by MaxBreathSeconds rather than the full spell range.
-            center = origin + fwd * Mathf.Min(sp.Range, MaxBreathSeconds);
+            // Free aim is capped at 12 units rather than the full spell range.
+            center = origin + fwd * Mathf.Min(sp.Range, 12f);
         }
         // If the chosen point sits inside solid terrain, lift the AoE center to the
         // walkable surface so the burst is visible.
