@@ -1044,7 +1044,7 @@ public partial class Player
         {
             var col = i % perRow;
             var row = i / perRow;
-            var pos = origin + right * ((col - SwimUpSpeed) * 2.5f) + forward * (row * 2.5f);
+            var pos = origin + right * ((col - 4.5f) * 2.5f) + forward * (row * 2.5f);
             var surfaceY = World.GetSurfaceY(Mathf.FloorToInt(pos.X), Mathf.FloorToInt(pos.Z));
             if (surfaceY > 0)
             {
