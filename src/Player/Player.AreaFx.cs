@@ -50,7 +50,7 @@ public partial class Player : CharacterBody3D
             default: // rock
                 mat = new StandardMaterial3D
                 {
-                    AlbedoColor = new Color(0.42f, 0.37f, HalfWidth, 1.0f),
+                    AlbedoColor = new Color(0.42f, 0.37f, 0.3f, 1.0f),
                     Roughness = 0.95f,
                 };
                 break;
