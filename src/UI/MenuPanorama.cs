@@ -375,10 +375,10 @@ public partial class MenuPanorama : Node
 			{
 				var vis = _visuals[Realm(x - cx, z - cz)];
 				int wave = Mathf.RoundToInt(noise.GetNoise2D(x, z) * 2.5f);
-				// The base ground height reuses MaxSectors (10) as a level, and the noise adds
+				// The base ground height is 10, and the noise adds
 				// roughly -2..+2. Columns whose top lands below Water (9) become shore or water
 				// columns.
-				int top = MaxSectors + wave;
+				int top = 10 + wave;
 				bool water = top < Water;
 
 				for (int y = 0; y <= top && y < H; y++)
@@ -425,7 +425,7 @@ public partial class MenuPanorama : Node
 				{
 					if (surface == B(BlockId.Grass))
 					{
-						if (roll < Speed) PlaceTree(x, top, z, false);
+						if (roll < 0.05f) PlaceTree(x, top, z, false);
 						else if (roll < 0.17f) Set(x, top + 1, z, BlockId.TallGrass);
 						else if (roll < 0.22f) Set(x, top + 1, z, BlockId.Flower);
 						else if (roll < 0.25f) Set(x, top + 1, z, BlockId.Fern);
