@@ -237,7 +237,7 @@ public partial class World : Node3D, IFluidGrid
             OneShot = true,
             Explosiveness = 0.85f,
             Amount = amount,
-            Lifetime = big ? LavaTickInterval : 0.55,
+            Lifetime = big ? 0.9 : 0.55,
             Mesh = new BoxMesh { Size = Vector3.One * (big ? 0.07f : 0.05f), Material = m },
             Direction = Vector3.Up,
             Spread = big ? 55f : 35f,
