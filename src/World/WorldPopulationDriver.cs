@@ -79,9 +79,9 @@ public sealed partial class WorldPopulationDriver : Godot.Node
             int x = bx0 + _rng.Next(-MyceliumScanRadius, MyceliumScanRadius + 1);
             int z = bz0 + _rng.Next(-MyceliumScanRadius, MyceliumScanRadius + 1);
             int ty = Int32.MinValue;
-            // Scans from 4 blocks above the player's block down to 10 below (MyceliumSamples
-            // reused as depth), 15 levels at most, and never reaches y 0 or lower.
-            for (int y = by0 + 4; y >= by0 - MyceliumSamples && y > 0; y--)
+            // Scans from 4 blocks above the player's block down to 10 below, 15 levels at most,
+            // and never reaches y 0 or lower.
+            for (int y = by0 + 4; y >= by0 - 10 && y > 0; y--)
                 if (_world.GetBlock(x, y, z) != 0 && _world.GetBlock(x, y + 1, z) == 0) { ty = y; break; }
             if (ty == Int32.MinValue || _world.GetBlock(x, ty, z) != 2) continue; // only mustard soil
             // Only the four horizontal neighbours at the same height count; blocks above, below or
