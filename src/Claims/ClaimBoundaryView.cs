@@ -160,7 +160,7 @@ public sealed partial class ClaimBoundaryView : Node3D
             if (!_postBars.TryGetValue(post, out var bar))
             {
                 bar = MakeMesh(PostColor);
-                bar.Mesh = new BoxMesh { Size = new Vector3(BuildAlpha, postHeight, BuildAlpha) };
+                bar.Mesh = new BoxMesh { Size = new Vector3(0.22f, postHeight, 0.22f) };
                 // The bar is centred at post.Y - 2 + 3.5, so the 7-tall bar spans from 2 below the
                 // post block to 5 above it.
                 bar.Position = new Vector3(post.X + 0.5f, post.Y - 2f + postHeight / 2f, post.Z + 0.5f);
