@@ -686,7 +686,7 @@ namespace QubeQraft.Tools
             dlg.Title = "Walidacja drzewek";
             // Keeps the dialog responsive while the game is paused.
             dlg.ProcessMode = ProcessModeEnum.Always;
-            var scroll = new ScrollContainer { CustomMinimumSize = new Vector2(520, ColW) };
+            var scroll = new ScrollContainer { CustomMinimumSize = new Vector2(520, 300f) };
             var vbox = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
             if (problems.Count == 0) vbox.AddChild(new Label { Text = "Brak problemów ✓" });
             else
