@@ -398,11 +398,11 @@ namespace QubeQraft.UI
             int innerW = w - margin * 2;
             int innerH = h - margin * 2;
             // This is skipped when the interior is narrower than 12px, too small to blend.
-            if (innerW < ButtonMargin || innerH < ButtonMargin) return tex;
+            if (innerW < 12 || innerH < 12) return tex;
 
             // For example, a 160px frame with a 48px margin has a 64px interior, which gives a
             // span of 8. The span is always kept between 3 and 10.
-            int span = Mathf.Clamp(Math.Min(innerW, innerH) / 8, 3, FieldMargin);
+            int span = Mathf.Clamp(Math.Min(innerW, innerH) / 8, 3, 10);
             for (int d = 0; d < span; d++)
             {
                 // At d = 0 both sides take the midpoint (t = 0.5), so the opposite edges match
