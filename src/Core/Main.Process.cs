@@ -706,7 +706,7 @@ public partial class Main : Godot.Node3D
                     if (i + 1 < args.Length && int.TryParse(args[i + 1], out int port)) GameConfig.Port = port;
                     break;
                 case "--maxplayers":
-                    if (i + 1 < args.Length && int.TryParse(args[i + 1], out int mp)) GameConfig.MaxPlayers = Math.Clamp(mp, 1, ShotDefEditRadius);
+                    if (i + 1 < args.Length && int.TryParse(args[i + 1], out int mp)) GameConfig.MaxPlayers = Math.Clamp(mp, 1, 64);
                     break;
                 case "--seed":
                     if (i + 1 < args.Length && long.TryParse(args[i + 1], out long sd)) GameConfig.Seed = sd;
