@@ -1010,7 +1010,7 @@ public partial class MobManager : Node
             if (nonMoving) return;
             var toOwner = m.Pos.DistanceTo(ownerPos);
             // A pet more than 40 blocks from its owner teleports straight to the owner.
-            if (toOwner > SpawnerActivateRange) { m.Pos = ownerPos; return; }
+            if (toOwner > 40f) { m.Pos = ownerPos; return; }
             desired = toOwner > 3f ? FlatDir(ownerPos - m.Pos) : Vector3.Zero;
             if (desired != Vector3.Zero) m.Yaw = Mathf.Atan2(desired.X, desired.Z);
         }
