@@ -16,7 +16,7 @@ public static class Combat
         {
             return 0;
         }
-        float r = raw * 50f / (50f + Mathf.Max(0f, defense));
+        float r = raw * K / (K + Mathf.Max(0f, defense));
         // Any positive hit deals at least 1, however high the defence.
         return Mathf.Max(1, Mathf.RoundToInt(r));
     }

@@ -721,9 +721,9 @@ public partial class NetSync : Node
         if (!_peerPositions.TryGetValue(sender, out var p))
             return;
         var blk = new Vector3(x + 0.5f, y + 0.5f, z + 0.5f);
-        // Reach is measured from the last known position to the block centre, with a 9-unit limit.
+        // Reach is measured from the last known position to the block centre, up to MaxEditReach.
         // A sender with no known position is ignored.
-        if (p.DistanceTo(blk) > 9f)
+        if (p.DistanceTo(blk) > MaxEditReach)
             return;
         if (!CanEditHere(sender, dim, x, y, z))
             return;

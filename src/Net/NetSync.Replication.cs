@@ -401,7 +401,7 @@ public partial class NetSync : Node
         av.Rotation = new Vector3(0, yaw, 0);
         av.SetHealth(hpFrac);
         if (isBoss && _localPlayer != null
-            && _localPlayer.GlobalPosition.DistanceSquaredTo(pos) <= 26f * 26f)
+            && _localPlayer.GlobalPosition.DistanceSquaredTo(pos) <= BossBarRange * BossBarRange)
         {
             var def = MonsterDb.ByIndex(kind);
             BossBar?.Report(id, def?.DisplayName, hpFrac);

@@ -634,7 +634,7 @@ public partial class Player
         var size = GetViewport().GetVisibleRect().Size;
         var x0 = size.X * CheatRectX0;
         var x1 = size.X * CheatRectX1;
-        var y0 = size.Y * 0.05f;
+        var y0 = size.Y * CheatRectY0;
         var y1 = size.Y * CheatRectY1;
         var fingers = 0;
         foreach (var touch in _touchNow)
@@ -661,7 +661,7 @@ public partial class Player
         if (fingers >= 2)
         {
             _cheatGestureHold += dt;
-            if (_cheatGestureHold >= 1.5f)
+            if (_cheatGestureHold >= CheatHoldSeconds)
             {
                 // The timer resets before toggling, so keeping the fingers down toggles again only
                 // after another full 1.5 s.

@@ -43,7 +43,7 @@ public partial class Player
         }
         UpdateFormState();
         _poseAccum+=dt;
-        if (_poseAccum>=0.05f)
+        if (_poseAccum>=PoseInterval)
         {
             _poseAccum=0f;
             // Pose, quest position and outfit go out at most 20 times a second (every 0.05 s), not
