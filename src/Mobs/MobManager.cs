@@ -578,7 +578,7 @@ public partial class MobManager : Node
         var away = m.Pos - attackerPos;
         away.Y = 0;
         if (away.LengthSquared() > 0.0001f)
-            m.Knockback = away.Normalized() * 5.0f;
+            m.Knockback = away.Normalized() * KnockbackSpeed;
     }
 
     private void DropLoot(MonsterDefinition def, Vector3 pos)
@@ -901,7 +901,7 @@ public partial class MobManager : Node
             velocity = velocity + m.Knockback;
             // Knockback fades by a fraction of min(1, 8 dt) each tick. At 60 ticks per second
             // about 13% is lost per tick.
-            m.Knockback = m.Knockback.Lerp(Vector3.Zero, Mathf.Min(1f, 8f * dt));
+            m.Knockback = m.Knockback.Lerp(Vector3.Zero, Mathf.Min(1f, KnockbackDecay * dt));
         }
 
         var step = m.Pos + velocity * dt;

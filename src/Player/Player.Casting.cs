@@ -32,8 +32,8 @@ public partial class Player : CharacterBody3D
         if (HoldingSlot(_meleeChargeSlot))
         {
             // Charge saturates at one second; holding longer adds nothing.
-            _meleeChargeTime = Mathf.Min(1f, _meleeChargeTime + dt);
-            ShowCastBar(_meleeChargeTime / 1f);
+            _meleeChargeTime = Mathf.Min(MaxMeleeCharge, _meleeChargeTime + dt);
+            ShowCastBar(_meleeChargeTime / MaxMeleeCharge);
         }
         else
         {
@@ -45,7 +45,7 @@ public partial class Player : CharacterBody3D
     {
         int slot = _meleeChargeSlot;
         bool left = _meleeChargeLeft;
-        float normalized = Mathf.Clamp(_meleeChargeTime / 1f, 0f, 1f);
+        float normalized = Mathf.Clamp(_meleeChargeTime / MaxMeleeCharge, 0f, 1f);
         // Charge state is cleared before the cooldown check, so a release during cooldown still
         // ends the charge and hides the bar, but swings nothing.
         _meleeChargeSlot = -1;
@@ -61,7 +61,7 @@ public partial class Player : CharacterBody3D
         float windupFraction = 0.45f + normalized * 0.5f;
         // Damage multiplier runs from 1.0 (tap) to 2.5 (full charge); InterruptMelee resets it to
         // 1.
-        _attackChargeMul = 1f + normalized * 1.5f;
+        _attackChargeMul = 1f + normalized * MeleeChargeBonus;
         _attackHandLeft = left;
         _attackSlot = slot;
         _attackWindup = cooldown * windupFraction;
