@@ -19,6 +19,6 @@ public static class ThreatRules
         {
             return 0f;
         }
-        return (float)dealt * 1f;
+        return (float)dealt * ThreatPerDamage;
     }
 }

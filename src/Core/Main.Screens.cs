@@ -506,7 +506,7 @@ public partial class Main
 
         // Terrain data around the spawn centre (8, 0, 8) must exist before FindSafeSpawn can look
         // for ground to stand on.
-        _world.EnsureDataAround(new Vector3(8, 0, 8), 2);
+        _world.EnsureDataAround(new Vector3(SpawnX, 0, SpawnZ), 2);
 
         // With an empty NpcDb a fallback pair is placed and meta NPCs are skipped, because
         // SpawnMetaNpc drops every entry whose key NpcDb cannot resolve.
@@ -528,7 +528,7 @@ public partial class Main
 
             // Spawn offsets in the definitions are relative to the column at (8, 8), the same
             // centre loaded above.
-            var pos = _world.FindSafeSpawn(8 + def.SpawnDX, 8 + def.SpawnDZ);
+            var pos = _world.FindSafeSpawn(SpawnX + def.SpawnDX, SpawnZ + def.SpawnDZ);
 
             if (def.IsQuestGiver)
 

@@ -215,7 +215,7 @@ public partial class Main
             // The thumbnail is rendered only on a synchronous save. When no player exists yet it
             // uses the fallback point (8, 0, 8), the same column the initial spawn search uses.
             if (!asyncWorld && _world is not null)
-                WorldThumbnail.Render(_world, GameConfig.WorldName, _player?.GlobalPosition ?? new Vector3(8, 0, 8));
+                WorldThumbnail.Render(_world, GameConfig.WorldName, _player?.GlobalPosition ?? new Vector3(SpawnX, 0, SpawnZ));
         }
         if (_serverSide && _world is not null && _player is not null && _character is not null)
             PlayerStateSave.Save(GameConfig.WorldName, GameConfig.CharacterName,
@@ -492,9 +492,9 @@ public partial class Main
             // The area around (8, 8) is preloaded before FindSafeSpawn, so the search runs on
             // loaded ground. A metadata spawn of exactly three floats replaces that point, and so
             // does a saved position in dimension 0.
-            _world.PreloadAround(new Vector3(8, 0, 8), 2);
+            _world.PreloadAround(new Vector3(SpawnX, 0, SpawnZ), 2);
             // Spawn on the preloaded area.
-            spawn = _world.FindSafeSpawn(8, 8);
+            spawn = _world.FindSafeSpawn(SpawnX, SpawnZ);
             float[] metaSpawn = WorldMetaStore.Current.Spawn;
             if (metaSpawn is { Length: 3 })
             {

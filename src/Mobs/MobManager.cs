@@ -451,7 +451,7 @@ public partial class MobManager : Node
     /// <summary>Prowokuj (host) — ściągnij mobka na gracza, ustawiając go na szczycie threatu.</summary>
     public void Taunt(int mobId, int peer)
     {
-        if (_mobs.TryGetValue(mobId, out var m)) m.Threat.ForceTop(peer, 200f);
+        if (_mobs.TryGetValue(mobId, out var m)) m.Threat.ForceTop(peer, ThreatRules.TauntLead);
     }
 
     /// <summary>Zredukuj threat gracza u mobka (host).</summary>
@@ -741,7 +741,7 @@ public partial class MobManager : Node
         // Debuffy najpierw — mob może zdechnąć od trucizny zanim się ruszy
         if (!TickDebuffs(m, dt)) return;
         // Threat powoli wygasa
-        m.Threat.Decay(dt, 4f);
+        m.Threat.Decay(dt, ThreatRules.DecayRate);
 
         // Zamach (windup) — po upływie czasu uderza, jeśli gracz nadal jest w zasięgu
         if (m.StrikeTimer > 0)
