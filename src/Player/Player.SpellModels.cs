@@ -31,9 +31,9 @@ public partial class Player : CharacterBody3D
 		// Short names for the shared ornament helpers of Player.FxParts.cs, all bound to this root.
 		var fx = new OrnamentFxScope { Root = root, Mat = mat, GlowColor = glowC };
 		void AddPart(Mesh m, Vector3 scale, Vector3 pos, Vector3 rotDeg, StandardMaterial3D useMat) => AddMeshPart(ref fx, m, scale, pos, rotDeg, useMat);
-		void OmniLight3D(float radius, float alpha, float pulse) => AddGlowSphere(ref fx, radius, alpha, pulse);
-		void Tinsel(int n, float orbit, float sparkR, float spinY) => AddOrbitSparks(ref fx, n, orbit, sparkR, spinY);
-		void OrbArms(float radius, Vector3 tiltDeg, Vector3 spin, float thick) => AddGlowRing(ref fx, radius, tiltDeg, spin, thick);
+		void GlowSphere(float radius, float alpha, float pulse) => AddGlowSphere(ref fx, radius, alpha, pulse);
+		void OrbitSparks(int n, float orbit, float sparkR, float spinY) => AddOrbitSparks(ref fx, n, orbit, sparkR, spinY);
+		void GlowRing(float radius, Vector3 tiltDeg, Vector3 spin, float thick) => AddGlowRing(ref fx, radius, tiltDeg, spin, thick);
 		// The effect-model path returns early, so none of the hand-built parts below are added
 		// when a model loads; any load failure falls through to the procedural shapes.
 		if (SpellFxModels && TryLoadSpellFxModel(shape, out var fxModel))
@@ -56,8 +56,8 @@ public partial class Player : CharacterBody3D
 				RecolorSpellModel(fxModel, glowC);
 			}
 			root.AddChild(fxModel);
-			OmniLight3D(r * 1.5f, 0.16f, 0.08f);
-			Tinsel(3, r * 1.6f, r * 0.12f, 220f);
+			GlowSphere(r * 1.5f, 0.16f, 0.08f);
+			OrbitSparks(3, r * 1.6f, r * 0.12f, 220f);
 			return root;
 		}
 
@@ -78,8 +78,8 @@ public partial class Player : CharacterBody3D
 					AddPart(new CylinderMesh { TopRadius = 0f, BottomRadius = b * 0.4f, Height = h * 0.5f, RadialSegments = 6 }, default, new Vector3(b * 1.1f, 0f, 0.18f), new Vector3(-90f, 0f, 0f), null);
 					AddPart(new CylinderMesh { TopRadius = 0f, BottomRadius = b * 0.4f, Height = h * 0.5f, RadialSegments = 6 }, default, new Vector3(-b * 1.1f, 0f, 0.18f), new Vector3(-90f, 0f, 0f), null);
 				}
-				OmniLight3D(b * 2.1f, 0.1f, 0.05f);
-				Tinsel(3, b * 1.6f, r * 0.1f, 240f);
+				GlowSphere(b * 2.1f, 0.1f, 0.05f);
+				OrbitSparks(3, b * 1.6f, r * 0.1f, 240f);
 				break;
 			}
 			case "arrow":
@@ -104,21 +104,21 @@ public partial class Player : CharacterBody3D
 			}
 			case "flame":
 				AddPart(new SphereMesh { Radius = r, Height = r * 2f }, new Vector3(0.95f, 1.5f, 0.95f), default, default, null);
-				OmniLight3D(r * 1.7f, 0.2f, 0.11f);
-				Tinsel(4, r * 1.4f, r * 0.12f, 300f);
+				GlowSphere(r * 1.7f, 0.2f, 0.11f);
+				OrbitSparks(4, r * 1.4f, r * 0.12f, 300f);
 				break;
 			case "orb_small":
 				AddPart(new SphereMesh { Radius = r * 0.7f, Height = r * 1.4f }, default, default, default, null);
-				OmniLight3D(r * 1.15f, 0.16f, 0.07f);
-				OrbArms(r * 1.05f, new Vector3(64f, 0f, 12f), new Vector3(0f, 150f, 0f), 0.03f);
+				GlowSphere(r * 1.15f, 0.16f, 0.07f);
+				GlowRing(r * 1.05f, new Vector3(64f, 0f, 12f), new Vector3(0f, 150f, 0f), 0.03f);
 				break;
 			case "orb_large":
 			case "orb_ornate":
 				AddPart(new SphereMesh { Radius = r * 1.7f, Height = r * 3.4f }, default, default, default, null);
-				OmniLight3D(r * 2.5f, 0.15f, 0.06f);
-				OrbArms(r * 2.2f, new Vector3(78f, 0f, 0f), new Vector3(0f, 70f, 0f), 0.1f);
-				OrbArms(r * 2.5f, new Vector3(20f, 0f, 55f), new Vector3(0f, -45f, 0f), 0.06f);
-				Tinsel(5, r * 2.3f, r * 0.16f, 120f);
+				GlowSphere(r * 2.5f, 0.15f, 0.06f);
+				GlowRing(r * 2.2f, new Vector3(78f, 0f, 0f), new Vector3(0f, 70f, 0f), 0.1f);
+				GlowRing(r * 2.5f, new Vector3(20f, 0f, 55f), new Vector3(0f, -45f, 0f), 0.06f);
+				OrbitSparks(5, r * 2.3f, r * 0.16f, 120f);
 				break;
 			case "zigzag":
 			{
@@ -179,8 +179,8 @@ public partial class Player : CharacterBody3D
 				AddPart(new CylinderMesh { TopRadius = 0f, BottomRadius = r * 0.72f, Height = 0.46f, RadialSegments = 5 }, default, default, new Vector3(-90f, 0f, 0f), null);
 				AddPart(new BoxMesh { Size = new Vector3(0.02f, r * 1.7f, r * 1.1f) }, default, new Vector3(0f, 0f, 0.2f), new Vector3(30f, 0f, 0f), null);
 				AddPart(new BoxMesh { Size = new Vector3(r * 1.7f, 0.02f, r * 1.1f) }, default, new Vector3(0f, 0f, 0.22f), new Vector3(0f, -30f, 0f), null);
-				OmniLight3D(r * 1.4f, 0.1f, 0.06f);
-				Tinsel(3, r * 1.3f, r * 0.09f, 160f);
+				GlowSphere(r * 1.4f, 0.1f, 0.06f);
+				OrbitSparks(3, r * 1.3f, r * 0.09f, 160f);
 				break;
 			case "wisp":
 				AddPart(new SphereMesh { Radius = r * 0.75f, Height = r * 1.5f }, default, default, default, null);
@@ -191,7 +191,7 @@ public partial class Player : CharacterBody3D
 					float scale = 1f - i * 0.22f;
 					AddPart(new SphereMesh { Radius = r * 0.35f * scale, Height = r * 0.7f * scale }, default, new Vector3(Mathf.Cos(i * 2.1f) * r * 0.9f, Mathf.Sin(i * 1.7f) * r * 0.6f, 0.14f * i), default, null);
 				}
-				OmniLight3D(r * 1.5f, 0.18f, 0.1f);
+				GlowSphere(r * 1.5f, 0.18f, 0.1f);
 				break;
 			case "rivet":
 			{
@@ -251,8 +251,8 @@ public partial class Player : CharacterBody3D
 					orn.AddChild(bar);
 				}
 				root.AddChild(orn);
-				OmniLight3D(r * 1.6f, 0.16f, 0.07f);
-				OrbArms(r * 1.9f, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, -35f), 0.05f);
+				GlowSphere(r * 1.6f, 0.16f, 0.07f);
+				GlowRing(r * 1.9f, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, -35f), 0.05f);
 				break;
 			}
 			case "slash":
@@ -269,9 +269,9 @@ public partial class Player : CharacterBody3D
 			default:
 			{
 				AddPart(new SphereMesh { Radius = r, Height = r * 2f }, default, default, default, null);
-				OmniLight3D(r * 1.55f, 0.16f, 0.07f);
-				OrbArms(r * 1.4f, new Vector3(70f, 0f, 15f), new Vector3(0f, 120f, 0f), 0.04f);
-				Tinsel(3, r * 1.5f, r * 0.13f, 190f);
+				GlowSphere(r * 1.55f, 0.16f, 0.07f);
+				GlowRing(r * 1.4f, new Vector3(70f, 0f, 15f), new Vector3(0f, 120f, 0f), 0.04f);
+				OrbitSparks(3, r * 1.5f, r * 0.13f, 190f);
 				break;
 			}
 		}
