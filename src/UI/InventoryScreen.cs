@@ -759,12 +759,11 @@ public partial class InventoryScreen : Control
             EquipmentChanged?.Invoke();
             return true;
         }
-        int essential = 18;
-        bool inWearable = idx < essential;
+        bool inHands = idx < Inventory.Inventory.HotbarSize;
         // Shift-click moves items between the hands (0..17) and the backpack (18..44). Hand items
         // go to the backpack, and backpack items go to the hands.
-        int lo = inWearable ? essential : 0;
-        int hi = inWearable ? essential + 27 : essential;
+        int lo = inHands ? Inventory.Inventory.HotbarSize : 0;
+        int hi = inHands ? Inventory.Inventory.TotalSize : Inventory.Inventory.HotbarSize;
         Shuttle(idx, lo, hi);
         return true;
     }
