@@ -26,7 +26,7 @@ public static class DungeonGenerator
 
 		// Mob strength goes up by 6% per recommended level above 1, capped at 3×; for example,
 		// level 11 gives 1.6.
-		float stuffScale = Mathf.Clamp(1f + (def.RecommendedLevel - 1) * 0.06f, 1f, 3f);
+		float mobScale = Mathf.Clamp(1f + (def.RecommendedLevel - 1) * 0.06f, 1f, 3f);
 		// The seed mixes the world seed with the origin coordinates, so rebuilding at the same
 		// spot gives the same layout, mobs and loot.
 		var rng = new System.Random((int)world.BaseSeed ^ ox * 73856093 ^ oy * 19349663 ^ oz * 83492791);
@@ -71,7 +71,7 @@ public static class DungeonGenerator
 			// The doorway is cut after the current room is carved, because carving the room would
 			// otherwise close the shared wall again.
 			if (prev != null) cells += CarveDoorway(net, dim, x0, oy, oz, prev, seg, def.Placement == "surface");
-			if (mobs != null && session != 0) SpawnSegmentMobs(mobs, seg, x0, oy, oz, session, stuffScale, rng);
+			if (mobs != null && session != 0) SpawnSegmentMobs(mobs, seg, x0, oy, oz, session, mobScale, rng);
 			prev = seg;
 		}
 		var lastRoom = rooms[rooms.Count - 1];
@@ -80,7 +80,7 @@ public static class DungeonGenerator
 			int bz = lastRoom.z0 + lastRoom.l / 2;
 			// 4) Boss + skrzynia na końcu
 			if (mobs != null && session != 0 && boss.MonsterKeys != null && boss.MonsterKeys.Length > 0)
-				mobs.SpawnForDungeon(boss.MonsterKeys[0], new Vector3(bx + .5f, oy + 1, bz + .5f), Mathf.Clamp(stuffScale * 2.4f, 2.2f, 4f), session, true);
+				mobs.SpawnForDungeon(boss.MonsterKeys[0], new Vector3(bx + .5f, oy + 1, bz + .5f), Mathf.Clamp(mobScale * 2.4f, 2.2f, 4f), session, true);
 			// The chest sits one block inside the corner of the last room and is counted as one
 			// block placed.
 			net.PlaceLootChest(dim, lastRoom.x0 + 1, oy + 1, lastRoom.z0 + 1, RollChestLoot(def.Reward, rng));

@@ -661,8 +661,8 @@ public static class VoxelTextures
         };
         Color speck = new(0.96f, 0.92f, 0.84f, 1f);
 
-        const int caps_ = 3;
-        for (int i = 0; i < caps_; i++)
+        const int mushrooms = 3;
+        for (int i = 0; i < mushrooms; i++)
         {
             // Stems stay in 0.22..0.78 of the width, so caps (radius up to about 6) stay mostly on
             // the card.
