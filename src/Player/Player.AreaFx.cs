@@ -11,7 +11,7 @@ namespace QubeQraft.Player;
 public partial class Player : CharacterBody3D
 {
 #region ARENA MECHANICS
-#region CAMBIO DE Y FIJA
+#region GROUND SPIKES
     private void SpawnGroundSpikes(Vector3 at, Color color, int count,
         float radius, float height, string style)
     {

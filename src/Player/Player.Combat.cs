@@ -76,7 +76,7 @@ public partial class Player
         string elem = (def?.DamageType ?? "magic").ToLowerInvariant();
         if (shape == "zigzag" || elem == "lightning")
         {
-            sparkOrbit = MakeOrbit(8, 0.10f, 0.09f, ref parts);
+            sparkOrbit = MakeSparkOrbit(8, 0.10f, 0.09f, ref parts);
             yOrb = 1.1f;
         }
         else if (shape == "rock" || elem == "earth")
@@ -92,7 +92,7 @@ public partial class Player
             case "fire":
                 shardOrbit = MakeOrbit(0.14f, new Vector3(0.5f, 0f, 0f), 4, 0f, null, null, ref parts);
                 sOrb = 1.6f;
-                sparkOrbit = MakeOrbit(5, 0.09f, 0.06f, ref parts);
+                sparkOrbit = MakeSparkOrbit(5, 0.09f, 0.06f, ref parts);
                 yOrb = 2.4f;
                 break;
             case "ice":
@@ -108,13 +108,13 @@ public partial class Player
                 bandOrbit.Position = new Vector3(0, 0.09f, 0);
                 break;
             case "poison":
-                sparkOrbit = MakeOrbit(6, 0.11f, 0.10f, ref parts);
+                sparkOrbit = MakeSparkOrbit(6, 0.11f, 0.10f, ref parts);
                 yOrb = 7.5f;
                 break;
             default:
                 shardOrbit = MakeOrbit(0.14f, Vector3.Zero, 3, 0f, null, null, ref parts);
                 bandOrbit  = MakeOrbit(0.115f, new Vector3(1.15f, 0f, 0f), 3, 0.5f, null, null, ref parts);
-                sparkOrbit = MakeOrbit(7, 0.085f, 0.07f, ref parts);
+                sparkOrbit = MakeSparkOrbit(7, 0.085f, 0.07f, ref parts);
                 break;
         }
 

@@ -127,7 +127,7 @@ public partial class Player : CharacterBody3D
         return circle;
     }
 
-    private static Node3D MakeOrbit(int n, float baseR, float bob, ref ShardFxScope scope) => AddSparkCircle(ref scope, n, baseR, bob);
+    private static Node3D MakeSparkOrbit(int n, float baseR, float bob, ref ShardFxScope scope) => AddSparkCircle(ref scope, n, baseR, bob);
 
     private static Node3D MakeOrbit(float radius, Vector3 planeTilt, int n, float phase, Mesh mesh, StandardMaterial3D material, ref ShardFxScope scope)
         => AddShardRing(ref scope, radius, planeTilt, n, phase, mesh, material);
