@@ -10,7 +10,7 @@ namespace QubeQraft.UI;
 /// z linkiem do APK (użytkownik robi upgrade przez PackageInstallera).
 public partial class UpdateChecker : Node
 {
-    const string VersionUrl = "http://updates.example/qq/version.json";
+    const string VersionUrl = "https://updates.example/qq/version.json";
     HttpRequest _http;
     string _winUrl, _apkUrl, _latest;
     bool _downloading;
