@@ -201,6 +201,27 @@ public class UiTests : IDisposable
     }
 
     [Fact]
+    public void SkillTreeEditorKeepsADraggedNodeWhenASkillIsAdded()
+    {
+        var tree = Bare();
+        var editor = new Tools.DataEditorScreen();
+        tree.Root.AddChild(editor);
+        editor.Toggle();
+        Press(editor, "Drzewka skilli");
+        EngineLoop.Iteration(tree, 1.0 / 60);
+        var node = All(editor).OfType<GraphNode>().First();
+        string key = node.Name;
+        var to = node.PositionOffset + new Vector2(240, 80);
+        node.PositionOffset = to;
+        node.EmitSignal(GraphElement.SignalName.Dragged, to - new Vector2(240, 80), to);
+        Assert.NotNull(Find<Button>(editor, "Zapisz *"));
+        // A new skill stores its tier as a number and rebuilds the graph.
+        Press(editor, "Nowy skill");
+        Assert.Contains(All(editor).OfType<GraphNode>(), n => n.Title == "Nowy skill  (T1)");
+        Assert.Equal(to, All(editor).OfType<GraphNode>().Single(n => n.Name == key).PositionOffset);
+    }
+
+    [Fact]
     public void SkillTreeSpendsPointsOnlyWhenPrerequisitesAreMet()
     {
         var tree = Bare();

@@ -259,6 +259,8 @@ namespace QubeQraft.Tools
             // Slot 0 is both an input and an output of type 0, so any node's output can link to
             // any node's input. Output to input means the target requires the source.
             node.SetSlot(0, true, 0, new Color(0.45f, 0.8f, 1f), true, 0, new Color(1f, 0.8f, 0.4f), null, null, true);
+            // A dragged node keeps its place through rebuilds before the save.
+            node.Dragged += (from, to) => { o["uiX"] = Math.Round((double)to.X, 1); o["uiY"] = Math.Round((double)to.Y, 1); MarkDirty(); };
             _summaryByKey[key] = sum;
             return node;
         }
@@ -747,14 +749,14 @@ namespace QubeQraft.Tools
         {
             // Only JSON numbers count. A string such as "3" falls back to the default.
             return o.TryGetPropertyValue(field, out var n) && n != null && n.GetValueKind() == JsonValueKind.Number
-                ? n.GetValue<double>() : fallback;
+                ? n.Deserialize<double>() : fallback;
         }
 
         private static bool TryNum(JsonObject o, string field, out double val)
         {
             if (o.TryGetPropertyValue(field, out var n) && n != null && n.GetValueKind() == JsonValueKind.Number)
             {
-                val = n.GetValue<double>();
+                val = n.Deserialize<double>();
                 return true;
             }
             val = 0; return false;

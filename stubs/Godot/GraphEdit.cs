@@ -51,6 +51,15 @@ public partial class GraphEdit : Control
 
 public partial class GraphElement : Container
 {
+    public new class SignalName : Container.SignalName
+    {
+        public static readonly StringName Dragged = "dragged";
+    }
+
+    public delegate void DraggedEventHandler(Vector2 from, Vector2 to);
+
+    public event DraggedEventHandler? Dragged;
+
     public GraphElement() { }
 
     public Vector2 PositionOffset { get; set; }
