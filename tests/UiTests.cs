@@ -211,9 +211,10 @@ public class UiTests : IDisposable
         EngineLoop.Iteration(tree, 1.0 / 60);
         var node = All(editor).OfType<GraphNode>().First();
         string key = node.Name;
-        var to = node.PositionOffset + new Vector2(240, 80);
+        var from = node.PositionOffset;
+        var to = from + new Vector2(240, 80);
         node.PositionOffset = to;
-        node.EmitSignal(GraphElement.SignalName.Dragged, to - new Vector2(240, 80), to);
+        node.EmitSignal(GraphElement.SignalName.Dragged, from, to);
         Assert.NotNull(Find<Button>(editor, "Zapisz *"));
         // A new skill stores its tier as a number and rebuilds the graph.
         Press(editor, "Nowy skill");
